@@ -89,7 +89,7 @@ namespace Garvoto.Commons
         /// <value>RTP Timestamp</value>
         public long Time
         {
-            get { return ((_bufpkt[4] << 24) + (_bufpkt[5] << 16) + (_bufpkt[6] << 8) + _bufpkt[7]); }
+            get { return (((long)_bufpkt[4] << 24) + (_bufpkt[5] << 16) + (_bufpkt[6] << 8) + _bufpkt[7]); }
             set
             {
                 long lval = value.ToUnsigned();
@@ -108,7 +108,7 @@ namespace Garvoto.Commons
         /// <value>RTP SSRC ID</value>
         public long Source
         {
-            get { return ((_bufpkt[8] << 24) + (_bufpkt[9] << 16) + (_bufpkt[10] << 8) + _bufpkt[11]); }
+            get { return (((long)_bufpkt[8] << 24) + (_bufpkt[9] << 16) + (_bufpkt[10] << 8) + _bufpkt[11]); }
             set
             {
                 value = value.ToUnsigned();

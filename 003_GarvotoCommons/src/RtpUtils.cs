@@ -18,14 +18,14 @@ namespace Garvoto.Commons
         {
             if (header == null || header.Length < 12)
                 return -1;
-            return ((header[4] << 24) + (header[5] << 16) + (header[6] << 8) + header[7]);
+            return (((long)header[4] << 24) + (header[5] << 16) + (header[6] << 8) + header[7]);
         }
 
         public static long GetSource(byte[] header)
         {
             if (header == null || header.Length < 12)
                 return -1;
-            return ((header[8] << 24) + (header[9] << 16) + (header[10] << 8) + header[11]);
+            return (((long)header[8] << 24) + (header[9] << 16) + (header[10] << 8) + header[11]);
         }
     }
 }

@@ -5,7 +5,6 @@ using System.Text;
 using System.Threading;
 using System.Timers;
 using Garvoto.Commons.Enums;
-using Garvoto.Commons.Interfaces;
 using Timer = System.Timers.Timer;
 
 namespace Garvoto.Commons.Audio

@@ -61,7 +61,7 @@ namespace Garvoto.Commons.Audio
         /// <summary>
         /// Big-endian 32-bit read of bytes 4..7.
         /// </summary>
-        private long getTp(byte[] buff) => buff[4] << 24 | buff[5] << 16 | buff[6] << 8 | buff[7];
+        private long getTp(byte[] buff) => (uint)(buff[4] << 24 | buff[5] << 16 | buff[6] << 8 | buff[7]);
         private long getSource(byte[] buff) => buff[8] << 24 | buff[9] << 16 | buff[10] << 8 | buff[11];
 
         public bool IsEmpty

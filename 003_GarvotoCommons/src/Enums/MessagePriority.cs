@@ -1,0 +1,4 @@
+namespace Garvoto.Commons.Enums
+{
+    public enum MessagePriority { MsgImportant }
+}
