@@ -114,6 +114,7 @@ namespace Garvoto.Receiver.Droid
 
             Browser = AppView.Engine.CordovaWebView;
             Browser.View.SetBackgroundColor(new Android.Graphics.Color(50, 50, 50, 255));
+            KeyboardWebviewRepair.RepairBugKeyboard(this);
 
             // The theme is NoActionBar, and this keeps the status bar visible.
             Window.ClearFlags(WindowManagerFlags.Fullscreen);
@@ -183,6 +184,7 @@ namespace Garvoto.Receiver.Droid
             AppView.PluginManager.AddService(new PluginEntry("IonicKeyboard", keyboardPlugin));
             AppView.PluginManager.AddService(new PluginEntry("GarvotoPlugin", GarvotoPluginJs));
             AppView.PluginManager.AddService(new PluginEntry("Whitelist", whitelistPluginCv));
+            AppView.PluginManager.AddService(new PluginEntry("CropPlugin", new CropPlugin()));
         }
 
         private void LoadWakeLocks()

@@ -31,7 +31,7 @@ namespace Garvoto.Receiver.Droid.Audio {
         private byte _sourceId = 0;
 
         private void InitializeCodec()  {
-            _encoder = OpusEncoder.Create(48000,1, Opus.Application.Voip, "windows");
+            _encoder = OpusEncoder.Create(48000,1, Commons.OpusCodec.Opus.Application.Voip, "windows");
             _encoder.Bitrate = 28800;
         }
 

@@ -6,7 +6,7 @@ using System.Threading.Tasks;
 using Garvoto.Commons;
 using Garvoto.Commons.Components;
 using Garvoto.Receiver.Droid;
-using Garvoto.Receiver.Droid.Others.Logs;
+using static Garvoto.Receiver.Droid.Others.Logs;
 using Garvoto.Receiver.Droid.Utils;
 using Garvoto.Receiver.Ionic.Android.Audio;
 using Timer = System.Timers.Timer;

@@ -26,6 +26,7 @@ namespace Garvoto.Receiver.Droid.Others
 
         private KeyboardWebviewRepair(Android.App.Activity activity)
         {
+            _mChildOfContent = ((ViewGroup)activity.FindViewById(Android.Resource.Id.Content)).GetChildAt(0);
             _mChildOfContent.ViewTreeObserver.AddOnGlobalLayoutListener(this);
             _frameLayoutParams = (LinearLayout.LayoutParams)_mChildOfContent.LayoutParameters;
         }

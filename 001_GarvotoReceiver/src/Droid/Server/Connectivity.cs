@@ -1,13 +1,10 @@
 using Android.Content;
 using Android.Net;
-using Java.Util.Regex;
 using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using Garvoto.Commons;
-using Garvoto.Commons.DataModels;
-using Garvoto.Receiver.Droid.Motion;
 using Garvoto.Receiver.Droid.Others;
 using Garvoto.Receiver.Droid.Plugins;
 using Garvoto.Receiver.Droid.Receivers;

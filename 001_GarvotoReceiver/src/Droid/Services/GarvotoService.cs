@@ -7,9 +7,6 @@ using Android.Net;
 using Java.IO;
 using System;
 using Java.Util;
-using Android.Hardware;
-using Android.Locations;
-using Garvoto.Receiver.Droid.BussinessLogic;
 using Garvoto.Receiver.Droid.Receivers;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
@@ -18,13 +15,10 @@ using Android.Views;
 using System.Text;
 using static Android.App.ActivityManager;
 using AlertDialog = Android.App.AlertDialog;
-using Android.Service.Notification;
 using Android.Media;
 using Android.Provider;
-using Android.Telephony.Gsm;
 using Android.Telephony;
 using Android;
-using Android.AccessibilityServices;
 using Garvoto.Commons.Components;
 
 namespace Garvoto.Receiver.Droid.Services

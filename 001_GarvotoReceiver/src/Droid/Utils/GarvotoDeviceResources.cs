@@ -15,7 +15,6 @@ namespace Garvoto.Receiver.Droid.Utils
     using System.Text;
     using Firebase.Storage;
     using Android.Graphics.Drawables;
-    using Commons.CustomExceptions;
     using Exception = System.Exception;
 
     /// <summary>
@@ -69,13 +68,13 @@ namespace Garvoto.Receiver.Droid.Utils
         {
             switch (type)
             {
-                case TypeOutputState.HEADSET:
+                case TypeOutputState.Plug:
                     _headphonesState = state;
                     break;
-                case TypeOutputState.HEADSET_BT:
+                case TypeOutputState.Bt:
                     _headphonesBtState = state;
                     break;
-                case TypeOutputState.CALL:
+                case TypeOutputState.AudiCall:
                     _callState = state;
                     break;
             }
