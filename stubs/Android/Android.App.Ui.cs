@@ -1,0 +1,104 @@
+// Stand-in for the Android platform (Mono.Android): dialogs, activity manager, notification manager and channels.
+using System.Collections.Generic;
+using Android.Content;
+using Android.Graphics;
+using Android.Host;
+using Android.Views;
+
+namespace Android.App
+{
+    public interface IDialogInterface : Android.Runtime.IJavaObject
+    {
+        void Cancel();
+        void Dismiss();
+    }
+
+    public interface IDialogInterfaceOnCancelListener : Android.Runtime.IJavaObject
+    {
+        void OnCancel(IDialogInterface dialog);
+    }
+
+    // A shown dialog is listed in AndroidHost.Dialogs until dismissed.
+    public class Dialog : Java.Lang.Object, IDialogInterface
+    {
+        private IDialogInterfaceOnCancelListener _onCancel;
+        public Dialog(Context context) : this(context, 0) { }
+        public Dialog(Context context, int themeResId) { Context = context; Theme = themeResId; }
+        public Context Context { get; }
+        public int Theme { get; }
+        public Window Window { get; } = new Window();
+        public View ContentView { get; private set; }
+        public bool IsShowing { get; private set; }
+        public bool Cancelable { get; private set; } = true;
+
+        public void SetContentView(View view) => ContentView = view;
+        public void SetCancelable(bool flag) => Cancelable = flag;
+        public void SetOnCancelListener(IDialogInterfaceOnCancelListener listener) => _onCancel = listener;
+
+        public void Show()
+        {
+            if (IsShowing) return;
+            IsShowing = true;
+            lock (AndroidHost.Dialogs) AndroidHost.Dialogs.Add(this);
+        }
+
+        public void Dismiss()
+        {
+            IsShowing = false;
+            lock (AndroidHost.Dialogs) AndroidHost.Dialogs.Remove(this);
+        }
+
+        public void Cancel()
+        {
+            if (IsShowing) _onCancel?.OnCancel(this);
+            Dismiss();
+        }
+    }
+
+    public class AlertDialog : Dialog
+    {
+        public AlertDialog(Context context) : base(context) { }
+    }
+
+    public class ProgressDialog : AlertDialog
+    {
+        public ProgressDialog(Context context) : base(context) { }
+        public bool Indeterminate { get; set; }
+    }
+
+    // Memory from "Device":{"Memory":{"Total":bytes,"Available":bytes}}.
+    public sealed class ActivityManager : Java.Lang.Object
+    {
+        public void GetMemoryInfo(MemoryInfo outInfo)
+        {
+            outInfo.TotalMem = (long?)AndroidHost.Device("Memory", "Total") ?? 0;
+            outInfo.AvailMem = (long?)AndroidHost.Device("Memory", "Available") ?? 0;
+        }
+
+        public sealed class MemoryInfo : Java.Lang.Object
+        {
+            public long TotalMem { get; set; }
+            public long AvailMem { get; set; }
+        }
+    }
+
+    public enum NotificationImportance { None = 0, Min = 1, Low = 2, Default = 3, High = 4 }
+    public enum NotificationVisibility { Secret = -1, Private = 0, Public = 1 }
+
+    public class NotificationChannel : Java.Lang.Object
+    {
+        public NotificationChannel(string id, string name, NotificationImportance importance) { Id = id; Name = name; Importance = importance; }
+        public string Id { get; }
+        public string Name { get; }
+        public NotificationImportance Importance { get; }
+        public Color LightColor { get; set; }
+        public NotificationVisibility LockscreenVisibility { get; set; }
+    }
+
+    public sealed class NotificationManager : Java.Lang.Object
+    {
+        private readonly Dictionary<string, NotificationChannel> _channels = new Dictionary<string, NotificationChannel>();
+        public void CreateNotificationChannel(NotificationChannel channel) { lock (_channels) _channels[channel.Id] = channel; }
+        public NotificationChannel GetNotificationChannel(string channelId) { lock (_channels) return _channels.GetValueOrDefault(channelId); }
+    }
+}

@@ -1,0 +1,139 @@
+// Stand-in for the Android platform (Mono.Android): Android.Views (views, window, display, keys, animations).
+using System;
+using System.Collections.Generic;
+using Android.Content;
+using Android.Graphics;
+using Android.Graphics.Drawables;
+using Android.Host;
+using Android.OS;
+using Android.Views.Animations;
+
+namespace Android.Views
+{
+    public enum ViewStates { Visible = 0, Invisible = 4, Gone = 8 }
+
+    public class View : Java.Lang.Object
+    {
+        private readonly ViewTreeObserver _observer = new ViewTreeObserver();
+        private int _minW, _minH;
+        public View(Context context) { Context = context; }
+
+        public Context Context { get; }
+        public int Id { get; set; }
+        public ViewStates Visibility { get; set; }
+        public ViewGroup.LayoutParams LayoutParameters { get; set; }
+        public ViewGroup Parent { get; internal set; }
+        public View RootView => Parent?.RootView ?? this;
+        public Color BackgroundColor { get; private set; }
+        public Animation Animation { get; set; }
+        // One observer per view tree (its root's).
+        public ViewTreeObserver ViewTreeObserver => Parent?.ViewTreeObserver ?? _observer;
+        public IBinder WindowToken { get; } = new Binder();
+        // The measured size: the layout's fixed size, else the minimum, else the display.
+        public int Width => LayoutParameters?.Width > 0 ? LayoutParameters.Width : _minW > 0 ? _minW : Display.Current.Width;
+        public int Height => LayoutParameters?.Height > 0 ? LayoutParameters.Height : _minH > 0 ? _minH : Display.Current.Height;
+
+        public void SetBackgroundColor(Color color) => BackgroundColor = color;
+        public void SetMinimumHeight(int h) => _minH = h;
+        public void SetMinimumWidth(int w) => _minW = w;
+        // The layout pass runs after the current UI work and tells the global layout listeners.
+        public void RequestLayout() => new Handler().Post(ViewTreeObserver.DispatchGlobalLayout);
+        public virtual View FindViewById(int id) => Id == id ? this : null;
+        public void StartAnimation(Animation animation) { Animation = animation; animation.Start(); }
+
+        public void GetWindowVisibleDisplayFrame(Rect outRect)
+        {
+            var d = Display.Current;
+            outRect.Set(0, 0, d.Width, d.Height - (InputMethods.InputMethodManager.Shown ? (int?)AndroidHost.Device("Screen", "KeyboardHeight") ?? 0 : 0));
+        }
+    }
+
+    public class ViewGroup : View
+    {
+        private readonly List<View> _children = new List<View>();
+        public ViewGroup(Context context) : base(context) { }
+        public int ChildCount => _children.Count;
+        public View GetChildAt(int i) => _children[i];
+        public void AddView(View child) { _children.Add(child); child.Parent = this; }
+        public void RemoveAllViews() { foreach (var c in _children) c.Parent = null; _children.Clear(); }
+        public override View FindViewById(int id)
+        {
+            if (Id == id) return this;
+            foreach (var c in _children) if (c.FindViewById(id) is View v) return v;
+            return null;
+        }
+
+        public class LayoutParams : Java.Lang.Object
+        {
+            public const int MatchParent = -1, WrapContent = -2;
+            public LayoutParams(int width, int height) { Width = width; Height = height; }
+            public int Width { get; set; }
+            public int Height { get; set; }
+        }
+    }
+
+    public sealed class ViewTreeObserver : Java.Lang.Object
+    {
+        private readonly List<IOnGlobalLayoutListener> _listeners = new List<IOnGlobalLayoutListener>();
+        public interface IOnGlobalLayoutListener : Android.Runtime.IJavaObject { void OnGlobalLayout(); }
+        public void AddOnGlobalLayoutListener(IOnGlobalLayoutListener l) => _listeners.Add(l);
+        public void RemoveOnGlobalLayoutListener(IOnGlobalLayoutListener l) => _listeners.Remove(l);
+        public void DispatchGlobalLayout() { foreach (var l in _listeners.ToArray()) l.OnGlobalLayout(); }
+    }
+
+    [Flags]
+    public enum WindowManagerFlags { DimBehind = 0x2, KeepScreenOn = 0x80, Fullscreen = 0x400 }
+
+    public sealed class WindowManagerLayoutParams : ViewGroup.LayoutParams
+    {
+        public WindowManagerLayoutParams() : base(MatchParent, MatchParent) { }
+        public WindowManagerFlags Flags { get; set; }
+    }
+
+    public sealed class Window : Java.Lang.Object
+    {
+        public WindowManagerLayoutParams Attributes { get; } = new WindowManagerLayoutParams();
+        public Drawable BackgroundDrawable { get; private set; }
+        public void ClearFlags(WindowManagerFlags flags) => Attributes.Flags &= ~flags;
+        public void SetFlags(WindowManagerFlags flags, WindowManagerFlags mask) => Attributes.Flags = (Attributes.Flags & ~mask) | (flags & mask);
+        public void SetBackgroundDrawable(Drawable d) => BackgroundDrawable = d;
+    }
+
+    public interface IWindowManager : Android.Runtime.IJavaObject
+    {
+        Display DefaultDisplay { get; }
+    }
+
+    internal sealed class WindowManagerImpl : Java.Lang.Object, IWindowManager
+    {
+        public Display DefaultDisplay => Display.Current;
+    }
+
+    // The screen from Settings "Device":{"Screen":{"Width","Height","Density"}}.
+    public sealed class Display : Java.Lang.Object
+    {
+        internal static Display Current => new Display();
+        public int Width => (int)(AndroidHost.Device("Screen", "Width") ?? 0);
+        public int Height => (int)(AndroidHost.Device("Screen", "Height") ?? 0);
+        public void GetSize(Point outSize) { outSize.X = Width; outSize.Y = Height; }
+    }
+
+    public enum KeyEventActions { Down = 0, Up = 1 }
+
+    public enum Keycode
+    {
+        Unknown = 0, Home = 3, Back = 4, Call = 5, Endcall = 6, DpadUp = 19, DpadDown = 20, DpadLeft = 21, DpadRight = 22,
+        DpadCenter = 23, VolumeUp = 24, VolumeDown = 25, Power = 26, Camera = 27, Enter = 66, Menu = 82, Headsethook = 79,
+        MediaPlayPause = 85, VolumeMute = 164
+    }
+
+    public class KeyEvent : Java.Lang.Object
+    {
+        public KeyEvent(KeyEventActions action, Keycode code) { Action = action; KeyCode = code; }
+        public KeyEventActions Action { get; }
+        public Keycode KeyCode { get; }
+    }
+
+    [Flags]
+    public enum GravityFlags { Top = 48, Bottom = 80, Left = 3, Right = 5, CenterVertical = 16, CenterHorizontal = 1, Center = 17 }
+}
