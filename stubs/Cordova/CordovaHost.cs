@@ -18,14 +18,16 @@ namespace Org.Apache.Cordova
         public static event Action<string> Line;
 
         // What the page's exec(service, action, args) does: the plugin's Execute runs on the bridge thread, one call after another.
+        // Arguments that are not a JSON array are passed as its one element.
         public static string Exec(string service, string action, string jsonArgs)
         {
+            if (jsonArgs == null || !jsonArgs.TrimStart().StartsWith("[")) jsonArgs = "[" + jsonArgs + "]";
             string id = service + Interlocked.Increment(ref _nextId);
             lock (Pending)
                 _bridge = _bridge.ContinueWith(_ =>
                 {
                     var wv = WebView;
-                    if (wv != null) wv.PluginManager.Exec(service, action, id, jsonArgs ?? "[]");
+                    if (wv != null) wv.PluginManager.Exec(service, action, id, jsonArgs);
                     else Emit($"callback {id} error No web view");
                 });
             return id;
