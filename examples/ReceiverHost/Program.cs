@@ -2,7 +2,7 @@
 // Cordova bridge from standard input and prints each line that comes back to the page.
 // Usage: ReceiverHost <settings.json> [link-url]
 // Input lines: exec <Service> <Action> <json> | broadcast <action> [key=value ...] | key <Keycode> [down|up]
-//              intent <url | key=value ...> | result <requestCode> <ok|cancel> [key=value ...] | call <Idle|Ringing|Offhook> | quit
+//              intent <url | key=value ...> | result <requestCode> <ok|cancel> [key=value|key=@image-file ...] | call <Idle|Ringing|Offhook> | quit
 using System;
 using System.Linq;
 using Android.App;
@@ -50,13 +50,14 @@ return 0;
 
 static Intent View(string url) => new Intent(Intent.ActionView, Android.Net.Uri.Parse(url));
 
-// key=value extras: whole numbers as int, true/false as bool, the rest as text.
+// key=value extras: whole numbers as int, true/false as bool, @file as the image (Bitmap) read from it, the rest as text.
 static Intent Extras(Intent intent, System.Collections.Generic.IEnumerable<string> pairs)
 {
     foreach (var p in pairs.Select(p => p.Split('=', 2)).Where(p => p.Length == 2))
     {
         if (int.TryParse(p[1], out var i)) intent.PutExtra(p[0], i);
         else if (bool.TryParse(p[1], out var b)) intent.PutExtra(p[0], b);
+        else if (p[1].StartsWith('@')) { var f = System.IO.File.ReadAllBytes(p[1][1..]); intent.PutExtra(p[0], Android.Graphics.BitmapFactory.DecodeByteArray(f, 0, f.Length)); }
         else intent.PutExtra(p[0], p[1]);
     }
     return intent;

@@ -47,8 +47,16 @@ namespace Android.App
         public virtual void OnDestroy() { }
         protected virtual void OnNewIntent(Intent intent) { }
         protected virtual void OnActivityResult(int requestCode, Result resultCode, Intent data) { }
-        public virtual bool OnKeyDown(Keycode keyCode, KeyEvent e) => false;
-        public virtual bool OnKeyUp(Keycode keyCode, KeyEvent e) => false;
+        // Back is tracked on its down and, on its up, goes back: the activity finishes.
+        private bool _backDown;
+        public virtual bool OnKeyDown(Keycode keyCode, KeyEvent e) => _backDown = keyCode == Keycode.Back;
+        public virtual bool OnKeyUp(Keycode keyCode, KeyEvent e)
+        {
+            if (keyCode != Keycode.Back || !_backDown) return false;
+            _backDown = false;
+            Finish();
+            return true;
+        }
 
         // Routes a key to OnKeyDown/OnKeyUp, as the window does.
         public virtual bool DispatchKeyEvent(KeyEvent e)

@@ -50,10 +50,13 @@ namespace Android.Net.Wifi
         public IList<ScanResult> ScanResults { get { lock (AndroidHost.Sync) return IsWifiEnabled ? List("Scan").Select(t => new ScanResult((JObject)t)).ToList() : new List<ScanResult>(); } }
         public IList<WifiConfiguration> ConfiguredNetworks { get { lock (AndroidHost.Sync) return List("Configured").Select(t => WifiConfiguration.From((JObject)t)).ToList(); } }
 
+        // -1 for an invalid network: no SSID, or a WPA passphrase outside 8..63 characters.
         public int AddNetwork(WifiConfiguration config)
         {
             lock (AndroidHost.Sync)
             {
+                string psk = Unquote(config.PreSharedKey);
+                if (string.IsNullOrEmpty(Unquote(config.Ssid)) || psk != null && (psk.Length < 8 || psk.Length > 63)) return -1;
                 var list = List("Configured");
                 int id = list.Select(t => (int)t["NetworkId"]).DefaultIfEmpty(-1).Max() + 1;
                 list.Add(new JObject { ["NetworkId"] = id, ["Ssid"] = Unquote(config.Ssid), ["Bssid"] = config.Bssid, ["PreSharedKey"] = Unquote(config.PreSharedKey),

@@ -153,7 +153,8 @@ namespace Firebase.Auth
         }
 
         // Runs a change of the accounts on the task's thread and saves it; a change of the signed-in user tells the AuthState handlers.
-        internal Task Change(Func<Java.Lang.Object> change, bool signInChange) => Task.Run(() =>
+        // With the setting "FirebaseAuthOffline": true the service is unreachable: the task never completes.
+        internal Task Change(Func<Java.Lang.Object> change, bool signInChange) => (bool?)AndroidHost.Settings["FirebaseAuthOffline"] == true ? new Task() : Task.Run(() =>
         {
             Java.Lang.Object r;
             lock (this)

@@ -140,8 +140,8 @@ namespace Garvoto.Receiver.Droid
                     LoadBroadcast();
                     if (!string.IsNullOrEmpty(Intent?.DataString))
                     {
-                        if (Intent.DataString.Contains("http://www.renrorio.com/get-app") ||
-                            Intent.DataString.Contains("http://www.renrorio.com/enter-event"))
+                        if (Intent.DataString.Contains("https://www.renrorio.com/get-app") ||
+                            Intent.DataString.Contains("https://www.renrorio.com/enter-event"))
                         {
                             string data2 = Intent.Data?.LastPathSegment;
                             if (!string.IsNullOrEmpty(data2) && !data2.Contains("get-app"))
@@ -357,8 +357,8 @@ namespace Garvoto.Receiver.Droid
             {
                 if (!string.IsNullOrEmpty(intent?.DataString))
                 {
-                    if (intent.DataString.Contains("http://www.renrorio.com/get-app") ||
-                        intent.DataString.Contains("http://www.renrorio.com/enter-event"))
+                    if (intent.DataString.Contains("https://www.renrorio.com/get-app") ||
+                        intent.DataString.Contains("https://www.renrorio.com/enter-event"))
                     {
                         string data2 = intent.Data?.LastPathSegment;
                         if (!string.IsNullOrEmpty(data2) && !data2.Contains("get-app"))

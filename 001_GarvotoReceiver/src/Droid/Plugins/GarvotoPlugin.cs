@@ -414,11 +414,10 @@ namespace Garvoto.Receiver.Droid.Plugins
             try
             {
                 var jsonObject = JObject.Parse(data);
-                var comment = jsonObject["Comment"].ToObject<string>();
+                var comment = jsonObject["Comment"]?.ToObject<string>();
                 // Rate must be 1 to 5. A 0 also covers a rating that is missing or null in the
-                // JSON, because ToObject<int> on a null token gives 0. Negative values are not
-                // rejected by this check.
-                var rate = jsonObject["Rate"].ToObject<int>();
+                // JSON. Negative values are not rejected by this check.
+                var rate = jsonObject["Rate"]?.ToObject<int?>() ?? 0;
                 var eventUId = GarvotoDeviceResources.GetInstance.ServerInfo?.ConsoleInternet?.Uid;
 
                 if (comment == null || rate == 0 || rate > 5 || eventUId == null)
@@ -1135,7 +1134,7 @@ namespace Garvoto.Receiver.Droid.Plugins
                 // The image is chosen in order: the locally stored photo, then the provider's
                 // photo URL, then the default image.
                 var photoBytes = PersistentResources.GetResource<byte[]>("Photo");
-                var img = Utils.Utils.GetImage(photoBytes);
+                var img = Utils.Utils.GetImage(photoBytes, false);
                 if (img == null) img = user.PhotoUrl?.ToString();
                 if (img == null) img = Utils.Utils.GetImage(photoBytes, true);
 

@@ -58,8 +58,8 @@ namespace Garvoto.Receiver.Droid.Utils
         }
         
         /// <summary>
-        /// The change and disconnection counters are carried over from lastInfo. The speed and
-        /// signal values are not, so they start at 0 and any nonzero reading counts as a change.
+        /// The change and disconnection counters are carried over from lastInfo; speed and signal
+        /// count as changed when they differ from lastInfo's.
         /// </summary>
         public static InfoMeasureWifi MeasureWifi(ConnectivityManager cm, WifiManager wm, InfoMeasureWifi lastInfo = null)
         {
@@ -83,13 +83,13 @@ namespace Garvoto.Receiver.Droid.Utils
                 if (info == null)
                     return myWifi;
 
-                if (info.LinkSpeed != myWifi.VWifi)
+                if (info.LinkSpeed != lastInfo?.VWifi)
                 {
                     myWifi.CountWifiChangeSpeed++;
                 }
 
                 // The RSSI is mapped onto a 0–99 level. State requires a level above 60.
-                if (WifiManager.CalculateSignalLevel(info.Rssi, 100) != myWifi.NWifi)
+                if (WifiManager.CalculateSignalLevel(info.Rssi, 100) != lastInfo?.NWifi)
                 {
                     myWifi.CountWifiChangeSignal++;
                 }

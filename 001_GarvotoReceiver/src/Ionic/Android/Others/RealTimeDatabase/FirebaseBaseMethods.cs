@@ -76,7 +76,7 @@ namespace Garvoto.Receiver.Ionic.Android.Others.RealTimeDatabase
                 var snapshot = valueListener?.WaitForValue(timeout);
                 string result = null;
 
-                if (snapshot != null)
+                if (snapshot?.Value != null)
                     result = new Gson().ToJson(snapshot?.Value);
 
                 dbRef.RemoveEventListener(valueListener);

@@ -8,6 +8,8 @@ namespace Garvoto.Receiver.Ionic.Android.Others.RealTimeDatabase
     public class FirebaseValueListener : Java.Lang.Object, IValueEventListener
     {
         private Waiter<DataSnapshot> _waiter;
+        // A value that came before WaitForValue started waiting (the waiter drops it).
+        private DataSnapshot _arrived;
 
         #region DELEGADOS
 
@@ -67,6 +69,7 @@ namespace Garvoto.Receiver.Ionic.Android.Others.RealTimeDatabase
 
         public void OnDataChange(DataSnapshot snapshot)
         {
+            _arrived = snapshot;
             _waiter?.Set(snapshot);
             FbOnDataChange?.Invoke(snapshot);
         }
@@ -80,7 +83,7 @@ namespace Garvoto.Receiver.Ionic.Android.Others.RealTimeDatabase
         /// </summary>
         public DataSnapshot WaitForValue(int timeout = 10000)
         {
-            return _waiter?.Wait(timeout);
+            return _arrived ?? _waiter?.Wait(timeout) ?? _arrived;
         }
 
         #endregion
