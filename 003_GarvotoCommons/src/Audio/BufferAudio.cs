@@ -57,6 +57,7 @@ namespace Garvoto.Commons.Audio
                 {
                     _baseHz = _config.ValueFixedHz;
                 }
+                _hz = _baseHz;
                 _maxBufferAbsolute = (int)(_config.MaxBuffer * 1.5);
                 _minHz = _baseHz - _config.DeltaHz;
                 // The upper bound is only 40% of DeltaHz above base, so playback slows down

@@ -97,6 +97,8 @@ namespace Garvoto.Receiver.Droid.Audio {
                     System.Threading.Interlocked.Increment(ref _bufferZeroCountPser6Seconds);
                 }
 
+                ControlAudio();
+
                 AddSecondBeepCounter();
 
                 BaseLogger.Log($"Buffer: {_codec.BufferLeftCount()} Lost Packets Total: {_codec.TotalLostPackets()}, Lost Packets Partial: {_codec.PartialLostPackets()}", "AudioTrack -> TimerAudioRender_Tick");
@@ -188,6 +190,7 @@ namespace Garvoto.Receiver.Droid.Audio {
         private bool _alertControlAudioSent = false;
 
         private void sendSoundAlert() {
+            ResetBeepCounter(true);
         }
 
         /// <summary>
