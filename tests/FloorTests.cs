@@ -13,10 +13,9 @@ namespace Garvoto.Tests
         [Fact]
         public void TheMicrophoneIsEncodedAndSentToTheFloorServer()
         {
-            int port = Sound.FreePort();
             using var floor = new FloorServer();
-            floor.Start(port);
-            using var app = Sound.Join(speakerPort: port);
+            floor.Start(0);
+            using var app = Sound.Join(speakerPort: floor.Port);
             var input = Sound.Bursts(48000, 2);
             Codecs.WriteWav(AndroidHost.SettingPath("AudioInFile"), input, 48000);
 
@@ -51,9 +50,9 @@ namespace Garvoto.Tests
         [InlineData(true, "", true, false, "StartRecordFloor", "{\"Id\": 1}", null)]
         public void FloorRules(bool speakerHost, string password, bool playersSpeak, bool held, string start, string json, string error)
         {
-            int port = Sound.FreePort();
             using var floor = new FloorServer();
-            floor.Start(port);
+            floor.Start(0);
+            int port = floor.Port;
             using var app = Sound.Join(speakerPort: speakerHost ? port : 0, speakerPassword: password, playerCanBeSpeaker: playersSpeak);
             if (held) Assert.True(app.Activity.ServerFinder.SelectPlayerAsFloorChannel(255, port));
 
@@ -67,10 +66,9 @@ namespace Garvoto.Tests
         [Fact]
         public void AnotherFloorSourceInTheDatabaseStopsTheRecording()
         {
-            int port = Sound.FreePort();
             using var floor = new FloorServer();
-            floor.Start(port);
-            using var app = Sound.Join(speakerPort: port);
+            floor.Start(0);
+            using var app = Sound.Join(speakerPort: floor.Port);
             Assert.EndsWith("success", app.Call("GarvotoPlugin", "StartRecordAudioPlayer", "{}"));
             var source = FirebaseDatabase.Instance.Reference.Child("Consoles/AB12/FloorSourceId");
 

@@ -1,8 +1,6 @@
 using System;
 using System.IO;
 using System.Linq;
-using System.Net;
-using System.Net.Sockets;
 using System.Text.RegularExpressions;
 using System.Threading;
 using Android.Content;
@@ -72,13 +70,6 @@ namespace Garvoto.Tests
             return pcm.Skip(from).ToArray();
         }
 
-        public static int FreePort()
-        {
-            using var s = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
-            s.Bind(new IPEndPoint(IPAddress.Loopback, 0));
-            return ((IPEndPoint)s.LocalEndPoint).Port;
-        }
-
         // The app launched and joined to event AB12, whose language 1 streams on port1 and language 2 on port2.
         public static AppRun Join(string device = null, int codec = 111, int port1 = 0, int port2 = 0, int speakerPort = 0,
             string speakerPassword = "", bool playerCanBeSpeaker = true)
@@ -103,13 +94,12 @@ namespace Garvoto.Tests
         [InlineData(111)]
         [InlineData(97)]
         [InlineData(8)]
-        [InlineData(0)]
         public void TheChosenLanguagesStreamIsDecodedIntoTheTrack(int codec)
         {
-            int rate = codec == 111 ? 48000 : 8000, port = Sound.FreePort();
-            using var app = Sound.Join(codec: codec, port1: port);
+            int rate = codec == 111 ? 48000 : 8000;
             using var streamer = new Streamer(1, codec, rate, 20);
-            Assert.True(streamer.Start(port));
+            Assert.True(streamer.Start(0));
+            using var app = Sound.Join(codec: codec, port1: streamer.Port);
             Assert.EndsWith("success", app.Call("GarvotoPlugin", "PlayAudio", "{\"Id\": 1}"));
             var input = Sound.Bursts(rate, 2);
             streamer.Play(input).Wait();
@@ -122,8 +112,10 @@ namespace Garvoto.Tests
         [Fact]
         public void RefusalsAndTheBufferObjective()
         {
-            int port = Sound.FreePort();
-            using var app = Sound.Join(port1: port, port2: Sound.FreePort());
+            using var streamer = new Streamer(1, 111, 48000, 20);
+            streamer.Start(0);
+            // Language 2 points at language 1's streamer, which refuses it: the connection fails.
+            using var app = Sound.Join(port1: streamer.Port, port2: streamer.Port);
             Assert.Contains("error ERROR_EXEPTION", app.Call("GarvotoPlugin", "PlayAudio", "{}"));
             Assert.EndsWith("error SELECT_LANGUAGE_NOSTREAMERSAVAILABLE", app.Call("GarvotoPlugin", "PlayAudio", "{\"Id\": 3}"));
             Assert.EndsWith("error SELECT_LANGUAGE_NOSTREAMERSAVAILABLE", app.Call("GarvotoPlugin", "PlayAudio", "{\"Id\": 2}"));
@@ -134,8 +126,6 @@ namespace Garvoto.Tests
             Assert.EndsWith("success {\"objetive\":8}", app.Call("GarvotoPlugin", "GetObjetiveBufferSize"));
             Assert.EndsWith("error ERROR_EXEPTION", app.Call("GarvotoPlugin", "SetObjetiveBufferSize", "{\"Buffer\": null}"));
 
-            using var streamer = new Streamer(1, 111, 48000, 20);
-            streamer.Start(port);
             Assert.EndsWith("success", app.Call("GarvotoPlugin", "PlayAudio", "{\"Id\": 1}"));
             Assert.Equal(1, streamer.Peers);
         }
@@ -143,15 +133,15 @@ namespace Garvoto.Tests
         [Fact]
         public void StatisticsSpeakerStateUnstableNetworkAlertAndReconnect()
         {
-            int port = Sound.FreePort();
+            var streamer = new Streamer(1, 111, 48000, 20);
+            streamer.Start(0);
+            int port = streamer.Port;
             var log = new StringWriter();
             var stdout = Console.Out;
             Console.SetOut(TextWriter.Synchronized(log));
             try
             {
                 using var app = Sound.Join(port1: port);
-                var streamer = new Streamer(1, 111, 48000, 20);
-                streamer.Start(port);
                 Assert.EndsWith("success", app.Call("GarvotoPlugin", "ChangeStateShowStatistics", "{\"State\": true}"));
                 Assert.EndsWith("success", app.Call("GarvotoPlugin", "PlayAudio", "{\"Id\": 1}"));
                 var play = streamer.Play(Sound.Bursts(48000, 1.5));

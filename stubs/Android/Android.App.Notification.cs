@@ -7,19 +7,15 @@ namespace Android.App
     public class Notification : Java.Lang.Object
     {
         public Notification() { }
-        public Notification(int icon, string tickerText) { SmallIcon = icon; TickerText = tickerText; }
-        public int SmallIcon { get; set; }
-        public string TickerText { get; set; }
+        // Only the title and the actions are kept (what the host shows); icon, ticker, text, channel and tap intent are not.
+        public Notification(int icon, string tickerText) { }
         public Bitmap LargeIcon { get; set; }
-        public string ChannelId { get; set; }
         public string ContentTitle { get; set; }
-        public string ContentText { get; set; }
-        public PendingIntent ContentIntent { get; set; }
         public System.Collections.Generic.List<Action> Actions { get; } = new System.Collections.Generic.List<Action>();
 
         public void SetLatestEventInfo(Context context, string contentTitle, string contentText, PendingIntent contentIntent)
         {
-            ContentTitle = contentTitle; ContentText = contentText; ContentIntent = contentIntent;
+            ContentTitle = contentTitle;
         }
 
         public class Action : Java.Lang.Object
@@ -33,13 +29,13 @@ namespace Android.App
         public class Builder : Java.Lang.Object
         {
             private readonly Notification _n = new Notification();
-            public Builder(Context context, string channelId) { _n.ChannelId = channelId; }
+            public Builder(Context context, string channelId) { }
             public Builder SetContentTitle(string title) { _n.ContentTitle = title; return this; }
-            public Builder SetContentText(string text) { _n.ContentText = text; return this; }
-            public Builder SetContentIntent(PendingIntent intent) { _n.ContentIntent = intent; return this; }
+            public Builder SetContentText(string text) => this;
+            public Builder SetContentIntent(PendingIntent intent) => this;
             public Builder AddAction(Action action) { _n.Actions.Add(action); return this; }
             public Builder SetLargeIcon(Bitmap icon) { _n.LargeIcon = icon; return this; }
-            public Builder SetSmallIcon(int icon) { _n.SmallIcon = icon; return this; }
+            public Builder SetSmallIcon(int icon) => this;
             public Notification Build() => _n;
         }
     }

@@ -9,7 +9,6 @@ namespace Android.App
 {
     public interface IDialogInterface : Android.Runtime.IJavaObject
     {
-        void Cancel();
         void Dismiss();
     }
 
@@ -21,7 +20,6 @@ namespace Android.App
     // A shown dialog is listed in AndroidHost.Dialogs until dismissed.
     public class Dialog : Java.Lang.Object, IDialogInterface
     {
-        private IDialogInterfaceOnCancelListener _onCancel;
         public Dialog(Context context) : this(context, 0) { }
         public Dialog(Context context, int themeResId) { Context = context; Theme = themeResId; }
         public Context Context { get; }
@@ -29,11 +27,11 @@ namespace Android.App
         public Window Window { get; } = new Window();
         public View ContentView { get; private set; }
         public bool IsShowing { get; private set; }
-        public bool Cancelable { get; private set; } = true;
 
         public void SetContentView(View view) => ContentView = view;
-        public void SetCancelable(bool flag) => Cancelable = flag;
-        public void SetOnCancelListener(IDialogInterfaceOnCancelListener listener) => _onCancel = listener;
+        // Nothing cancels a dialog here (no back key on dialogs), so the cancel settings change nothing.
+        public void SetCancelable(bool flag) { }
+        public void SetOnCancelListener(IDialogInterfaceOnCancelListener listener) { }
 
         public void Show()
         {
@@ -46,12 +44,6 @@ namespace Android.App
         {
             IsShowing = false;
             lock (AndroidHost.Dialogs) AndroidHost.Dialogs.Remove(this);
-        }
-
-        public void Cancel()
-        {
-            if (IsShowing) _onCancel?.OnCancel(this);
-            Dismiss();
         }
     }
 
@@ -99,6 +91,5 @@ namespace Android.App
     {
         private readonly Dictionary<string, NotificationChannel> _channels = new Dictionary<string, NotificationChannel>();
         public void CreateNotificationChannel(NotificationChannel channel) { lock (_channels) _channels[channel.Id] = channel; }
-        public NotificationChannel GetNotificationChannel(string channelId) { lock (_channels) return _channels.GetValueOrDefault(channelId); }
     }
 }

@@ -24,7 +24,7 @@ namespace Android.Content.Res
         internal static string Folder => AndroidHost.SettingPath("ResourcesFolder") ?? Path.Combine(Path.GetDirectoryName(AndroidHost.AppAssembly.Location), "Resources");
 
         internal static string Name(string kind, int id) => Field(kind, f => f.FieldType == typeof(int) && (int)f.GetValue(null) == id)?.Name
-            ?? throw new NotFoundException(kind + " resource ID #0x" + id.ToString("x"));
+            ?? throw new NotFoundException("No " + kind + " resource " + id);
 
         public string GetString(int id)
         {

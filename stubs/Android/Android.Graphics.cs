@@ -10,13 +10,8 @@ namespace Android.Graphics
         private readonly int _argb;
         public Color(int argb) { _argb = argb; }
         public Color(int r, int g, int b, int a) { _argb = (a & 255) << 24 | (r & 255) << 16 | (g & 255) << 8 | (b & 255); }
-        public byte A => (byte)(_argb >> 24);
-        public byte R => (byte)(_argb >> 16);
-        public byte G => (byte)(_argb >> 8);
-        public byte B => (byte)_argb;
         public int ToArgb() => _argb;
         public static Color White => new Color(unchecked((int)0xFFFFFFFF));
-        public static Color Black => new Color(unchecked((int)0xFF000000));
         public static Color Blue => new Color(unchecked((int)0xFF0000FF));
         public static Color Transparent => new Color(0);
 
@@ -27,8 +22,6 @@ namespace Android.Graphics
             uint v = uint.Parse(s.Substring(1), NumberStyles.HexNumber);
             return new Color(unchecked((int)(s.Length == 7 ? v | 0xFF000000 : v)));
         }
-
-        public override string ToString() => "#" + _argb.ToString("X8");
     }
 
     public class Rect : Java.Lang.Object
@@ -49,7 +42,6 @@ namespace Android.Graphics.Drawables
 
     public class ColorDrawable : Drawable
     {
-        public ColorDrawable(Color color) { Color = color; }
-        public Color Color { get; }
+        public ColorDrawable(Color color) { }
     }
 }

@@ -21,7 +21,6 @@ namespace Android.Media
     public enum Encoding { Pcm16bit = 2, Pcm8bit = 3, PcmFloat = 4 }
     public enum AudioTrackMode { Static = 0, Stream = 1 }
     public enum AudioTrackState { Uninitialized = 0, Initialized = 1, NoStaticData = 2 }
-    public enum PlayState { Stopped = 1, Paused = 2, Playing = 3 }
     public enum AudioSource { Default = 0, Mic = 1, VoiceCommunication = 7 }
     public enum State { Uninitialized = 0, Initialized = 1 }
     public enum RecordState { Stopped = 1, Recording = 3 }
@@ -35,11 +34,11 @@ namespace Android.Media
         public bool SpeakerphoneOn { get; set; }
         public bool BluetoothA2dpOn { get; set; }
         public bool BluetoothScoOn { get; set; }
-        public bool BluetoothScoStarted { get; private set; }
         public bool WiredHeadsetOn => (bool?)AndroidHost.Device("Headset", "Wired") ?? false;
 
-        public void StartBluetoothSco() => BluetoothScoStarted = true;
-        public void StopBluetoothSco() => BluetoothScoStarted = false;
+        // No Bluetooth headset here: starting and stopping its audio link change nothing.
+        public void StartBluetoothSco() { }
+        public void StopBluetoothSco() { }
 
         public int GetStreamMaxVolume(Stream stream) => (int?)AndroidHost.Device("Audio", "MaxVolume", stream.ToString()) ?? 0;
         public int GetStreamVolume(Stream stream) => (int?)AndroidHost.Device("Audio", "Volume", stream.ToString()) ?? 0;
@@ -109,7 +108,6 @@ namespace Android.Media
 
         public AudioTrack(Stream streamType, int sampleRateInHz, ChannelOut channelConfig, Encoding audioFormat, int bufferSizeInBytes, AudioTrackMode mode)
         {
-            StreamType = streamType;
             SampleRate = PlaybackRate = sampleRateInHz;
             _channels = channelConfig == ChannelOut.Stereo ? 2 : 1;
             _bufferBytes = bufferSizeInBytes;
@@ -118,11 +116,9 @@ namespace Android.Media
             _clock.Start();
         }
 
-        public Stream StreamType { get; }
         public int SampleRate { get; }
         public int PlaybackRate { get; private set; }
         public AudioTrackState State { get; private set; }
-        public PlayState PlayState { get; private set; } = PlayState.Stopped;
 
         // Bytes for 40 ms of 16-bit PCM at this rate; -2 (ERROR_BAD_VALUE) for a rate or format not served.
         public static int GetMinBufferSize(int sampleRateInHz, ChannelOut channelConfig, Encoding audioFormat)
@@ -131,14 +127,12 @@ namespace Android.Media
 
         public void Play()
         {
-            if (State != AudioTrackState.Initialized) throw new Java.Lang.IllegalStateException("play() called on uninitialized AudioTrack.");
-            PlayState = PlayState.Playing;
+            if (State != AudioTrackState.Initialized) throw new Java.Lang.IllegalStateException("AudioTrack not set up.");
         }
 
         public void Stop()
         {
-            if (State != AudioTrackState.Initialized) throw new Java.Lang.IllegalStateException("stop() called on uninitialized AudioTrack.");
-            PlayState = PlayState.Stopped;
+            if (State != AudioTrackState.Initialized) throw new Java.Lang.IllegalStateException("AudioTrack not set up.");
         }
 
         public int SetPlaybackRate(int sampleRateInHz)
@@ -190,7 +184,7 @@ namespace Android.Media
 
         public void StartRecording()
         {
-            if (State != State.Initialized) throw new Java.Lang.IllegalStateException("startRecording() called on an uninitialized AudioRecord.");
+            if (State != State.Initialized) throw new Java.Lang.IllegalStateException("AudioRecord not set up.");
             string path = AndroidHost.SettingPath("AudioInFile");
             _in = path != null && File.Exists(path) ? OpenPcm(path) : null;
             _read = 0;
@@ -234,7 +228,7 @@ namespace Android.Media
 
         public void Stop()
         {
-            if (State != State.Initialized) throw new Java.Lang.IllegalStateException("stop() called on an uninitialized AudioRecord.");
+            if (State != State.Initialized) throw new Java.Lang.IllegalStateException("AudioRecord not set up.");
             RecordingState = RecordState.Stopped;
             _in?.Dispose();
             _in = null;

@@ -72,20 +72,16 @@ namespace Android.Text.Format
 namespace Android.Util
 {
     [Flags]
-    public enum Base64Flags { Default = 0, NoPadding = 1, NoWrap = 2, Crlf = 4, UrlSafe = 8 }
+    public enum Base64Flags { Default = 0 }
 
     public static class Base64
     {
-        // As Android: lines of 76 characters ending in a new line unless NoWrap; CRLF, no padding and URL-safe on request.
+        // The Default form: lines of 76 characters, each ending in a new line.
         public static string EncodeToString(byte[] input, Base64Flags flags)
         {
             string s = Convert.ToBase64String(input);
-            if (flags.HasFlag(Base64Flags.NoPadding)) s = s.TrimEnd('=');
-            if (flags.HasFlag(Base64Flags.UrlSafe)) s = s.Replace('+', '-').Replace('/', '_');
-            if (flags.HasFlag(Base64Flags.NoWrap)) return s;
-            string nl = flags.HasFlag(Base64Flags.Crlf) ? "\r\n" : "\n";
             var b = new StringBuilder();
-            for (int i = 0; i < s.Length; i += 76) b.Append(s, i, Math.Min(76, s.Length - i)).Append(nl);
+            for (int i = 0; i < s.Length; i += 76) b.Append(s, i, Math.Min(76, s.Length - i)).Append('\n');
             return b.ToString();
         }
     }

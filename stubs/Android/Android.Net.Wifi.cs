@@ -136,7 +136,7 @@ namespace Android.Net.Wifi
             public void Acquire() => Count++;
             public void Release()
             {
-                if (Count == 0) throw new Java.Lang.RuntimeException("Lock under-locked " + Tag);
+                if (Count == 0) throw new Java.Lang.RuntimeException("Released more than held: " + Tag);
                 Count--;
             }
         }

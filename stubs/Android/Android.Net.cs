@@ -42,7 +42,7 @@ namespace Android.Net
     {
         internal NetworkInfo(ConnectivityType type) { Type = type; }
         public ConnectivityType Type { get; }
-        public string TypeName => Type == ConnectivityType.Wifi ? "WIFI" : "MOBILE";
-        public bool IsConnected => true;
+        // Read from the device state at each call, so it turns false once the described network drops.
+        public bool IsConnected => Type == ConnectivityType.Wifi ? Wifi.WifiManager.WifiConnected : (bool?)AndroidHost.Device("Mobile", "Connected") == true;
     }
 }

@@ -5,7 +5,7 @@ using Android.Host;
 
 namespace Android.OS
 {
-    public enum ThreadPriority { UrgentAudio = -19, Audio = -16, UrgentDisplay = -8, Display = -4, Foreground = -2, Default = 0, Background = 10, Lowest = 19 }
+    public enum ThreadPriority { UrgentAudio = -19 }
 
     public enum WakeLockFlags { Partial = 1, ScreenDim = 6, ScreenBright = 10, Full = 26 }
 
@@ -24,7 +24,7 @@ namespace Android.OS
             public void Acquire() => Count++;
             public void Release()
             {
-                if (Count == 0) throw new Java.Lang.RuntimeException("WakeLock under-locked " + Tag);
+                if (Count == 0) throw new Java.Lang.RuntimeException("Released more than held: " + Tag);
                 Count--;
             }
         }

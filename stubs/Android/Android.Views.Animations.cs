@@ -12,7 +12,6 @@ namespace Android.Views.Animations
         private IAnimationListener _listener;
         public IInterpolator Interpolator { get; set; }
         public long Duration { get; set; }
-        public bool HasEnded { get; private set; }
 
         public interface IAnimationListener : Android.Runtime.IJavaObject
         {
@@ -30,15 +29,13 @@ namespace Android.Views.Animations
             h.Post(() =>
             {
                 _listener?.OnAnimationStart(this);
-                h.PostDelayed(() => { HasEnded = true; _listener?.OnAnimationEnd(this); }, Duration);
+                h.PostDelayed(() => _listener?.OnAnimationEnd(this), Duration);
             });
         }
     }
 
     public class AlphaAnimation : Animation
     {
-        public AlphaAnimation(float fromAlpha, float toAlpha) { FromAlpha = fromAlpha; ToAlpha = toAlpha; }
-        public float FromAlpha { get; }
-        public float ToAlpha { get; }
+        public AlphaAnimation(float fromAlpha, float toAlpha) { }
     }
 }

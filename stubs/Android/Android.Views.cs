@@ -24,7 +24,6 @@ namespace Android.Views
         public ViewGroup.LayoutParams LayoutParameters { get; set; }
         public ViewGroup Parent { get; internal set; }
         public View RootView => Parent?.RootView ?? this;
-        public Color BackgroundColor { get; private set; }
         public Animation Animation { get; set; }
         // One observer per view tree (its root's).
         public ViewTreeObserver ViewTreeObserver => Parent?.ViewTreeObserver ?? _observer;
@@ -33,7 +32,7 @@ namespace Android.Views
         public int Width => LayoutParameters?.Width > 0 ? LayoutParameters.Width : _minW > 0 ? _minW : Display.Current.Width;
         public int Height => LayoutParameters?.Height > 0 ? LayoutParameters.Height : _minH > 0 ? _minH : Display.Current.Height;
 
-        public void SetBackgroundColor(Color color) => BackgroundColor = color;
+        public void SetBackgroundColor(Color color) { }
         public void SetMinimumHeight(int h) => _minH = h;
         public void SetMinimumWidth(int w) => _minW = w;
         // The layout pass runs after the current UI work and tells the global layout listeners.
@@ -77,7 +76,6 @@ namespace Android.Views
         private readonly List<IOnGlobalLayoutListener> _listeners = new List<IOnGlobalLayoutListener>();
         public interface IOnGlobalLayoutListener : Android.Runtime.IJavaObject { void OnGlobalLayout(); }
         public void AddOnGlobalLayoutListener(IOnGlobalLayoutListener l) => _listeners.Add(l);
-        public void RemoveOnGlobalLayoutListener(IOnGlobalLayoutListener l) => _listeners.Remove(l);
         public void DispatchGlobalLayout() { foreach (var l in _listeners.ToArray()) l.OnGlobalLayout(); }
     }
 
@@ -93,10 +91,9 @@ namespace Android.Views
     public sealed class Window : Java.Lang.Object
     {
         public WindowManagerLayoutParams Attributes { get; } = new WindowManagerLayoutParams();
-        public Drawable BackgroundDrawable { get; private set; }
         public void ClearFlags(WindowManagerFlags flags) => Attributes.Flags &= ~flags;
         public void SetFlags(WindowManagerFlags flags, WindowManagerFlags mask) => Attributes.Flags = (Attributes.Flags & ~mask) | (flags & mask);
-        public void SetBackgroundDrawable(Drawable d) => BackgroundDrawable = d;
+        public void SetBackgroundDrawable(Drawable d) { }
     }
 
     public interface IWindowManager : Android.Runtime.IJavaObject
@@ -122,9 +119,7 @@ namespace Android.Views
 
     public enum Keycode
     {
-        Unknown = 0, Home = 3, Back = 4, Call = 5, Endcall = 6, DpadUp = 19, DpadDown = 20, DpadLeft = 21, DpadRight = 22,
-        DpadCenter = 23, VolumeUp = 24, VolumeDown = 25, Power = 26, Camera = 27, Enter = 66, Menu = 82, Headsethook = 79,
-        MediaPlayPause = 85, VolumeMute = 164
+        Home = 3, Back = 4, VolumeUp = 24, VolumeDown = 25
     }
 
     public class KeyEvent : Java.Lang.Object
@@ -135,5 +130,5 @@ namespace Android.Views
     }
 
     [Flags]
-    public enum GravityFlags { Top = 48, Bottom = 80, Left = 3, Right = 5, CenterVertical = 16, CenterHorizontal = 1, Center = 17 }
+    public enum GravityFlags { Center = 17 }
 }

@@ -12,7 +12,6 @@ namespace Java.IO
         public string AbsolutePath => System.IO.Path.GetFullPath(Path);
         public string Name => System.IO.Path.GetFileName(Path.TrimEnd('/'));
         public bool Exists() => System.IO.File.Exists(Path) || Directory.Exists(Path);
-        public bool IsDirectory => Directory.Exists(Path);
 
         public bool Mkdirs()
         {

@@ -11,9 +11,8 @@ namespace Java.Lang
     {
         public Object() { }
         public Object(IntPtr handle, JniHandleOwnership transfer) { }
-        public bool IsDisposed { get; private set; }
         public Class Class => new Class(GetType());
-        public void Dispose() { Dispose(true); IsDisposed = true; GC.SuppressFinalize(this); }
+        public void Dispose() { Dispose(true); GC.SuppressFinalize(this); }
         protected virtual void Dispose(bool disposing) { }
         // No Java runtime keeps peers here: nothing to unregister.
         public void UnregisterFromRuntime() { }
@@ -180,14 +179,14 @@ namespace Java.Lang
         private static readonly Runtime Instance = new Runtime();
         public static Runtime GetRuntime() => Instance;
 
-        // Runs the command on this machine (split on white space, as Java does).
+        // Runs the command on this machine (split on white space, as Java does); its output is kept off the host's stdout.
         public Process Exec(string command)
         {
             var parts = command.Split((char[])null, StringSplitOptions.RemoveEmptyEntries);
             var psi = new System.Diagnostics.ProcessStartInfo(parts[0]) { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
             for (int i = 1; i < parts.Length; i++) psi.ArgumentList.Add(parts[i]);
             try { return new Process(System.Diagnostics.Process.Start(psi)); }
-            catch (System.ComponentModel.Win32Exception e) { throw new Java.IO.IOException("Cannot run program \"" + parts[0] + "\": " + e.Message); }
+            catch (System.ComponentModel.Win32Exception e) { throw new Java.IO.IOException(parts[0] + " did not start: " + e.Message); }
         }
     }
 
@@ -195,8 +194,6 @@ namespace Java.Lang
     {
         private readonly System.Diagnostics.Process _p;
         internal Process(System.Diagnostics.Process p) { _p = p; }
-        public System.IO.Stream InputStream => _p.StandardOutput.BaseStream;
-        public System.IO.Stream ErrorStream => _p.StandardError.BaseStream;
         public int WaitFor() { _p.WaitForExit(); return _p.ExitCode; }
     }
 }

@@ -16,7 +16,6 @@ namespace Org.Apache.Cordova
         ICordovaWebViewEngine Engine { get; }
         PluginManager PluginManager { get; }
         CordovaPreferences Preferences { get; }
-        string Url { get; }
         void LoadUrlIntoView(string url, bool recreatePlugins);
         void SendJavascript(string statement);
         void SendPluginResult(PluginResult result, string callbackId);
@@ -51,13 +50,8 @@ namespace Org.Apache.Cordova
         public ICordovaWebViewEngine Engine { get; }
         public PluginManager PluginManager { get; }
         public CordovaPreferences Preferences { get; }
-        public string Url { get; private set; }
 
-        public void LoadUrlIntoView(string url, bool recreatePlugins)
-        {
-            Url = url;
-            CordovaHost.Emit("load " + url);
-        }
+        public void LoadUrlIntoView(string url, bool recreatePlugins) => CordovaHost.Emit("load " + url);
 
         public void SendJavascript(string statement) => CordovaHost.Emit("js " + statement);
 

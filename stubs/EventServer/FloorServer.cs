@@ -77,6 +77,7 @@ namespace EventServer
         }
 
         public bool Start(int port) => _server.Start(port);
+        public int Port => _server.LocalPort;
 
         /// <summary>Decodes the received Opus packets (taking them out) to 48 kHz mono samples.</summary>
         public short[] Decode()

@@ -39,6 +39,7 @@ namespace EventServer
         }
 
         public bool Start(int port) => _server.Start(port);
+        public int Port => _server.LocalPort;
         public int Peers => _server.ConnectedPeersCount;
 
         /// <summary>Streams the samples (at the codec's rate) in packets of the set milliseconds, at real-time pace.</summary>

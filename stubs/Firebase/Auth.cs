@@ -32,7 +32,7 @@ namespace Firebase
         // A new ID token of the signed-in user (the task fails when nobody is signed in).
         public Task GetToken(bool forceRefresh) => Task.Run(() => Auth.FirebaseAuth.Instance.CurrentUser is Auth.FirebaseUser u
             ? new Auth.GetTokenResult(u.Uid + "." + Guid.NewGuid().ToString("N"))
-            : throw new FirebaseException("Please sign in before trying to get a token."));
+            : throw new FirebaseException("Nobody signed in."));
     }
 }
 
@@ -166,7 +166,7 @@ namespace Firebase.Auth
             return r;
         });
 
-        internal static FirebaseAuthException UserNotFound() => new FirebaseAuthException("There is no user record corresponding to this identifier. The user may have been deleted.");
+        internal static FirebaseAuthException UserNotFound() => new FirebaseAuthException("No such account.");
 
         private static string Hash(string uid, string password) => Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(uid + ":" + password)));
 
@@ -176,7 +176,7 @@ namespace Firebase.Auth
         private static void CheckEmail(string email)
         {
             if (email == null || !Regex.IsMatch(email, @"^[^@\s]+@[^@\s]+\.[^@\s]+$"))
-                throw new FirebaseAuthException("The email address is badly formatted.");
+                throw new FirebaseAuthException("Badly formatted email.");
         }
 
         private AuthResult SignIn(JObject user)
@@ -198,9 +198,9 @@ namespace Firebase.Auth
         {
             CheckEmail(email);
             if (password == null || password.Length < 6)
-                throw new FirebaseAuthException("The given password is invalid. [ Password should be at least 6 characters ]");
+                throw new FirebaseAuthException("Password shorter than 6 characters.");
             if (ByEmail(email) != null)
-                throw new FirebaseAuthException("The email address is already in use by another account.");
+                throw new FirebaseAuthException("Email already used by another account.");
             var u = NewUser(email);
             u["Providers"]["password"] = email;
             u["PasswordHash"] = Hash(((JProperty)u.Parent).Name, password);
@@ -212,7 +212,7 @@ namespace Firebase.Auth
             CheckEmail(email);
             var u = ByEmail(email) ?? throw UserNotFound();
             if ((string)u["PasswordHash"] != Hash(((JProperty)u.Parent).Name, password ?? ""))
-                throw new FirebaseAuthException("The password is invalid or the user does not have a password.");
+                throw new FirebaseAuthException("Wrong password.");
             return SignIn(u);
         }, true);
 
@@ -220,7 +220,7 @@ namespace Firebase.Auth
         public Task SignInWithCredential(AuthCredential credential) => Change(() =>
         {
             var p = ProviderTokens.Get(credential.Provider, credential.Token)
-                ?? throw new FirebaseAuthException("The supplied auth credential is malformed or has expired.");
+                ?? throw new FirebaseAuthException("Unknown or expired sign-in token.");
             string id = (string)p["Id"], email = (string)p["Email"];
             var u = Users.Properties().Select(x => x.Value as JObject).FirstOrDefault(x => (string)x?["Providers"]?[credential.Provider] == id)
                 ?? (email != null ? ByEmail(email) : null) ?? NewUser(email);

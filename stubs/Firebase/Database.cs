@@ -2,7 +2,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Security.Cryptography;
 using Android.Gms.Tasks;
 using Android.Host;
 using Java.Util;
@@ -143,7 +142,7 @@ namespace Firebase.Database
 
     public class DatabaseReference : Java.Lang.Object
     {
-        private const string PushChars = "-0123456789ABCDEFGHIJKLMNOPQRSTUVWXYZ_abcdefghijklmnopqrstuvwxyz";
+        private static int _pushes;
         private readonly FirebaseDatabase _db;
         private readonly string[] _path;
 
@@ -153,15 +152,8 @@ namespace Firebase.Database
         public DatabaseReference Child(string path) => new DatabaseReference(_db, _path.Concat(Split(path)).ToArray());
         private static string[] Split(string path) => path.Split('/', StringSplitOptions.RemoveEmptyEntries);
 
-        // A new child whose key is 8 characters of the time in milliseconds then 12 random ones, so keys sort by creation.
-        public DatabaseReference Push()
-        {
-            long t = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
-            var k = new char[20];
-            for (int i = 7; i >= 0; i--, t /= 64) k[i] = PushChars[(int)(t % 64)];
-            RandomNumberGenerator.GetItems<char>(PushChars, 12).CopyTo(k, 8);
-            return Child(new string(k));
-        }
+        // A new child keyed by the time in ticks then a counter: keys are unique and sort by creation.
+        public DatabaseReference Push() => Child("k" + DateTime.UtcNow.Ticks.ToString("x16") + System.Threading.Interlocked.Increment(ref _pushes).ToString("x8"));
 
         public IValueEventListener AddValueEventListener(IValueEventListener listener)
         {

@@ -50,7 +50,7 @@ namespace Xamarin.Facebook.Internal
     // Routes an activity result to the callback registered for its request code.
     public class CallbackManagerImpl : Java.Lang.Object, ICallbackManager
     {
-        public const int LoginRequestCode = 64206;
+        public const int LoginRequestCode = 6400;
         private readonly Dictionary<int, Func<int, Intent, bool>> _callbacks = new Dictionary<int, Func<int, Intent, bool>>();
 
         public void RegisterCallback(int requestCode, Func<int, Intent, bool> callback) { lock (_callbacks) _callbacks[requestCode] = callback; }
@@ -76,7 +76,7 @@ namespace Xamarin.Facebook.Login
 
     public class LoginManager : Java.Lang.Object
     {
-        public const string LoginAction = "com.facebook.login.LOGIN";
+        public const string LoginAction = "facebook.login";
         public static LoginManager Instance { get; } = new LoginManager();
         public LoginBehavior LoginBehavior { get; private set; } = LoginBehavior.NativeWithFallback;
 
@@ -85,7 +85,7 @@ namespace Xamarin.Facebook.Login
         public void RegisterCallback(ICallbackManager callbackManager, IFacebookCallback callback)
             => ((CallbackManagerImpl)callbackManager).RegisterCallback(CallbackManagerImpl.LoginRequestCode, (code, data) => Answer(code, data, callback));
 
-        // Opens Facebook's login screen for the result request code 64206; the intent carries the asked permissions.
+        // Opens Facebook's login screen for the result request code 6400; the intent carries the asked permissions.
         public void LogInWithReadPermissions(Activity activity, ICollection<string> permissions)
         {
             activity.StartActivityForResult(new Intent(LoginAction).PutExtra("permissions", string.Join(",", permissions))

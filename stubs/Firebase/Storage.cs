@@ -28,9 +28,9 @@ namespace Firebase.Storage
         {
             string folder = AndroidHost.SettingPath("FirebaseStorageFolder");
             string file = folder == null ? null : System.IO.Path.Combine(folder, Path);
-            if (file == null || !File.Exists(file)) throw new StorageException("Object does not exist at location.");
+            if (file == null || !File.Exists(file)) throw new StorageException("No such file.");
             if (new FileInfo(file).Length > maxDownloadSizeBytes)
-                throw new StorageException("The maximum allowed size for a download was exceeded.");
+                throw new StorageException("File larger than the maximum.");
             return Java.Lang.Object.From(File.ReadAllBytes(file));
         });
     }

@@ -12,7 +12,6 @@ namespace Android.Gms.Tasks
     {
         private readonly List<Action> _pending = new List<Action>();
         public bool IsComplete { get; private set; }
-        public bool IsSuccessful => IsComplete && Exception == null;
         public Java.Lang.Object Result { get; private set; }
         public Java.Lang.Exception Exception { get; private set; }
 

@@ -12,7 +12,6 @@ namespace Garvoto.Commons.OpusCodec
         [DllImport(Lib)] private static extern IntPtr opus_encoder_create(int fs, int channels, int application, out int error);
         [DllImport(Lib)] private static extern unsafe int opus_encode(IntPtr st, short* pcm, int frameSize, byte* data, int maxDataBytes);
         [DllImport(Lib)] private static extern int opus_encoder_ctl(IntPtr st, int request, int value);
-        [DllImport(Lib)] private static extern int opus_encoder_ctl(IntPtr st, int request, out int value);
         [DllImport(Lib)] private static extern void opus_encoder_destroy(IntPtr st);
 
         /// <summary>Largest packet libopus advises for one frame.</summary>
@@ -37,11 +36,6 @@ namespace Garvoto.Commons.OpusCodec
         /// <summary>Bits per second.</summary>
         public int Bitrate
         {
-            get
-            {
-                Check(opus_encoder_ctl(_encoder, (int)Opus.Ctl.GetBitrateRequest, out int bitrate));
-                return bitrate;
-            }
             set => Check(opus_encoder_ctl(_encoder, (int)Opus.Ctl.SetBitrateRequest, value));
         }
 
