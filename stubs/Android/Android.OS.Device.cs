@@ -15,19 +15,7 @@ namespace Android.OS
         public WakeLock NewWakeLock(WakeLockFlags levelAndFlags, string tag) => new WakeLock(tag);
 
         // Reference counted, as by default: held while acquires outnumber releases.
-        public sealed class WakeLock : Java.Lang.Object
-        {
-            internal WakeLock(string tag) { Tag = tag; }
-            public string Tag { get; }
-            public int Count { get; private set; }
-            public bool IsHeld => Count > 0;
-            public void Acquire() => Count++;
-            public void Release()
-            {
-                if (Count == 0) throw new Java.Lang.RuntimeException("Released more than held: " + Tag);
-                Count--;
-            }
-        }
+        public sealed class WakeLock : Android.Net.Wifi.WifiManager.Lock { internal WakeLock(string tag) : base(tag) { } }
     }
 
     // Each vibration is recorded in AndroidHost.Vibrations (milliseconds).
