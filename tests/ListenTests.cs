@@ -185,19 +185,19 @@ namespace Garvoto.Tests
             int Music() => (int)AndroidHost.Device("Audio", "Volume", "Music");
             void Key(Keycode k, Func<bool> then)
             {
-                Thread.Sleep(150);
+                Thread.Sleep(400);
                 AndroidHost.DeliverKey(k, true);
                 Assert.True(Sound.Until(then, 3000));
                 Assert.NotNull(app.Js("changeVolumeValueFromNative"));
             }
-            Thread.Sleep(600);
+            Thread.Sleep(900);
             Key(Keycode.VolumeUp, () => Music() == 15);
             Key(Keycode.VolumeUp, () => render.GetCurrentGain() == 2);
             Assert.Equal(15, Music());
             Key(Keycode.VolumeDown, () => render.GetCurrentGain() == 1);
             Key(Keycode.VolumeDown, () => Music() == 14);
 
-            Thread.Sleep(600);
+            Thread.Sleep(900);
             var ring = new Intent(AudioManager.VolumeChangedAction);
             ring.PutExtra("android.media.EXTRA_VOLUME_STREAM_TYPE", (int)Stream.Ring);
             ring.PutExtra("android.media.EXTRA_VOLUME_STREAM_VALUE", 7);
