@@ -3,6 +3,7 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Threading;
+using Android.App;
 using Android.Bluetooth;
 using Android.Content;
 using Android.Host;
@@ -18,6 +19,8 @@ using Garvoto.Receiver.Droid.Audio;
 using Garvoto.Receiver.Droid.Plugins;
 using Garvoto.Receiver.Droid.Services;
 using Garvoto.Receiver.Droid.Utils;
+using Org.Apache.Cordova;
+using SkiaSharp;
 using Xunit;
 
 namespace Garvoto.Tests
@@ -190,14 +193,34 @@ namespace Garvoto.Tests
             Until(() => !splash.IsShowing && AndroidHost.Dialogs.Count == 0, 2000);
         }
 
+        private static int CropScreens()
+        {
+            lock (AndroidHost.StartedActivities) return AndroidHost.StartedActivities.Count(i => i.Action == "com.android.camera.action.CROP");
+        }
+
         [Fact]
-        public void CropKeepsItsCallbackAndSavesAndRestoresItsUris()
+        public void CropAnswersWithTheSquareCropOrAnErrorAndSavesAndRestoresItsUris()
         {
             using var app = new AppRun();
-            Assert.EndsWith("noresult-keep", app.Call("CropPlugin", "cropImage", "\"file:///pictures/a.jpg\""));
+            string photo = Path.Combine(app.Folder, "photo.png");
+            using (var image = new SKBitmap(60, 40))
+            using (var file = File.Create(photo)) image.Encode(file, SKEncodedImageFormat.Png, 100);
+            string id = CordovaHost.Exec("CropPlugin", "cropImage", "[\"file://" + photo + "\"]");
+            Assert.EndsWith("noresult-keep", CordovaHost.WaitCallback(id));
+            Until(() => CropScreens() == 1);
+            AndroidHost.DeliverActivityResult(15002, Result.Ok, new Intent());
+            string answer = CordovaHost.WaitCallback(id);
+            Assert.Matches("success file://.*-cropped.jpg$", answer);
+            using (var cropped = SKBitmap.Decode(new System.Uri(answer.Split(' ')[3]).LocalPath)) Assert.Equal((40, 40), (cropped.Width, cropped.Height));
+
+            id = CordovaHost.Exec("CropPlugin", "cropImage", "[\"file://" + photo + "\"]");
+            Assert.EndsWith("noresult-keep", CordovaHost.WaitCallback(id));
+            Until(() => CropScreens() == 2);
             var saved = ((CropPlugin)app.Activity.Browser.PluginManager.GetPlugin("CropPlugin")).onSaveInstanceState();
-            Assert.Equal("file:///pictures/a.jpg", saved.GetString("inputUri"));
-            Assert.EndsWith("-cropped.jpg", saved.GetString("outputUri"));
+            AndroidHost.DeliverActivityResult(15002, Result.Canceled, new Intent());
+            Assert.Contains(" error ", CordovaHost.WaitCallback(id));
+            Assert.False(File.Exists(new System.Uri(saved.GetString("outputUri")).LocalPath));
+            Assert.Equal("file://" + photo, saved.GetString("inputUri"));
             var restored = new CropPlugin();
             restored.onRestoreStateForActivityResult(saved, null);
             Assert.Equal(saved.GetString("outputUri"), restored.onSaveInstanceState().GetString("outputUri"));

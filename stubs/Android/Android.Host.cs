@@ -1,4 +1,4 @@
-// Stand-in for the Android platform (Mono.Android): the host's side of the stand-in device (settings, launch, events, records).
+// Stand-in for the Android platform (Mono.Android): the host's side of the stand-in device (settings, launch, events, records, the crop screen).
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -11,6 +11,7 @@ using Android.Content;
 using Android.OS;
 using Android.Views;
 using Newtonsoft.Json.Linq;
+using SkiaSharp;
 
 namespace Android.Host
 {
@@ -20,7 +21,7 @@ namespace Android.Host
         private static readonly List<(Context ctx, BroadcastReceiver r, IntentFilter f)> Receivers = new List<(Context, BroadcastReceiver, IntentFilter)>();
         private static readonly List<Activity> Activities = new List<Activity>();
         private static readonly Dictionary<Type, Service> Running = new Dictionary<Type, Service>();
-        private static readonly Dictionary<int, Activity> Requests = new Dictionary<int, Activity>();
+        private static readonly Dictionary<int, (Activity a, Intent asked)> Requests = new Dictionary<int, (Activity, Intent)>();
         private static readonly Dictionary<string, Java.Lang.Object> SystemServices = new Dictionary<string, Java.Lang.Object>();
         private static int _startId;
 
@@ -144,7 +145,7 @@ namespace Android.Host
             lock (StartedActivities)
             {
                 StartedActivities.Add(intent);
-                if (requestCode >= 0 && from is Activity a) Requests[requestCode] = a;
+                if (requestCode >= 0 && from is Activity a) Requests[requestCode] = (a, intent);
             }
         }
 
@@ -170,9 +171,25 @@ namespace Android.Host
         // The result of an activity started for result goes to the activity that asked (else the top one).
         public static void DeliverActivityResult(int requestCode, Result resultCode, Intent data)
         {
-            Activity a;
-            lock (StartedActivities) a = Requests.Remove(requestCode, out var r) ? r : Top;
-            Looper.MainLooper.Post(() => a.ActivityResult(requestCode, resultCode, data), 0);
+            (Activity a, Intent asked) r;
+            lock (StartedActivities) if (!Requests.Remove(requestCode, out r)) r = (Top, null);
+            if (resultCode == Result.Ok && r.asked?.Action == CropAction && !Crop(r.asked)) resultCode = Result.Canceled;
+            Looper.MainLooper.Post(() => r.a.ActivityResult(requestCode, resultCode, data), 0);
+        }
+
+        // The crop screen (another app): on OK it writes the centred square of the image behind the data URI, as JPEG,
+        // to the file of the MediaStore.ExtraOutput URI; false when the image can't be read or the file written.
+        private const string CropAction = "com.android.camera.action.CROP";
+        private static bool Crop(Intent asked)
+        {
+            if (asked.Data?.Path is not string path || asked.GetParcelableExtra(Android.Provider.MediaStore.ExtraOutput) is not Android.Net.Uri output) return false;
+            using var image = SKBitmap.Decode(path);
+            if (image == null) return false;
+            int side = Math.Min(image.Width, image.Height);
+            using var square = new SKBitmap();
+            if (!image.ExtractSubset(square, SKRectI.Create((image.Width - side) / 2, (image.Height - side) / 2, side, side))) return false;
+            using var file = File.Create(output.Path);
+            return new Android.Graphics.Bitmap(square).Compress(Android.Graphics.Bitmap.CompressFormat.Jpeg, 90, file);
         }
 
         public static void DeliverKey(Keycode code, bool down)

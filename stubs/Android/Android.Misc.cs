@@ -1,4 +1,4 @@
-// Stand-in for the Android platform (Mono.Android): Provider settings, text helpers, Base64, Bluetooth actions, annotations, platform ids.
+// Stand-in for the Android platform (Mono.Android): Provider settings and media store, text helpers, Base64, Bluetooth actions, annotations, platform ids.
 using System;
 using System.Net;
 using System.Text;
@@ -24,6 +24,11 @@ namespace Android
 
 namespace Android.Provider
 {
+    public static class MediaStore
+    {
+        public const string ExtraOutput = "output";
+    }
+
     public static class Settings
     {
         public const string ActionWifiSettings = "android.settings.WIFI_SETTINGS";

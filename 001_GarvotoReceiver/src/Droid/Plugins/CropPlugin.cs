@@ -1,6 +1,8 @@
+using Android.App;
 using Android.Content;
 using Android.Net;
 using Android.OS;
+using Android.Provider;
 using Org.Apache.Cordova;
 using Org.Json;
 using System;
@@ -8,11 +10,13 @@ using System;
 namespace Garvoto.Receiver.Droid.Plugins
 {
     /// <summary>
-    /// Cordova plugin for "cropImage". It keeps the JavaScript callback open and can save and
-    /// restore its input and output URIs.
+    /// Cordova plugin for "cropImage". It opens the crop screen, keeps the JavaScript callback open
+    /// until the screen's result and can save and restore its input and output URIs.
     /// </summary>
     public class CropPlugin : CordovaPlugin
     {
+        private const int CROP_REQUEST = 15002;
+
         private CallbackContext callbackContext;
 
         private Android.Net.Uri inputUri;
@@ -39,6 +43,10 @@ namespace Garvoto.Receiver.Droid.Plugins
 
                 // request that this activity handle the result
                 this.Cordova.SetActivityResultCallback(this);
+                Intent cropIntent = new Intent("com.android.camera.action.CROP");
+                cropIntent.SetDataAndType(inputUri, "image/*");
+                cropIntent.PutExtra(MediaStore.ExtraOutput, outputUri);
+                this.Cordova.Activity.StartActivityForResult(cropIntent, CROP_REQUEST);
 
                 return true;
             }
@@ -49,7 +57,20 @@ namespace Garvoto.Receiver.Droid.Plugins
 
         public override void OnActivityResult(int requestCode, int resultCode, Intent intent)
         {
-            base.OnActivityResult(requestCode, resultCode, intent);
+            if (requestCode != CROP_REQUEST)
+            {
+                base.OnActivityResult(requestCode, resultCode, intent);
+                return;
+            }
+            if (resultCode == (int)Result.Ok)
+            {
+                callbackContext.Success(outputUri.ToString());
+            }
+            else
+            {
+                callbackContext.Error("Image not cropped");
+            }
+            callbackContext = null;
         }
 
         /**
