@@ -3,6 +3,7 @@ using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
 using System.Threading;
+using System.Threading.Tasks;
 using Android.Content;
 using Android.Host;
 using Android.Media;
@@ -128,6 +129,16 @@ namespace Garvoto.Tests
 
             Assert.EndsWith("success", app.Call("GarvotoPlugin", "PlayAudio", "{\"Id\": 1}"));
             Assert.Equal(1, streamer.Peers);
+
+            // During play the objective 20 raises the target's limit past the event's MaxBuffer (25): the packet after each
+            // 300 ms pause comes late, and the target that late packets raise goes above 25.
+            Assert.EndsWith("success", app.Call("GarvotoPlugin", "SetObjetiveBufferSize", "{\"Buffer\": 20}"));
+            using var stop = new CancellationTokenSource();
+            var play = Task.Run(() => { while (!stop.IsCancellationRequested) { streamer.Play(Sound.Bursts(48000, 0.8), stop.Token).Wait(); Thread.Sleep(300); } });
+            var render = app.Activity.AudioClientGarvoto.GetAudioRender;
+            Assert.True(Sound.Until(() => render.GetBufferStats?.QBuffer > 25, 15000));
+            stop.Cancel();
+            play.Wait();
         }
 
         [Fact]

@@ -277,10 +277,8 @@ namespace Garvoto.Receiver.Droid.Audio
                 var config = _bufferAudio?.ChangeBufferConfig;
                 if (config == null) return false;
                 config.ObjetiveSizeQueue = buffer;
-                // The result is assigned to MinBuffer twice, so only the second value (buffer
-                // times 2.5) is kept. For example, 10 gives 25.
                 config.MinBuffer = (int)Math.Floor(buffer - (buffer * 0.5));
-                config.MinBuffer = (int)Math.Floor(buffer + (buffer * 1.5));
+                config.MaxBuffer = (int)Math.Floor(buffer + (buffer * 1.5));
                 _bufferAudio.ChangeBufferConfig = config;
                 return true;
             }

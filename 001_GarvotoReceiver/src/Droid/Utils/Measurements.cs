@@ -55,9 +55,9 @@ namespace Garvoto.Receiver.Droid.Utils
         {
             _lock = new object();
             _values = new StatisticsDevice();
-            // The largest per-measure period sets the counter's wrap point; with both values at 6
-            // the counter cycles 1..6.
-            _maxCounterValue = new[] { ValueCounterWifiMeasure, ValueCounterCpuAndMemMeasure}.Max();
+            // The largest per-measure period sets the counter's wrap point: the counter cycles
+            // 1..30, so each measure's period is reached.
+            _maxCounterValue = new[] { ValueCounterBatteryMeasure, ValueCounterWifiMeasure, ValueCounterCpuAndMemMeasure}.Max();
             _activity = MainActivity.GetInstance();
             // Interval in milliseconds, equal to TimerInterval: one tick every 10 seconds.
             _timer = new Timer(10000) {};
