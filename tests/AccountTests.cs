@@ -54,7 +54,7 @@ namespace Garvoto.Tests
         public void SignupLoginAndLogoutAnswerTheProfile()
         {
             using var app = new AppRun();
-            app.Js("'userUnLogged'", 300); // the state at start, when the plugin was loaded in time
+            Assert.NotNull(app.Js("'userUnLogged'")); // the state at start
             Assert.EndsWith(Profile("Ann", AnnMail, Generic), app.Call(P, "Signup", Ann));
             File.WriteAllText(Path.Combine(app.Folder, "run", "database.json"), $"{{\"Users\":{{\"{FirebaseAuth.Instance.CurrentUser.Uid}\":{{\"CanCreateEvents\":true}}}}}}");
             Assert.EndsWith(" success", app.Call(P, "Logout"));

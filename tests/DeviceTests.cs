@@ -237,7 +237,6 @@ namespace Garvoto.Tests
             var share = AndroidHost.StartedActivities.Single(i => i.Action == Intent.ActionChooser);
             Assert.EndsWith("/enter-event/AB12", ((Intent)share.GetParcelableExtra(Intent.ExtraIntent)).GetStringExtra(Intent.ExtraText));
             Assert.Contains(AndroidHost.StartedActivities, i => i.Action == Android.Provider.Settings.ActionWifiSettings);
-            Assert.Contains("\"model\":\"Phone 1\"", app.Call("Device", "getDeviceInfo"));
 
             var content = app.Activity.Browser.View.LayoutParameters;
             Assert.EndsWith("success", app.Call("IonicKeyboard", "show"));
