@@ -20,8 +20,7 @@ namespace Android.App
 
         public class Action : Java.Lang.Object
         {
-            public Action(int icon, string title, PendingIntent intent) { Icon = icon; Title = title; Intent = intent; }
-            public int Icon { get; }
+            public Action(int icon, string title, PendingIntent intent) { Title = title; Intent = intent; }
             public string Title { get; }
             public PendingIntent Intent { get; }
         }
@@ -44,7 +43,7 @@ namespace Android.App
 namespace Android.App
 {
     [System.Flags]
-    public enum PendingIntentFlags { OneShot = 0x40000000, NoCreate = 0x20000000, CancelCurrent = 0x10000000, UpdateCurrent = 0x8000000, Immutable = 0x4000000 }
+    public enum PendingIntentFlags { CancelCurrent = 0x10000000, UpdateCurrent = 0x8000000, Immutable = 0x4000000 }
 
     // One pending intent per request code and target (action, data, type, class); extras are not part of the match.
     public sealed class PendingIntent : Java.Lang.Object

@@ -9,7 +9,6 @@ namespace Android.App
 {
     public interface IDialogInterface : Android.Runtime.IJavaObject
     {
-        void Dismiss();
     }
 
     public interface IDialogInterfaceOnCancelListener : Android.Runtime.IJavaObject
@@ -21,9 +20,7 @@ namespace Android.App
     public class Dialog : Java.Lang.Object, IDialogInterface
     {
         public Dialog(Context context) : this(context, 0) { }
-        public Dialog(Context context, int themeResId) { Context = context; Theme = themeResId; }
-        public Context Context { get; }
-        public int Theme { get; }
+        public Dialog(Context context, int themeResId) { }
         public Window Window { get; } = new Window();
         public View ContentView { get; private set; }
         public bool IsShowing { get; private set; }
@@ -74,15 +71,13 @@ namespace Android.App
         }
     }
 
-    public enum NotificationImportance { None = 0, Min = 1, Low = 2, Default = 3, High = 4 }
-    public enum NotificationVisibility { Secret = -1, Private = 0, Public = 1 }
+    public enum NotificationImportance { None = 0 }
+    public enum NotificationVisibility { Private = 0 }
 
     public class NotificationChannel : Java.Lang.Object
     {
-        public NotificationChannel(string id, string name, NotificationImportance importance) { Id = id; Name = name; Importance = importance; }
+        public NotificationChannel(string id, string name, NotificationImportance importance) { Id = id; }
         public string Id { get; }
-        public string Name { get; }
-        public NotificationImportance Importance { get; }
         public Color LightColor { get; set; }
         public NotificationVisibility LockscreenVisibility { get; set; }
     }

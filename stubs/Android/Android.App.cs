@@ -8,7 +8,7 @@ using Android.Views;
 
 namespace Android.App
 {
-    public enum Result { Canceled = 0, Ok = -1, FirstUser = 1 }
+    public enum Result { Canceled = 0, Ok = -1 }
 
     public class Application : ContextWrapper
     {
@@ -25,7 +25,6 @@ namespace Android.App
         public Window Window { get; } = new Window();
         public IWindowManager WindowManager { get; } = new WindowManagerImpl();
         public View CurrentFocus => Frame.ChildCount > 0 ? Frame.GetChildAt(0) : null;
-        public bool IsFinishing { get; internal set; }
 
         public virtual void SetContentView(View view) { Frame.RemoveAllViews(); Frame.AddView(view); }
         public View FindViewById(int id) => Frame.FindViewById(id);
@@ -71,10 +70,10 @@ namespace Android.App
         internal void ActivityResult(int code, Result r, Intent data) => OnActivityResult(code, r, data);
     }
 
-    public enum StartCommandResult { NotSticky = 2, Sticky = 1, RedeliverIntent = 3, StickyCompatibility = 0 }
+    public enum StartCommandResult { NotSticky = 2, Sticky = 1 }
 
     [Flags]
-    public enum StartCommandFlags { Redelivery = 1, Retry = 2 }
+    public enum StartCommandFlags { }
 
     public abstract class Service : ContextWrapper
     {
@@ -116,8 +115,7 @@ namespace Android.App
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
     public sealed class IntentFilterAttribute : Attribute
     {
-        public IntentFilterAttribute(string[] actions) { Actions = actions; }
-        public string[] Actions { get; }
+        public IntentFilterAttribute(string[] actions) { }
         public bool AutoVerify { get; set; }
         public string[] Categories { get; set; }
         public string DataScheme { get; set; }
@@ -138,8 +136,8 @@ namespace Android.Content
 namespace Android.Content.PM
 {
     [Flags]
-    public enum ConfigChanges { Orientation = 0x80, Locale = 0x4, ScreenSize = 0x400, FontScale = 0x40000000, Keyboard = 0x10, KeyboardHidden = 0x20 }
-    public enum ScreenOrientation { Unspecified = -1, Landscape = 0, Portrait = 1 }
-    public enum LaunchMode { Multiple = 0, SingleTop = 1, SingleTask = 2, SingleInstance = 3 }
-    public enum Orientation { Undefined = 0, Portrait = 1, Landscape = 2 }
+    public enum ConfigChanges { Orientation = 0x80, Locale = 0x4, ScreenSize = 0x400, FontScale = 0x40000000 }
+    public enum ScreenOrientation { Portrait = 1 }
+    public enum LaunchMode { SingleTask = 2 }
+    public enum Orientation { Portrait = 1, Landscape = 2 }
 }

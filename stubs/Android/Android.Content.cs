@@ -43,7 +43,6 @@ namespace Android.Content
         public virtual ComponentName StartService(Intent service) => AndroidHost.StartService(this, service);
         public virtual bool StopService(Intent service) => AndroidHost.StopService(service);
         public virtual void StartActivity(Intent intent) => AndroidHost.StartActivity(this, intent, -1);
-        public virtual void SendBroadcast(Intent intent) => AndroidHost.SendBroadcast(intent);
         public virtual Intent RegisterReceiver(BroadcastReceiver receiver, IntentFilter filter) => AndroidHost.Register(this, receiver, filter);
         public virtual void UnregisterReceiver(BroadcastReceiver receiver) => AndroidHost.Unregister(receiver);
         public virtual ISharedPreferences GetSharedPreferences(string name, FileCreationMode mode) => SharedPreferences.Open(name);
@@ -58,12 +57,11 @@ namespace Android.Content
         public override Resources Resources => Res ?? BaseContext?.Resources ?? base.Resources;
     }
 
-    public enum FileCreationMode { Private = 0, Append = 32768 }
+    public enum FileCreationMode { Private = 0 }
 
     public sealed class ComponentName : Java.Lang.Object
     {
-        public ComponentName(string pkg, string cls) { PackageName = pkg; }
-        public string PackageName { get; }
+        public ComponentName(string pkg, string cls) { }
     }
 
     public sealed class ContentResolver : Java.Lang.Object
@@ -74,7 +72,7 @@ namespace Android.Content
     [Flags]
     public enum ActivityFlags
     {
-        NewTask = 0x10000000, SingleTop = 0x20000000, ClearTask = 0x8000
+        SingleTop = 0x20000000, ClearTask = 0x8000
     }
 
     public class Intent : Java.Lang.Object

@@ -10,9 +10,8 @@ namespace Android.Graphics
         internal readonly SKBitmap Image;
         internal Bitmap(SKBitmap image) { Image = image; }
         public int Width => Image.Width;
-        public int Height => Image.Height;
 
-        public enum CompressFormat { Jpeg = 0, Png = 1, Webp = 2 }
+        public enum CompressFormat { Jpeg = 0, Png = 1 }
 
         public bool Compress(CompressFormat format, int quality, Stream stream)
         {

@@ -26,8 +26,8 @@ namespace Android.Graphics
 
     public class Rect : Java.Lang.Object
     {
-        public int Left, Top, Right, Bottom;
-        public void Set(int left, int top, int right, int bottom) { Left = left; Top = top; Right = right; Bottom = bottom; }
+        public int Top, Bottom;
+        public void Set(int left, int top, int right, int bottom) { Top = top; Bottom = bottom; }
     }
 
     public class Point : Java.Lang.Object

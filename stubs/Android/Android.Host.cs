@@ -154,7 +154,6 @@ namespace Android.Host
             RunOnUi(() =>
             {
                 lock (Activities) if (!Activities.Remove(activity)) return;
-                activity.IsFinishing = true;
                 activity.Pause();
                 activity.Stop();
                 activity.OnDestroy();

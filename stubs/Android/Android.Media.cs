@@ -9,19 +9,19 @@ using Newtonsoft.Json.Linq;
 
 namespace Android.Media
 {
-    public enum Stream { VoiceCall = 0, System = 1, Ring = 2, Music = 3, Alarm = 4, Notification = 5 }
-    public enum Mode { Normal = 0, Ringtone = 1, InCall = 2, InCommunication = 3 }
-    public enum Adjust { Lower = -1, Same = 0, Raise = 1 }
+    public enum Stream { VoiceCall = 0, Ring = 2, Music = 3 }
+    public enum Mode { Normal = 0, InCall = 2, InCommunication = 3 }
+    public enum Adjust { Raise = 1 }
 
     [Flags]
-    public enum VolumeNotificationFlags { ShowUi = 1, AllowRingerModes = 2, PlaySound = 4, RemoveSoundAndVibrate = 8, Vibrate = 16 }
+    public enum VolumeNotificationFlags { ShowUi = 1, PlaySound = 4, Vibrate = 16 }
 
     public enum ChannelOut { Mono = 4, Stereo = 12 }
     public enum ChannelIn { Mono = 16, Stereo = 12 }
-    public enum Encoding { Pcm16bit = 2, Pcm8bit = 3, PcmFloat = 4 }
-    public enum AudioTrackMode { Static = 0, Stream = 1 }
-    public enum AudioTrackState { Uninitialized = 0, Initialized = 1, NoStaticData = 2 }
-    public enum AudioSource { Default = 0, Mic = 1, VoiceCommunication = 7 }
+    public enum Encoding { Pcm16bit = 2 }
+    public enum AudioTrackMode { Stream = 1 }
+    public enum AudioTrackState { Uninitialized = 0, Initialized = 1 }
+    public enum AudioSource { Mic = 1 }
     public enum State { Uninitialized = 0, Initialized = 1 }
     public enum RecordState { Stopped = 1, Recording = 3 }
 

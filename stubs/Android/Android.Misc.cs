@@ -118,10 +118,10 @@ namespace Android.Support.Annotation
 namespace Android.Views.InputMethods
 {
     [Flags]
-    public enum HideSoftInputFlags { None = 0, ImplicitOnly = 1, NotAlways = 2 }
+    public enum HideSoftInputFlags { None = 0, NotAlways = 2 }
 
     [Flags]
-    public enum ShowFlags { Implicit = 1, Forced = 2 }
+    public enum ShowFlags { Forced = 2 }
 
     // The one soft keyboard: while shown it covers "Device":{"Screen":{"KeyboardHeight"}} of the visible frame; a change lays the windows out.
     public sealed class InputMethodManager : Java.Lang.Object

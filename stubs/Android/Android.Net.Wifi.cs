@@ -9,9 +9,9 @@ using Newtonsoft.Json.Linq;
 
 namespace Android.Net.Wifi
 {
-    public enum WifiMode { Full = 1, ScanOnly = 2, FullHighPerf = 3 }
-    public enum WifiStatus { Current = 0, Disabled = 1, Enabled = 2 }
-    public enum KeyManagementType { None = 0, WpaPsk = 1, WpaEap = 2, IEEE8021X = 3 }
+    public enum WifiMode { FullHighPerf = 3 }
+    public enum WifiStatus { Disabled = 1, Enabled = 2 }
+    public enum KeyManagementType { None = 0 }
 
     // State under "Device":{"Wifi":{"Enabled","Connected","Ssid","Bssid","Rssi","LinkSpeed","Frequency","Ip","Mac",
     //   "Scan":[{"Ssid","Bssid","Level","Frequency","Capabilities","Password"}],"Configured":[{"NetworkId","Ssid","Bssid","PreSharedKey","Enabled"}]}}.

@@ -14,8 +14,6 @@ namespace Android.Net
         public static Uri FromFile(Java.IO.File file) => new Uri("file://" + file.AbsolutePath);
 
         private System.Uri U => System.Uri.TryCreate(_s, UriKind.Absolute, out var u) ? u : null;
-        public string Scheme => U?.Scheme;
-        public string Host => U?.Host;
         public string Path => U == null ? null : System.Uri.UnescapeDataString(U.AbsolutePath);
         // Split on the encoded path, then decoded, so an encoded slash stays inside its segment.
         public IList<string> PathSegments => (U?.AbsolutePath ?? "").Split('/', StringSplitOptions.RemoveEmptyEntries).Select(System.Uri.UnescapeDataString).ToList();

@@ -7,7 +7,7 @@ namespace Android.OS
 {
     public enum ThreadPriority { UrgentAudio = -19 }
 
-    public enum WakeLockFlags { Partial = 1, ScreenDim = 6, ScreenBright = 10, Full = 26 }
+    public enum WakeLockFlags { Partial = 1 }
 
     public sealed class PowerManager : Java.Lang.Object
     {

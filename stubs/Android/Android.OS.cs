@@ -116,7 +116,7 @@ namespace Android.OS
 
     public enum BuildVersionCodes
     {
-        Base = 1, KitkatWatch = 20, Lollipop = 21, M = 23, N = 24, O = 26, P = 28, Q = 29, R = 30, S = 31, Tiramisu = 33
+        KitkatWatch = 20, O = 26
     }
 
     // Build info comes from Settings "Device":{"Build":{...}}.

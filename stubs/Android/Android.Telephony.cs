@@ -22,7 +22,6 @@ namespace Android.Telephony
         private static string _number;
 
         public static CallState State { get; private set; }
-        public CallState CallState => State;
         public string DeviceId => (string)AndroidHost.Device("Telephony", "DeviceId");
         public string NetworkOperatorName => (string)AndroidHost.Device("Telephony", "NetworkOperatorName");
         public string Line1Number => (string)AndroidHost.Device("Telephony", "Line1Number");

@@ -10,15 +10,14 @@ using Android.Views.Animations;
 
 namespace Android.Views
 {
-    public enum ViewStates { Visible = 0, Invisible = 4, Gone = 8 }
+    public enum ViewStates { Visible = 0, Invisible = 4 }
 
     public class View : Java.Lang.Object
     {
         private readonly ViewTreeObserver _observer = new ViewTreeObserver();
-        private int _minW, _minH;
-        public View(Context context) { Context = context; }
+        private int _minH;
+        public View(Context context) { }
 
-        public Context Context { get; }
         public int Id { get; set; }
         public ViewStates Visibility { get; set; }
         public ViewGroup.LayoutParams LayoutParameters { get; set; }
@@ -29,12 +28,11 @@ namespace Android.Views
         public ViewTreeObserver ViewTreeObserver => Parent?.ViewTreeObserver ?? _observer;
         public IBinder WindowToken { get; } = new Binder();
         // The measured size: the layout's fixed size, else the minimum, else the display.
-        public int Width => LayoutParameters?.Width > 0 ? LayoutParameters.Width : _minW > 0 ? _minW : Display.Current.Width;
         public int Height => LayoutParameters?.Height > 0 ? LayoutParameters.Height : _minH > 0 ? _minH : Display.Current.Height;
 
         public void SetBackgroundColor(Color color) { }
         public void SetMinimumHeight(int h) => _minH = h;
-        public void SetMinimumWidth(int w) => _minW = w;
+        public void SetMinimumWidth(int w) { }
         // The layout pass runs after the current UI work and tells the global layout listeners.
         public void RequestLayout() => new Handler().Post(ViewTreeObserver.DispatchGlobalLayout);
         public virtual View FindViewById(int id) => Id == id ? this : null;
@@ -65,8 +63,7 @@ namespace Android.Views
         public class LayoutParams : Java.Lang.Object
         {
             public const int MatchParent = -1, WrapContent = -2;
-            public LayoutParams(int width, int height) { Width = width; Height = height; }
-            public int Width { get; set; }
+            public LayoutParams(int width, int height) { Height = height; }
             public int Height { get; set; }
         }
     }
@@ -80,7 +77,7 @@ namespace Android.Views
     }
 
     [Flags]
-    public enum WindowManagerFlags { DimBehind = 0x2, KeepScreenOn = 0x80, Fullscreen = 0x400 }
+    public enum WindowManagerFlags { DimBehind = 0x2, Fullscreen = 0x400 }
 
     public sealed class WindowManagerLayoutParams : ViewGroup.LayoutParams
     {

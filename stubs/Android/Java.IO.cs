@@ -7,11 +7,8 @@ namespace Java.IO
     {
         public File(string path) { Path = path; }
         public File(string parent, string child) { Path = System.IO.Path.Combine(parent, child); }
-        public File(File parent, string child) : this(parent.Path, child) { }
         public string Path { get; }
         public string AbsolutePath => System.IO.Path.GetFullPath(Path);
-        public string Name => System.IO.Path.GetFileName(Path.TrimEnd('/'));
-        public bool Exists() => System.IO.File.Exists(Path) || Directory.Exists(Path);
 
         public bool Mkdirs()
         {

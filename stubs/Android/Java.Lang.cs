@@ -34,19 +34,10 @@ namespace Java.Lang
         public static object Unwrap(Object o) => o is IBox b ? b.Value : o;
 
         public static implicit operator Object(int v) => From(v);
-        public static implicit operator Object(long v) => From(v);
         public static implicit operator Object(bool v) => From(v);
-        public static implicit operator Object(double v) => From(v);
-        public static implicit operator Object(float v) => From(v);
         public static implicit operator Object(string v) => From(v);
         // Unboxing, as Java does: null throws, a box converts its number.
         public static explicit operator int(Object o) => Convert.ToInt32(((IBox)o).Value);
-        public static explicit operator long(Object o) => Convert.ToInt64(((IBox)o).Value);
-        public static explicit operator bool(Object o) => Convert.ToBoolean(((IBox)o).Value);
-        public static explicit operator double(Object o) => Convert.ToDouble(((IBox)o).Value);
-        public static explicit operator float(Object o) => Convert.ToSingle(((IBox)o).Value);
-        public static explicit operator string(Object o) => o?.ToString();
-        public static implicit operator Object(byte[] v) => From(v);
         public static explicit operator byte[](Object o) => o == null ? null : (byte[])((IBox)o).Value;
     }
 
@@ -212,7 +203,6 @@ namespace Java.Lang
     {
         private readonly Type _t;
         internal Class(Type t) { _t = t; }
-        public string Name => Package.Name + "." + _t.Name;
         // The Java package of a managed class: its namespace in lower case.
         public Package Package => new Package((_t.Namespace ?? "").ToLowerInvariant());
     }

@@ -10,7 +10,6 @@ namespace Java.Net
     {
         private readonly System.Net.NetworkInformation.NetworkInterface _n;
         private NetworkInterface(System.Net.NetworkInformation.NetworkInterface n) { _n = n; }
-        public string Name => _n.Name;
 
         public static IEnumeration NetworkInterfaces
             => new Enumeration(System.Net.NetworkInformation.NetworkInterface.GetAllNetworkInterfaces().Select(n => new NetworkInterface(n)));

@@ -16,10 +16,6 @@ namespace Java.Util
             _map[key] = value;
             return old;
         }
-        public Java.Lang.Object Get(Java.Lang.Object key) => _map.TryGetValue(key, out var v) ? v : null;
-        public bool ContainsKey(Java.Lang.Object key) => _map.ContainsKey(key);
-        public Java.Lang.Object Remove(Java.Lang.Object key) => _map.Remove(key, out var v) ? v : null;
-        public int Size() => _map.Count;
         public IEnumerator<KeyValuePair<Java.Lang.Object, Java.Lang.Object>> GetEnumerator() => _map.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
@@ -28,8 +24,6 @@ namespace Java.Util
     {
         private readonly List<Java.Lang.Object> _list = new List<Java.Lang.Object>();
         public bool Add(Java.Lang.Object item) { _list.Add(item); return true; }
-        public Java.Lang.Object Get(int index) => _list[index];
-        public int Size() => _list.Count;
         public IEnumerator<Java.Lang.Object> GetEnumerator() => _list.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
@@ -92,6 +86,5 @@ namespace Java.Util
     {
         private readonly HashSet<int> _bits = new HashSet<int>();
         public void Set(int bitIndex, bool value) { if (value) _bits.Add(bitIndex); else _bits.Remove(bitIndex); }
-        public bool Get(int bitIndex) => _bits.Contains(bitIndex);
     }
 }

@@ -20,9 +20,8 @@ namespace Firebase
     public class FirebaseApp : Java.Lang.Object
     {
         private static FirebaseApp _instance;
-        private FirebaseApp(Context context) { ApplicationContext = context; }
+        private FirebaseApp(Context context) { }
         public static FirebaseApp Instance => _instance;
-        public Context ApplicationContext { get; }
 
         public static FirebaseApp InitializeApp(Context context)
         {
@@ -45,14 +44,12 @@ namespace Firebase.Auth
 
     public class GetTokenResult : Java.Lang.Object
     {
-        internal GetTokenResult(string token) { Token = token; }
-        public string Token { get; }
+        internal GetTokenResult(string token) { }
     }
 
     public class AuthResult : Java.Lang.Object
     {
-        internal AuthResult(FirebaseUser user) { User = user; }
-        public FirebaseUser User { get; }
+        internal AuthResult(FirebaseUser user) { }
     }
 
     public class AuthCredential : Java.Lang.Object

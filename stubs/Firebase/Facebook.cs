@@ -10,8 +10,7 @@ namespace Xamarin.Facebook
 {
     public static class FacebookSdk
     {
-        public static Context ApplicationContext { get; private set; }
-        public static void SdkInitialize(Context context) => ApplicationContext = context;
+        public static void SdkInitialize(Context context) { }
     }
 
     public class FacebookException : Java.Lang.RuntimeException
@@ -70,8 +69,7 @@ namespace Xamarin.Facebook.Login
 
     public class LoginResult : Java.Lang.Object
     {
-        public LoginResult(AccessToken accessToken) { AccessToken = accessToken; }
-        public AccessToken AccessToken { get; }
+        public LoginResult(AccessToken accessToken) { }
     }
 
     public class LoginManager : Java.Lang.Object

@@ -9,8 +9,7 @@ namespace Android.Gms.Common.Apis
 {
     public class Api : Java.Lang.Object
     {
-        internal Api(string name) { Name = name; }
-        public string Name { get; }
+        internal Api(string name) { }
     }
 
     public class GoogleApiClient : Java.Lang.Object

@@ -11,8 +11,6 @@ namespace Org.Json
         public JSONArray(string json) : this(JArray.Load(new JsonTextReader(new StringReader(json)) { DateParseHandling = DateParseHandling.None })) { }
         private JSONArray(JArray items) { _items = items; }
 
-        public int Length() => _items.Count;
-
         /// <summary>The value at index as a Java object: String, Long, Double, Boolean, JSONArray, JSONObject, or null.</summary>
         public Java.Lang.Object Get(int index) => _items[index] switch
         {

@@ -13,9 +13,9 @@ namespace LiteNetLib
 {
     public enum SendOptions { ReliableOrdered }
 
-    public enum UnconnectedMessageType { Default, DiscoveryRequest }
+    public enum UnconnectedMessageType { Default }
 
-    public class DisconnectInfo { public string Reason; }
+    public class DisconnectInfo { }
 
     public class NetEndPoint
     {
@@ -59,7 +59,7 @@ namespace LiteNetLib
         internal void Attach(L.EventBasedNetListener l, Action<Action> q)
         {
             l.PeerConnectedEvent += p => q(() => PeerConnectedEvent?.Invoke(NetPeer.Of(p)));
-            l.PeerDisconnectedEvent += (p, i) => { var d = new DisconnectInfo { Reason = i.Reason.ToString() }; q(() => PeerDisconnectedEvent?.Invoke(NetPeer.Of(p), d)); };
+            l.PeerDisconnectedEvent += (p, i) => { var d = new DisconnectInfo(); q(() => PeerDisconnectedEvent?.Invoke(NetPeer.Of(p), d)); };
             l.NetworkErrorEvent += (e, err) => q(() => NetworkErrorEvent?.Invoke(NetEndPoint.Of(e), (int)err));
             l.NetworkReceiveEvent += (p, r, ch, m) => { var d = NetDataReader.From(r); q(() => NetworkReceiveEvent?.Invoke(NetPeer.Of(p), d)); };
             l.NetworkReceiveUnconnectedEvent += (e, r, t) => { var d = NetDataReader.From(r); q(() => NetworkReceiveUnconnectedEvent?.Invoke(NetEndPoint.Of(e), d, (UnconnectedMessageType)(int)t)); };

@@ -1,5 +1,5 @@
 // Stand-in for NSpeex's BandMode: the Speex band (libspeex mode id).
 namespace NSpeex
 {
-    public enum BandMode { Narrow = 0, Wide = 1, UltraWide = 2 }
+    public enum BandMode { Narrow = 0 }
 }
