@@ -84,7 +84,6 @@ namespace Android.Host
         public static event Action Killed;
         public static List<Intent> StartedActivities { get; } = new List<Intent>();
         public static List<long> Vibrations { get; } = new List<long>();
-        public static List<string> LoadedLibraries => Java.Lang.JavaSystem.Libraries;
         public static Dictionary<int, Notification> Notifications { get; } = new Dictionary<int, Notification>();
         public static List<Dialog> Dialogs { get; } = new List<Dialog>();
         public static IReadOnlyList<Service> Services { get { lock (Running) return Running.Values.ToList(); } }
@@ -306,7 +305,6 @@ namespace Android.Host
             Android.Telephony.TelephonyManager.Reset();
             Android.Media.WavOut.Close();
             Android.Views.InputMethods.InputMethodManager.Shown = false;
-            LoadedLibraries.Clear();
             ProcessKilled = false;
             SharedPreferences.Forget();
         }

@@ -144,7 +144,7 @@ namespace Java.Lang
     {
         internal static readonly List<string> Libraries = new List<string>();
 
-        // No native Android library exists here: the name is recorded (see AndroidHost.LoadedLibraries).
+        // No native Android library exists here: the name is recorded.
         public static void LoadLibrary(string name) { lock (Libraries) Libraries.Add(name); }
     }
 }
