@@ -209,5 +209,17 @@ public class CommonsTests
         BigEndian.WriteInt(ms, 7); BigEndian.WriteShort(ms, -3); BigEndian.WriteLong(ms, -9); BigEndian.WriteString(ms, "ok");
         ms.Position = 0;
         Assert.Equal((7, (short)-3, -9L, "ok"), (BigEndian.ReadInt(ms), BigEndian.ReadShort(ms), BigEndian.ReadLong(ms), BigEndian.ReadString(ms, 2)));
+        var slow = new ByteByByteStream(ms.ToArray());
+        Assert.Equal((7, (short)-3, -9L, "ok"), (BigEndian.ReadInt(slow), BigEndian.ReadShort(slow), BigEndian.ReadLong(slow), BigEndian.ReadString(slow, 2)));
+        slow.Position = 15;
+        Assert.Throws<EndOfStreamException>(() => BigEndian.ReadShort(slow));
+        Assert.Throws<EndOfStreamException>(() => BigEndian.ReadInt(slow));
+    }
+
+    // Hands out at most one byte per Read, as a network stream may.
+    sealed class ByteByByteStream(byte[] data) : MemoryStream(data)
+    {
+        public override int Read(byte[] buffer, int offset, int count) => base.Read(buffer, offset, Math.Min(count, 1));
+        public override int Read(Span<byte> buffer) => base.Read(buffer[..Math.Min(buffer.Length, 1)]);
     }
 }

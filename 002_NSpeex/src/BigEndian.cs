@@ -121,7 +121,7 @@ namespace NSpeex
         public static short ReadShort(Stream stream)
         {
             byte[] byte_values = new byte[2];
-            stream.Read(byte_values, 0, 2);
+            stream.ReadExactly(byte_values, 0, 2);
             byte[] new_values = BigEndian.Convert(byte_values);
             short result = BitConverter.ToInt16(new_values, 0);
             return result;
@@ -138,7 +138,7 @@ namespace NSpeex
         public static int ReadInt(Stream stream)
         {
             byte[] byte_value = new byte[4];
-            stream.Read(byte_value, 0, 4);
+            stream.ReadExactly(byte_value, 0, 4);
             byte[] byte_value1 = BigEndian.Convert(byte_value);
             return BitConverter.ToInt32(byte_value1, 0);
         }
@@ -154,7 +154,7 @@ namespace NSpeex
         public static long ReadLong(Stream stream)
         {
             byte[] byte_value = new byte[8];
-            stream.Read(byte_value, 0, 8);
+            stream.ReadExactly(byte_value, 0, 8);
             byte[] byte_value1 = BigEndian.Convert(byte_value);
             return BitConverter.ToInt64(byte_value1, 0);
         }
@@ -173,7 +173,7 @@ namespace NSpeex
         public static string ReadString(Stream stream, int size)
         {
             byte[] byte_value = new byte[size];
-            stream.Read(byte_value, 0, size);
+            stream.ReadExactly(byte_value, 0, size);
             return Encoding.UTF8.GetString(byte_value, 0, size);
         }
     }
