@@ -79,19 +79,38 @@ public class CommonsTests
             for (var t = 0; t < 60 && !done(b.GetPlaybackRate()); t++) Thread.Sleep(50);
             return b.GetPlaybackRate();
         }
+        var pcm = Enumerable.Range(0, 160).SelectMany(i => BitConverter.GetBytes((short)(i * 100))).ToArray();
+        Assert.Equal(pcm.Take(316), b.ChangehangeSampleRate(pcm).Take(316));
         Assert.Equal(48120, Await(r => r != 48000));
         for (var i = 0; i < 5; i++) b.GetPacket(160);
         Assert.Equal(47700, Await(r => r < 48000));
         Assert.Equal(47700, b.GetStats().Hz);
+        Assert.Equal(161 * 2, b.ChangehangeSampleRate(pcm).Length);
     }
 
-    static double Gain(float freq)
+    [Fact]
+    public void RateDecisionGoesOnAfterAShorterDecisionPeriod()
+    {
+        var cfg = Cfg(2, 300);
+        cfg.TimeDecisionHz = 100;
+        using var b = new BufferAudio { Config = cfg, UseBuffer = true };
+        for (var i = 1; i <= 6; i++) b.AddPacket(Rtp(160 * i), 14, 100);
+        Thread.Sleep(2500);
+        cfg.TimeDecisionHz = 1;
+        b.ChangeBufferConfig = cfg;
+        for (var t = 0; t < 60 && b.GetPlaybackRate() == 48000; t++) Thread.Sleep(50);
+        Assert.Equal(48300, b.GetPlaybackRate());
+    }
+
+    static double Gain(float freq, int amplitude = 3000)
     {
         var eq = new Equalizer(new[] { new EqualizerBand { Frequency = 1000, Bandwidth = 1, Gain = 12 } });
         var pcm = new byte[16000];
-        for (var i = 0; i < 8000; i++) BitConverter.GetBytes((short)(3000 * Math.Sin(2 * Math.PI * freq * i / 8000))).CopyTo(pcm, i * 2);
+        for (var i = 0; i < 8000; i++) BitConverter.GetBytes((short)(amplitude * Math.Sin(2 * Math.PI * freq * i / 8000))).CopyTo(pcm, i * 2);
         var input = pcm;
         eq.ApplyEq(ref pcm);
+        if (amplitude > 8000)
+            Assert.All(Enumerable.Range(4000, 4000), i => Assert.True(BitConverter.ToInt16(input, i * 2) * BitConverter.ToInt16(pcm, i * 2) >= 0));
         double Rms(byte[] p) => Math.Sqrt(Enumerable.Range(4000, 4000).Average(i => Math.Pow(BitConverter.ToInt16(p, i * 2), 2)));
         return Rms(pcm) / Rms(input);
     }
@@ -101,6 +120,7 @@ public class CommonsTests
     {
         Assert.InRange(Gain(1000), 3.7, 4.3);
         Assert.InRange(Gain(100), 0.95, 1.1);
+        Assert.InRange(Gain(1000, 16000), 2, 2.9);
     }
 
     [Fact]

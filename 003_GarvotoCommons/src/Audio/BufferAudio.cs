@@ -94,8 +94,8 @@ namespace Garvoto.Commons.Audio
             }
         }
 
-        private static int _baseHz = 48000;
-        private int _hz = _baseHz;
+        private int _baseHz = 48000;
+        private int _hz = 48000;
         private int _maxBufferAbsolute;
         private int _maxHz;
         private int _minHz;
@@ -132,7 +132,7 @@ namespace Garvoto.Commons.Audio
             {
                 return;
             }
-            if (_packets.Count > _config.MinBuffer || _packets.Count < _config.MaxBuffer)
+            if (_packets.Count > _config.MinBuffer && _packets.Count < _config.MaxBuffer)
             {
                 _listPacketReceivedPerSecond.Enqueue(_packets.Count);
             }
@@ -150,9 +150,9 @@ namespace Garvoto.Commons.Audio
                 _counterCalcSampleRatePlayback = _config.TimeDecisionHz;
             }
 
-            // The equality check relies on the counter never passing TimeDecisionHz; with
-            // TimeDecisionHz at zero or below it only fires when the counter equals that value.
-            if (_counterCalcSampleRatePlayback == _config.TimeDecisionHz)
+            // A counter already past TimeDecisionHz (the period was shortened) decides at once;
+            // with TimeDecisionHz at zero or below every tick decides.
+            if (_counterCalcSampleRatePlayback >= _config.TimeDecisionHz)
             {
                 _counterCalcSampleRatePlayback = 0;
                 if (!_listPacketReceivedPerSecond.Any())
@@ -373,6 +373,7 @@ namespace Garvoto.Commons.Audio
         {
             _timer.Stop();
             _timer.Dispose();
+            WaitNewPacket.Dispose();
         }
 
         private readonly object _locker;
@@ -461,8 +462,9 @@ namespace Garvoto.Commons.Audio
         }
         public byte[] ChangehangeSampleRate(byte[] pcm)
         {
-            var variacao = 16000 - _hz;
-            // Output length scales the sample count by (16000 - _hz) / _baseHz.
+            var variacao = 2 * _baseHz - _hz;
+            // Output length scales the sample count by (2 * _baseHz - _hz) / _baseHz: the same
+            // length at the base rate, fewer samples when the playback rate is raised.
             var tamanhoConvertido = (int)(((double)pcm.Length / 2) * variacao / _baseHz);
             var b = new byte[tamanhoConvertido * 2];
             double timeBase = (double)1 / variacao;

@@ -76,7 +76,7 @@ namespace Garvoto.Commons.Audio
             for (int i = 0; i < samplesCount; i++)
             {
                 // scale by 32767
-                short sampleAsInt16 = (short)(samples[i] * 32767);
+                short sampleAsInt16 = (short)Math.Clamp(samples[i] * 32767, short.MinValue, short.MaxValue);
                 wavData[pos] = (byte)(sampleAsInt16 & 0xff);
                 wavData[pos + 1] = (byte)((sampleAsInt16 >> 8) & 0xff);
 
