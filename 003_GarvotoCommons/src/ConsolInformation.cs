@@ -71,8 +71,8 @@ namespace Garvoto.Commons
         /// <summary>
         /// Formatted with the current culture's calendar. The separators are fixed by the pattern.
         /// </summary>
-        public string SDate { get { return Date.ToString("dd/MM/yyyy"); } }
-        public string STime { get { return Date.ToString("HH:mm:ss"); } }
+        public string SDate { get { return Date.ToString("dd'/'MM'/'yyyy"); } }
+        public string STime { get { return Date.ToString("HH':'mm':'ss"); } }
     }
 
     /// <summary>

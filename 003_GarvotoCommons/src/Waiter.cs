@@ -29,9 +29,9 @@ namespace Garvoto.Commons
             // The identifier is stored so the thread that calls Set can match a reply to this
             // wait.
             Identifier = identifier;
-            _waiting = true;
             _data = default(T);
             _autoResetEvent.Reset();
+            _waiting = true;
             if (_autoResetEvent.WaitOne(timeout) && _data != null)
             {
                 return _data;

@@ -161,6 +161,7 @@ namespace Garvoto.Commons.Audio
         public void Dispose()
         {
             Clear();
+            _lock.Dispose();
         }
     }
 }
