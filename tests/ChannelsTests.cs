@@ -70,6 +70,15 @@ public class ChannelsTests
         Assert.True(WaitFor(() => atServer.Count == 1 && atClient.Count == 1));
         Assert.Equal(B(1, 2), atServer.Single());
         Assert.Equal(B(3, 4, 5), atClient.Single());
+        // Two threads sending at once: each payload arrives whole, once.
+        static byte[] Payload(int i) => Enumerable.Repeat(B((byte)(i >> 8), (byte)i), 600).SelectMany(x => x).ToArray();
+        var sent = 0;
+        var senders = Enumerable.Range(0, 2).Select(t => new Thread(() => { for (int i = t; i < 4000; i += 2) if (server.SendToAll(Payload(i))) Interlocked.Increment(ref sent); })).ToArray();
+        foreach (var t in senders) t.Start();
+        foreach (var t in senders) t.Join();
+        Assert.Equal(4000, sent);
+        Assert.True(WaitFor(() => atClient.Count == 4001, 10000));
+        Assert.Equal(Enumerable.Range(0, 4000), atClient.Skip(1).Select(p => p.SequenceEqual(Payload(p[0] << 8 | p[1])) ? p[0] << 8 | p[1] : -1).OrderBy(x => x));
         client.Stop();
         server.Stop();
         Assert.Equal(-1, server.CountClientsConnected());
@@ -209,6 +218,28 @@ public class ChannelsTests
         input.Stop();
     }
 
+    static int FreePort() { using var u = new UdpClient(0); return ((IPEndPoint)u.Client.LocalEndPoint).Port; }
+
+    /// <summary>A client whose server never answers gives up after ten seconds and frees its port; a later start connects.</summary>
+    [Fact]
+    public void ClientsThatGetNoAnswerFreeTheirPortAndStartAgain()
+    {
+        using var silent = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
+        var silentPort = ((IPEndPoint)silent.Client.LocalEndPoint).Port;
+        int lnlPort = FreePort(), lgPort = FreePort();
+        var lnl = new RtpClientLiteNetLib();
+        var lg = new RtpClient();
+        var starts = new[] { Task.Run(() => lnl.Start("lnl-retry", Lo, silentPort, lnlPort)), Task.Run(() => lg.Start("lg-retry", Lo, silentPort, lgPort)) };
+        Assert.All(starts, s => Assert.False(s.Result));
+        foreach (var port in new[] { lnlPort, lgPort }) new UdpClient(new IPEndPoint(IPAddress.Any, port)).Dispose();
+
+        var server = new RtpServerLiteNetLib();
+        Assert.True(server.Start("lnl-retry"));
+        Assert.True(lnl.Start("lnl-retry", Lo, server.GetPort()));
+        lnl.Stop();
+        server.Stop();
+    }
+
     [Fact]
     public void ChannelsRefuseToStartWithoutChannelNameAndToSendBeforeStart()
     {
@@ -219,6 +250,13 @@ public class ChannelsTests
         Assert.False(new RtpClientLiteNetLib().Start("", Lo, 1));
         Assert.False(new RtpServer().Start(null));
         Assert.False(new RtpOutLiteNetLib().Send(null, B(1)));
+        using (var taken = new UdpClient(new IPEndPoint(IPAddress.Any, 0)))
+        {
+            var busy = new RtpOutLiteNetLib();
+            Assert.True(busy.SetParameters(Cfg("lnl-busy")));
+            Assert.False(busy.Start(((IPEndPoint)taken.Client.LocalEndPoint).Port));
+            Assert.False(busy.Send(null, B(1)));
+        }
         Assert.False(new UdpSocketOut().Send(new IPEndPoint(IPAddress.Loopback, 9), B(1)));
         var input = new RtpInLiteNetLib();
         Assert.True(input.SetParameters(Cfg("lnl-none")) && input.Start());

@@ -70,9 +70,10 @@ namespace Garvoto.Commons.Components.Channels
                 // can see the StatusChanged that releases the waiter.
                 _state = true;
 
-                // Blocks up to 10000 ms for Connected; on timeout _state becomes false and later
-                // Send calls return false, though the client keeps running.
+                // Blocks up to 10000 ms for Connected; on timeout _state becomes false, the client
+                // is shut down and later Send calls return false.
                 _state = _waiterConnect.Wait(10000);
+                if (!_state) _clientRtp.Shutdown("");
                 return _state;
             }
             catch (Exception ex)

@@ -70,7 +70,7 @@ namespace Garvoto.Commons.Components.Channels
 
                 // _state must already be true when the poll loop starts, or the loop exits at
                 // once.
-                _state = _clientRtp.Start();
+                _state = _clientRtp.Start(localPort);
                 _clientRtp.Connect(ip, port);
                 // The poll loop runs until _state turns false, whether through Stop or a failed
                 // connect wait below.
@@ -89,9 +89,10 @@ namespace Garvoto.Commons.Components.Channels
                         Thread.Sleep(ms);
                     }
                 });
-                // Up to 10000 ms for PeerConnectedEvent; on timeout _state becomes false and the
-                // poll loop ends.
+                // Up to 10000 ms for PeerConnectedEvent; on timeout _state becomes false, the poll
+                // loop ends and Stop releases the manager and the handlers.
                 _state = _waiterConnect.Wait(10000);
+                if (!_state) Stop();
                 return _state;
             }
             catch (Exception ex)
@@ -139,11 +140,14 @@ namespace Garvoto.Commons.Components.Channels
             {
                 if (!_state || _clientRtp?.IsRunning != true) return false;
                 // The writer is shared and reused, so it is reset before each packet.
-                _netDataWriter.Reset();
-                _netDataWriter.PutBytesWithLength(bytes);
-                // Sends only to the first peer; with no peer nothing is sent, yet the method still
-                // returns true.
-                _clientRtp?.GetFirstPeer()?.Send(_netDataWriter, sendOptions);
+                lock (_locker)
+                {
+                    _netDataWriter.Reset();
+                    _netDataWriter.PutBytesWithLength(bytes);
+                    // Sends only to the first peer; with no peer nothing is sent, yet the method still
+                    // returns true.
+                    _clientRtp?.GetFirstPeer()?.Send(_netDataWriter, sendOptions);
+                }
                 return true;
             }
             catch (Exception ex)

@@ -43,11 +43,12 @@ namespace Garvoto.Commons.Components.Channels {
         }
 
         /// <summary>
-        /// Returns false for an empty channel name without creating anything. The ms value is the
-        /// pause between polls, so it bounds how late received events are raised.
+        /// Returns false while started, or for an empty channel name without creating anything.
+        /// The ms value is the pause between polls, so it bounds how late received events are raised.
         /// </summary>
         public bool Start(string channelName, int port = 0, int maxClients = 50, int ms = 10) {
             try {
+                if (_state) return false;
                 if (string.IsNullOrEmpty(channelName)) return false;
                 _serverRtp = new NetManager(_listener, maxClients, channelName) {
                     DisconnectTimeout = 60000,
@@ -59,8 +60,8 @@ namespace Garvoto.Commons.Components.Channels {
                     ReuseAddress = true,
                     UnconnectedMessagesEnabled = false,
                 };
-                // Handlers are added on every call and removed only in Stop; calling Start twice
-                // without Stop raises each event twice.
+                // Handlers are added on every call and removed only in Stop; calling Start again
+                // after a failed Start without Stop raises each event twice.
                 _listener.NetworkReceiveEvent += NewMessage;
                 _listener.NetworkErrorEvent += NewNetworkErrorEvent;
                 _listener.PeerConnectedEvent += NewPeerConnectedEvent;
@@ -126,9 +127,11 @@ namespace Garvoto.Commons.Components.Channels {
                 if (_serverRtp.PeersCount == 0) return true;
                 // The writer is shared across calls; Reset discards the previous payload before
                 // the new one is written.
-                _netDataWriter.Reset();
-                _netDataWriter.PutBytesWithLength(bytes);
-                _serverRtp.SendToAll(_netDataWriter, sendOptions);
+                lock (_locker) {
+                    _netDataWriter.Reset();
+                    _netDataWriter.PutBytesWithLength(bytes);
+                    _serverRtp.SendToAll(_netDataWriter, sendOptions);
+                }
                 return true;
             }
             catch (Exception e) {

@@ -243,10 +243,13 @@ namespace Garvoto.Commons.Components.Channels.In
                 {
                     return false;
                 }
-                _netDataWriter.Reset();
-                _netDataWriter.PutBytesWithLength(bytes);
-                NetPeer peer = _serverRtp.GetPeer(ip);
-                peer.Send(_netDataWriter, SendOptions.ReliableOrdered);
+                lock (_locker)
+                {
+                    _netDataWriter.Reset();
+                    _netDataWriter.PutBytesWithLength(bytes);
+                    NetPeer peer = _serverRtp.GetPeer(ip);
+                    peer.Send(_netDataWriter, SendOptions.ReliableOrdered);
+                }
                 return true;
             }
             catch (Exception e)

@@ -43,11 +43,9 @@ namespace Garvoto.Commons.Components.Channels.Out {
                     ReuseAddress = true,
                     UnconnectedMessagesEnabled = false,
                 };
-                // The return value of Start is ignored, so _state becomes true even if binding the
-                // port fails.
-                _serverRtp.Start(port);
-                _state = true;
-                return true;
+                // Start returns false when the port cannot be bound; Send then refuses to send.
+                _state = _serverRtp.Start(port);
+                return _state;
             }
             catch (Exception e) {
                 BaseLogger.Log(e, "Start RtpOutLiteNetLib");
@@ -60,10 +58,12 @@ namespace Garvoto.Commons.Components.Channels.Out {
                 if (!_state || _serverRtp?.IsRunning != true) return false;
                 // No peers counts as success, matching RtpServerLiteNetLib.SendToAll.
                 if (_serverRtp.GetPeers().Any() != true) return true;
-                // The writer is shared across calls; concurrent Send calls would interleave on it.
-                _netDataWriter.Reset();
-                _netDataWriter.PutBytesWithLength(buffer);
-                _serverRtp.SendToAll(_netDataWriter, SendOptions.ReliableOrdered);
+                // The writer is shared across calls, so concurrent Send calls take turns on it.
+                lock (_netDataWriter) {
+                    _netDataWriter.Reset();
+                    _netDataWriter.PutBytesWithLength(buffer);
+                    _serverRtp.SendToAll(_netDataWriter, SendOptions.ReliableOrdered);
+                }
                 return true;
             }
             catch (Exception e) {
