@@ -65,7 +65,7 @@ namespace Garvoto.Commons.Components.Channels.In
                 EndPoint serverEp    = new IPEndPoint(IPAddress.Any, 0);
                 _serverSocket = new Socket(serverEp.AddressFamily, SocketType.Dgram, ProtocolType.Udp);
                 _serverSocket.ReceiveBufferSize = _SizeBuffer;
-                _serverSocket.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.IpTimeToLive, true);
+                _serverSocket.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
                 _serverSocket.Bind(new IPEndPoint(IPAddress.Any, _port));
                 _serverSocket.BeginReceiveFrom(_byteData, 0, _byteData.Length, SocketFlags.None, ref serverEp,
                                                Received, serverEp);
@@ -118,9 +118,11 @@ namespace Garvoto.Commons.Components.Channels.In
                 {
                     return false;
                 }
-                _serverSocket.Close();
-                _serverSocket.Dispose();
+                // Nulled before closing, so the pending receive callback sees the stop and does not rebind.
+                var socket = _serverSocket;
                 _serverSocket = null;
+                socket.Close();
+                socket.Dispose();
                 return true;
             }
             catch (Exception e)
@@ -141,9 +143,10 @@ namespace Garvoto.Commons.Components.Channels.In
                 {
                     return;
                 }
-                _serverSocket.Close();
-                _serverSocket.Dispose();
+                var socket = _serverSocket;
                 _serverSocket = null;
+                socket.Close();
+                socket.Dispose();
             }
             catch (Exception e)
             {
@@ -168,6 +171,7 @@ namespace Garvoto.Commons.Components.Channels.In
                     int num = _serverSocket.EndReceiveFrom(iar, ref _receiveEp);
                     if (_useSourceOrClientIp)
                     {
+                        _receiveIpString = ((IPEndPoint) _receiveEp).Address.ToString();
                         if (num >= 12)
                         {
                             if (_byteData[8] != _sourceId)
@@ -221,7 +225,7 @@ namespace Garvoto.Commons.Components.Channels.In
                     _serverSocket.Close();
                     EndPoint endPoint = new IPEndPoint(IPAddress.Any, _port);
                     _serverSocket = new Socket(endPoint.AddressFamily, SocketType.Dgram, ProtocolType.Udp);
-                    _serverSocket.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.IpTimeToLive, true);
+                    _serverSocket.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
                     _serverSocket.ReceiveBufferSize = _SizeBuffer;
                     _serverSocket.Bind(endPoint);
                 }
@@ -239,7 +243,7 @@ namespace Garvoto.Commons.Components.Channels.In
                 _serverSocket.Close();
                 EndPoint endPoint = new IPEndPoint(IPAddress.Any, _port);
                 _serverSocket = new Socket(endPoint.AddressFamily, SocketType.Dgram, ProtocolType.Udp);
-                _serverSocket.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.IpTimeToLive, true);
+                _serverSocket.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
                 _serverSocket.ReceiveBufferSize = _SizeBuffer;
                 _serverSocket.Bind(endPoint);
             }
