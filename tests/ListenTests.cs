@@ -111,6 +111,23 @@ namespace Garvoto.Tests
         }
 
         [Fact]
+        public void EnteringTheCodeAgainWhilePlayingLetsPlayAudioPlayTheStream()
+        {
+            using var streamer = new Streamer(1, 111, 48000, 20);
+            Assert.True(streamer.Start(0));
+            using var app = Sound.Join(port1: streamer.Port);
+            Assert.EndsWith("success", app.Call("GarvotoPlugin", "PlayAudio", "{\"Id\": 1}"));
+            Assert.EndsWith("success {\"page\":\"SelectLanguage\"}", app.Call("GarvotoPlugin", "WriteCode", "{\"EventCode\":\"ab12\"}"));
+            Assert.EndsWith("success", app.Call("GarvotoPlugin", "PlayAudio", "{\"Id\": 1}"));
+            Thread.Sleep(400);
+            int from = Sound.Played().Length;
+            var input = Sound.Bursts(48000, 2);
+            streamer.Play(input).Wait();
+            Thread.Sleep(400);
+            Assert.InRange(Sound.Match(input, Sound.Played(from), 48000), 0.8, 1);
+        }
+
+        [Fact]
         public void RefusalsAndTheBufferObjective()
         {
             using var streamer = new Streamer(1, 111, 48000, 20);
@@ -190,6 +207,8 @@ namespace Garvoto.Tests
         {
             using var app = Sound.Join("{\"Audio\":{\"Volume\":{\"Music\":14}}}");
             var render = app.Activity.AudioClientGarvoto.GetAudioRender;
+            // The earpiece plays at its maximum (5 here, the device's VoiceCall is at 4).
+            Assert.True(Sound.Until(() => (int)AndroidHost.Device("Audio", "Volume", "VoiceCall") == 5, 3000));
             var plug = new Intent(Intent.ActionHeadsetPlug);
             AndroidHost.SendBroadcast(plug.PutExtra("state", 1));
             Assert.True(Sound.Until(() => render.GetCurrentStream() == Stream.Music));

@@ -225,7 +225,7 @@ namespace Garvoto.Receiver.Droid.Audio {
                     Idconsole = idConsole ?? "NoCode",
                     LostPackets = _bufferZeroCountPser6Seconds,
                     PlayState = _playbackState,
-                    PacketsPs = ((float)_counterPacketsPer6Seconds / 100).ToString("0.00").Replace(",", "."),
+                    PacketsPs = ((float)_counterPacketsPer6Seconds / 6).ToString("0.00").Replace(",", "."),
                     NWifi = stats?.WifiInfo?.NWifi ?? 0,
                     VWifi = stats?.WifiInfo?.VWifi ?? 0,
                     Wifi = stats?.WifiInfo?.SWifi?.Replace(" ", "_") ?? "NoWifi",
@@ -315,7 +315,6 @@ namespace Garvoto.Receiver.Droid.Audio {
 
                 _playbackState = true;
 
-                Process.SetThreadPriority(Android.OS.ThreadPriority.UrgentAudio);
                 _threadPlay = new Thread(PlayingTask) {
                     Priority = System.Threading.ThreadPriority.Highest,
                     Name = "AudioRender"
@@ -391,12 +390,15 @@ namespace Garvoto.Receiver.Droid.Audio {
 
             if (!ouputDevice) {
                 _iGain = gainValue;
+                if (_codec != null) _codec.Gain = _iGain;
                 SetVolumeKey(volumeValue, volumeValue, _trackStream);
             }
             else {
                 _iGain = 1;
+                if (_codec != null) _codec.Gain = _iGain;
                 var maxVol = _audioManager?.GetStreamMaxVolume(_trackStream)??7;
-                SetVolumeKey(maxVol, maxVol, _trackStream);
+                // The earpiece is set to its maximum once there is an audio manager to set it on.
+                SetVolumeKey(maxVol, maxVol, _trackStream, _audioManager != null);
             }
 
             lock (_locker) {
@@ -466,7 +468,7 @@ namespace Garvoto.Receiver.Droid.Audio {
                         if (_trackStream != stream || inActivity) {
                             // Rescales between streams with integer division; for example, 5 of 7
                             // ring steps on a 15-step track gives 10. A stream whose maximum is 0
-                            // throws, and the exception is swallowed below.
+                            // throws, and the exception is logged below.
                             currentVolumeTrack = newValue * maxVolumeTrack / maxVolumeStream;
                         }
 
@@ -507,7 +509,9 @@ namespace Garvoto.Receiver.Droid.Audio {
 
                     MainActivity.GetInstance()?.GarvotoPluginJs.ChangeVolumeValue();
                 }
-                catch (Exception) { }
+                catch (Exception ex) {
+                    BaseLogger.Log(ex, "SetVolumeKey");
+                }
 
                 Thread.Sleep(inActivity ? 100 : 500);
                 _running = false;
@@ -538,6 +542,7 @@ namespace Garvoto.Receiver.Droid.Audio {
         /// writing. Exceptions are logged and the loop continues.
         /// </summary>
         private void PlayingTask() {
+            Process.SetThreadPriority(Android.OS.ThreadPriority.UrgentAudio);
             while (_playbackState) {
                 try {
                     if (_codec == null) {
@@ -559,19 +564,23 @@ namespace Garvoto.Receiver.Droid.Audio {
                     }
 
                     if (_playbackState && _output) {
-                        // The adaptive buffer can ask for a different playback rate, and it is
-                        // applied to the track only when it has changed.
-                        var playbackRate = _codec.GetPlaybackRate(out var changed);
+                        lock (_locker) {
+                            if (!_output) continue;
 
-                        if (changed) {
-                            BaseLogger.Log($"Change PlaybackRate:{playbackRate}");
+                            // The adaptive buffer can ask for a different playback rate, and it is
+                            // applied to the track only when it has changed.
+                            var playbackRate = _codec.GetPlaybackRate(out var changed);
 
                             if (changed) {
-                                _track.SetPlaybackRate(playbackRate);
-                            }
-                        }
+                                BaseLogger.Log($"Change PlaybackRate:{playbackRate}");
 
-                        _track.Write(packet, 0, packet.Length);
+                                if (changed) {
+                                    _track.SetPlaybackRate(playbackRate);
+                                }
+                            }
+
+                            _track.Write(packet, 0, packet.Length);
+                        }
                     }
                     else {
                         Thread.Sleep(100);
@@ -658,6 +667,8 @@ namespace Garvoto.Receiver.Droid.Audio {
         /// </summary>
         public void Dispose() {
             try {
+                StopPlaying();
+
                 if (_timer != null) {
                     _timer.Elapsed -= TimerAudioRender_Tick;
                     _timer.Stop();
@@ -677,6 +688,8 @@ namespace Garvoto.Receiver.Droid.Audio {
 
                 _codec?.Dispose();
                 _codec = null;
+
+                _socketStats?.Dispose();
 
                 var audioManager = (AudioManager)MainActivity.GetInstance()?.GetSystemService(Android.Content.Context.AudioService);
                 if (audioManager != null) {
