@@ -41,14 +41,20 @@ namespace Garvoto.Receiver.Droid.Audio
         /// <param name="sampleRate"> sample rate of the opus codec</param>
         public void InitializeCodec(int packetSize = 1600, int idCodec = 8, int sampleRate = 8000, int miliseconds = 100)
         {
-            // Re-initialising closes the previous Sipdroid decoder first. _state stays false until
-            // the new buffers are allocated at the end.
+            // Re-initialising closes the previous Sipdroid or Opus decoder first. _state stays false
+            // until the new buffers are allocated at the end.
             if (_decoder != null)
             {
                 _state = false;
                 _decoder.Close();
                 _decoder.Dispose();
                 _decoder = null;
+            }
+            if (_decoderOpus != null)
+            {
+                _state = false;
+                _decoderOpus.Dispose();
+                _decoderOpus = null;
             }
             _miliseconds = miliseconds;
             _idCodec = idCodec;
@@ -238,7 +244,7 @@ namespace Garvoto.Receiver.Droid.Audio
             var rate = _bufferAudio.GetPlaybackRate();
             needChange = (rate != _lastPlaybackRate);
             _lastPlaybackRate = rate;
-            return _bufferAudio.GetPlaybackRate();
+            return rate;
         }
 
         public int TotalLostPackets()
@@ -355,9 +361,9 @@ namespace Garvoto.Receiver.Droid.Audio
             {
                 _bDataOut = new byte[data.Length * 2];
             }
-            // Here from is a byte offset into the short array. A count of 0 copies the full byte
-            // length.
-            Buffer.BlockCopy(data, from, _bDataOut, 0, count == 0 ? _bDataOut.Length : count);
+            // Here from is a byte offset into the short array. A count of 0 copies everything from
+            // it to the end.
+            Buffer.BlockCopy(data, from, _bDataOut, 0, count == 0 ? _bDataOut.Length - from : count);
             return _bDataOut;
         }
     }
