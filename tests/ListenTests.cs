@@ -10,6 +10,7 @@ using Android.Media;
 using Android.Views;
 using Stream = Android.Media.Stream;
 using EventServer;
+using Garvoto.Receiver.Droid.Audio;
 using Xunit;
 
 namespace Garvoto.Tests
@@ -200,6 +201,46 @@ namespace Garvoto.Tests
                 Assert.Matches(new Regex("\"message\":\"{ Idconsole = event-AB12, .*IpServer = 127.0.0.1, PortServer = [1-9]"), log.ToString());
             }
             finally { Console.SetOut(stdout); }
+        }
+
+        [Fact]
+        public void PlayingAgainLeavesNoOldConnectionBehind()
+        {
+            var streamer = new Streamer(1, 111, 48000, 20);
+            streamer.Start(0);
+            int port = streamer.Port;
+            try
+            {
+                using var app = Sound.Join(port1: port);
+                // Each stop ends the connection's polling: no pool thread stays busy with it.
+                ThreadPool.GetAvailableThreads(out int free, out _);
+                for (int i = 0; i < 5; i++)
+                {
+                    Assert.EndsWith("success", app.Call("GarvotoPlugin", "PlayAudio", "{\"Id\": 1}"));
+                    Assert.EndsWith("success", app.Call("GarvotoPlugin", "StopAudio"));
+                }
+                Thread.Sleep(300);
+                ThreadPool.GetAvailableThreads(out int freeAfter, out _);
+                Assert.True(freeAfter >= free - 1);
+
+                // The streamer drops the peer: playback started again connects at once.
+                Assert.EndsWith("success", app.Call("GarvotoPlugin", "PlayAudio", "{\"Id\": 1}"));
+                var channel = (RtpConnectionLiteNetLib)app.Activity.AudioClientGarvoto.GetAudioChannel;
+                streamer.Dispose();
+                Assert.True(Sound.Until(() => channel.GetStatus() == Lidgren.Network.NetConnectionStatus.Disconnected, 3000));
+                streamer = new Streamer(1, 111, 48000, 20);
+                streamer.Start(port);
+                Assert.True(channel.StartPlayback(port));
+                Assert.True(Sound.Until(() => streamer.Peers == 1, 1000));
+            }
+            finally { streamer.Dispose(); }
+        }
+
+        [Fact]
+        public void TheRtpTimestampIsReadUnsigned()
+        {
+            using var channel = new RtpConnectionLiteNetLib();
+            Assert.Equal(0xFEDCBA98L, channel.Time(new byte[] { 0x80, 111, 0, 1, 0xFE, 0xDC, 0xBA, 0x98, 0, 0, 0, 1 }));
         }
 
         [Fact]

@@ -147,8 +147,10 @@ namespace Garvoto.Receiver.Droid.Audio
 
                     StopPlayback();
                     var state = Connect(_lastPort);
-                    // Forced true even if Connect failed, so the next tick retries.
+                    // Forced true, and the timer enabled again, even if Connect failed, so the next
+                    // tick retries.
                     _statePlayback = true;
+                    _timer.Enabled = true;
                     BaseLogger.Log($"Reconnect State: {state}", "No Info");
                     _reconnecting = false;
                 }
@@ -267,7 +269,7 @@ namespace Garvoto.Receiver.Droid.Audio
         public long Time(byte[] bufpkt)
         {
             // Big-endian value from bytes 4 to 7. The buffer needs at least 8 bytes.
-            return (bufpkt[4] << 24) | (bufpkt[5] << 16) | (bufpkt[6] << 8) | bufpkt[7];
+            return (uint)((bufpkt[4] << 24) | (bufpkt[5] << 16) | (bufpkt[6] << 8) | bufpkt[7]);
         }
 
         public override bool StartPlayback(int port, string channelName = null)
@@ -281,9 +283,10 @@ namespace Garvoto.Receiver.Droid.Audio
             }
 
             // These two values keep the watchdog from starting its own reconnect while this
-            // Connect runs.
+            // Connect runs. StopPlayback first releases a connection whose peer has gone.
             _reconnecting = true;
             counterDisconnect = 1;
+            StopPlayback();
             var state = Connect(port, channelName);
             _reconnecting = false;
 
@@ -293,6 +296,7 @@ namespace Garvoto.Receiver.Droid.Audio
         public override bool StopPlayback()
         {
             _statePlayback = false;
+            _state = false;
             if(_timer != null)
             {
                 _timer.Enabled = false;
