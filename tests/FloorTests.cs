@@ -1,9 +1,12 @@
 using System.Linq;
+using System.Reflection;
 using System.Threading;
 using Android.Host;
+using Android.Media;
 using EventServer;
 using Firebase.Database;
 using Garvoto.Commons;
+using Garvoto.Receiver.Droid.Audio;
 using Xunit;
 
 namespace Garvoto.Tests
@@ -37,6 +40,60 @@ namespace Garvoto.Tests
                 Assert.Equal(2880, RtpUtils.GetTime(packets[i]) - RtpUtils.GetTime(packets[i - 1]) & 0xFFFFFFFF);
             }
             Assert.InRange(Sound.Match(input, floor.Decode(), 48000), 0.8, 1);
+        }
+
+        [Fact]
+        public void TheMutedMicrophoneSendsSilence()
+        {
+            using var floor = new FloorServer();
+            floor.Start(0);
+            using var app = Sound.Join(speakerPort: floor.Port);
+            Codecs.WriteWav(AndroidHost.SettingPath("AudioInFile"), Sound.Bursts(48000, 3), 48000);
+            var recorder = (AudioRecordGarvoto)typeof(AudioClient).GetField("_recorder", BindingFlags.NonPublic | BindingFlags.Instance)
+                .GetValue(app.Activity.AudioClientGarvoto);
+
+            Assert.EndsWith("success", app.Call("GarvotoPlugin", "StartRecordAudioPlayer"));
+            Thread.Sleep(600);
+            recorder.Mute = true;
+            int count = floor.Packets.Count;
+            Thread.Sleep(1200);
+            Assert.EndsWith("success", app.Call("GarvotoPlugin", "StopRecordAudioPlayer"));
+            for (int i = 0; i < count + 2; i++) floor.Packets.TryDequeue(out _);
+            Assert.True(floor.Packets.Count > 10);
+            Assert.InRange(floor.Decode().Max(s => System.Math.Abs((int)s)), 0, 100);
+        }
+
+        [Fact]
+        public void AMicrophoneThatIsNotSetUpIsAnError()
+        {
+            using var floor = new FloorServer();
+            floor.Start(0);
+            using var app = Sound.Join(speakerPort: floor.Port);
+            var recorder = typeof(AudioClient).GetField("_recorder", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(app.Activity.AudioClientGarvoto);
+            ((AudioRecord)typeof(AudioRecordGarvoto).GetField("_recorder", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(recorder)).Release();
+
+            Assert.EndsWith("error RECORD_AUDIO_PLAYER_START_RECORD_ERROR", app.Call("GarvotoPlugin", "StartRecordAudioPlayer"));
+            Assert.EndsWith("success", app.Call("GarvotoPlugin", "StopRecordAudioPlayer"));
+        }
+
+        [Fact]
+        public void ASecondStartSpeaksToTheFloorOfTheEventJoinedSince()
+        {
+            using var floor = new FloorServer();
+            floor.Start(0);
+            using var other = new FloorServer();
+            other.Start(0);
+            using var app = Sound.Join(speakerPort: floor.Port);
+            Codecs.WriteWav(AndroidHost.SettingPath("AudioInFile"), Sound.Bursts(48000, 2), 48000);
+            Assert.EndsWith("success", app.Call("GarvotoPlugin", "StartRecordAudioPlayer"));
+            Assert.True(Sound.Until(() => floor.Packets.Count > 2, 1000));
+            Assert.EndsWith("success", app.Call("GarvotoPlugin", "StopRecordAudioPlayer"));
+
+            FirebaseDatabase.Instance.Reference.Child("Events/event-AB12/Members/Speaker/Host/Port").SetValue(new Java.Lang.Long(other.Port));
+            Assert.EndsWith("success {\"page\":\"SelectLanguage\"}", app.Call("GarvotoPlugin", "WriteCode", "{\"EventCode\":\"ab12\"}"));
+            Assert.EndsWith("success", app.Call("GarvotoPlugin", "StartRecordAudioPlayer"));
+            Assert.True(Sound.Until(() => other.Packets.Count > 2, 1000));
+            Assert.EndsWith("success", app.Call("GarvotoPlugin", "StopRecordAudioPlayer"));
         }
 
         // speakerPort 0: the event has no speaker host; holder: a source holding the floor before the request.

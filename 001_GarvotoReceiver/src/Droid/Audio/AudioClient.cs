@@ -44,6 +44,7 @@ namespace Garvoto.Receiver.Droid.Audio
             {
                 _audioChannel.StopPlayback();
                 _audioChannel.Dispose();
+                _audioChannel = null;
             }
 
             if (type == OutputUnitType.RTPStreaming)
@@ -163,8 +164,9 @@ namespace Garvoto.Receiver.Droid.Audio
         }
 
         /// <summary>
-        /// On success returns the random source id (2 to 254). Returns -1 when already recording or
-        /// when floor selection is refused, and -255 on an exception.
+        /// On success returns the random source id (2 to 254). Returns -1 when already recording,
+        /// when floor selection is refused or when recording does not start, and -255 on an
+        /// exception.
         /// </summary>
         public int StartRecordAudio(string ip, int portFloor)
         {
@@ -181,24 +183,29 @@ namespace Garvoto.Receiver.Droid.Audio
                 if (_audioChannelRecorder == null)
                 {
                     _audioChannelRecorder = new UdpSocketOut();
-                    _ipAudioChannelRecorder = new IPEndPoint(IPAddress.Parse(ip), portFloor);
                 }
+                _ipAudioChannelRecorder = new IPEndPoint(IPAddress.Parse(ip), portFloor);
 
                 bool state = _audioChannelRecorder.Start(0);
 
                 if (state)
                 {
                     // Added on every start and removed in StopRecordAudio, so each start needs a
-                    // matching stop.
+                    // matching stop; a start whose recorder does not start removes it at once.
                     _recorder.NewAudioPacket += _recorder_NewAudioPacket;
 
                     _recorder.setSourceId(idSource);
-                    _recorder.StartAudioRecord();
+                    state = _recorder.StartAudioRecord();
+                    if (!state)
+                    {
+                        _recorder.NewAudioPacket -= _recorder_NewAudioPacket;
+                        _audioChannelRecorder.Stop();
+                    }
                 }
 
                 BaseLogger.Log($"StartRecordAudio->State: {state}", "No Info");
 
-                return idSource;
+                return state ? idSource : -1;
             }
             catch (Exception ex)
             {

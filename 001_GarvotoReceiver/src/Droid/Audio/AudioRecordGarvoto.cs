@@ -55,9 +55,9 @@ namespace Garvoto.Receiver.Droid.Audio {
 
             InitializeCodec();
             var minJitter = AudioRecord.GetMinBufferSize(48000, ChannelIn.Mono, Encoding.Pcm16bit);
-            // The platform minimum is overwritten, so the recorder's internal buffer is always
-            // exactly one PacketSize block.
-            minJitter = PacketSize;
+            // The recorder's internal buffer is one PacketSize block, or the platform minimum
+            // when that is larger.
+            minJitter = System.Math.Max(minJitter, PacketSize);
             System.Console.WriteLine("APP1->AudioRecordGarvoto -> minJitter: " + minJitter);
 
             // At this point _recorder is always null, because the constructor is the only place
@@ -80,8 +80,6 @@ namespace Garvoto.Receiver.Droid.Audio {
                 }
 
                 _recorder.StartRecording();
-
-                Process.SetThreadPriority(ThreadPriority.UrgentAudio);
 
                 _threadAudioRecord = new System.Threading.Thread(ThreadAudioRecord) {
                     Name = "ThreadAudioRecord",
@@ -154,6 +152,8 @@ namespace Garvoto.Receiver.Droid.Audio {
         /// </summary>
         private void ThreadAudioRecord() {
             try {
+                Process.SetThreadPriority(ThreadPriority.UrgentAudio);
+
                 RtpPacket packet = null;
 
                 while (_recordState) {
@@ -173,10 +173,10 @@ namespace Garvoto.Receiver.Droid.Audio {
                         break;
                     }
 
-                    // From here on, _bytes refers to the shared silence buffer, so AddGain and
-                    // every later Read use that array.
+                    // While muted, the silence buffer is copied over the block just read, so
+                    // AddGain and the encoder get silence and the silence buffer stays untouched.
                     if (_muted) {
-                        _bytes = _packetMute;
+                        System.Array.Copy(_packetMute, _bytes, PacketSize);
                     }
 
                     AddGain(ref _bytes, read);
@@ -261,6 +261,11 @@ namespace Garvoto.Receiver.Droid.Audio {
                 _recorder?.Stop();
 
                 _recorder?.Dispose();
+                if (_am != null) {
+                    _am.StopBluetoothSco();
+                    _am.BluetoothScoOn = false;
+                    _am.Mode = Mode.Normal;
+                }
                 _am?.Dispose();
             }
             catch (System.Exception exception) {
