@@ -4,6 +4,8 @@ using Android.OS;
 using Garvoto.Receiver.Droid;
 using Garvoto.Receiver.Droid.Services;
 using Garvoto.Receiver.Droid.Utils;
+using Garvoto.Receiver.Ionic.Android.Plugins;
+using Org.Apache.Cordova;
 using Xunit;
 
 namespace Garvoto.Tests
@@ -36,6 +38,24 @@ namespace Garvoto.Tests
                 using var again = new AppRun(folder: app.Folder);
                 Assert.Equal(userId, GarvotoDeviceResources.GetInstance.DeviceInfo.IdUser);
             }
+        }
+
+        [Fact]
+        public void OnlyListedUrlsAreAllowedAndTheRestIsLeftToTheWebView()
+        {
+            using var app = new AppRun();
+            var plugin = app.Activity.Browser.PluginManager.GetPlugin("Whitelist");
+            Assert.Null(plugin.ShouldAllowNavigation("https://www.example.org/"));
+            Assert.Null(plugin.ShouldAllowRequest("https://www.example.org/app.js"));
+            Assert.Null(plugin.ShouldOpenExternalUrl("market://details?id=org.example"));
+
+            var site = new Whitelist();
+            site.AddWhiteListEntry("https://www.renrorio.com/*", false);
+            var listed = new WhitelistPluginCv(site, site, null);
+            Assert.Same(Java.Lang.Boolean.True, listed.ShouldAllowNavigation("https://www.renrorio.com/enter-event/AB12"));
+            Assert.Same(Java.Lang.Boolean.True, listed.ShouldAllowRequest("file:///android_asset/www/index.html"));
+            Assert.Same(Java.Lang.Boolean.True, listed.ShouldOpenExternalUrl("https://www.renrorio.com/get-app/"));
+            Assert.Null(listed.ShouldAllowRequest("https://www.example.org/app.js"));
         }
     }
 

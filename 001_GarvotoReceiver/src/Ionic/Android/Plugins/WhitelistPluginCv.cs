@@ -48,10 +48,11 @@ namespace Garvoto.Receiver.Ionic.Android.Plugins
             }
         }
 
+        // A URL that is not on the list gets no answer (null), so the web view's default policy applies.
         public override Java.Lang.Boolean ShouldAllowNavigation(string url)
         {
             bool val = allowedNavigations.IsUrlWhiteListed(url);
-            return Java.Lang.Boolean.True;
+            return val ? Java.Lang.Boolean.True : null;
         }
 
         public override Java.Lang.Boolean ShouldAllowRequest(string url)
@@ -61,14 +62,14 @@ namespace Garvoto.Receiver.Ionic.Android.Plugins
                 return Java.Lang.Boolean.True;
             }
             bool val = allowedRequests.IsUrlWhiteListed(url);
-            return Java.Lang.Boolean.True;
+            return val ? Java.Lang.Boolean.True : null;
 
         }
 
         public override Java.Lang.Boolean ShouldOpenExternalUrl(string url)
         {
             bool val = allowedIntents.IsUrlWhiteListed(url);
-            return Java.Lang.Boolean.True;
+            return val ? Java.Lang.Boolean.True : null;
         }
 
         public Whitelist getAllowedNavigations()
