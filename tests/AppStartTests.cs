@@ -1,6 +1,8 @@
 using System.IO;
 using Android.Host;
 using Android.OS;
+using Android.Telephony;
+using Garvoto.Commons.Components;
 using Garvoto.Receiver.Droid;
 using Garvoto.Receiver.Droid.Services;
 using Garvoto.Receiver.Droid.Utils;
@@ -34,6 +36,12 @@ namespace Garvoto.Tests
                 Assert.False(wakeLock.IsHeld);
                 Assert.Empty(AndroidHost.Services);
                 Assert.Null(MainActivity.GetInstance());
+                var log = new StringWriter();
+                BaseLogger.Init(log);
+                AndroidHost.SetCallState(CallState.Ringing);
+                AndroidHost.WaitIdle();
+                BaseLogger.Init(System.Console.Out);
+                Assert.DoesNotContain("CallDetectService", log.ToString());
 
                 using var again = new AppRun(folder: app.Folder);
                 Assert.Equal(userId, GarvotoDeviceResources.GetInstance.DeviceInfo.IdUser);

@@ -45,12 +45,12 @@ namespace Garvoto.Receiver.Droid.Services
 
         public override void OnDestroy()
         {
+            TelephonyManager manager = (TelephonyManager)GetSystemService("phone");
+            // Listening with no flags stops call-state callbacks for this service.
+            manager?.Listen(_calls, PhoneStateListenerFlags.None);
             // The listener is disposed and nulled so that a later start registers a fresh one.
             _calls?.Dispose();
             _calls = null;
-            TelephonyManager manager = (TelephonyManager)GetSystemService("phone");
-            // Listening with no flags stops call-state callbacks for this service.
-            manager?.Listen(null, PhoneStateListenerFlags.None);
             manager?.UnregisterFromRuntime();
             StopSelf();
             base.OnDestroy();
