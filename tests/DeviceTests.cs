@@ -68,6 +68,7 @@ namespace Garvoto.Tests
             Send(BluetoothDevice.ActionAclConnected);
             Assert.Equal(Android.Media.Stream.Music, render.GetCurrentStream());
             Assert.True(v.HeadsetBtState && am.BluetoothA2dpOn && am.BluetoothScoOn);
+            Assert.True(GarvotoDeviceResources.GetInstance.GetOutputState());
             Send(BluetoothDevice.ActionAclDisconnected);
             Assert.Equal(Android.Media.Stream.VoiceCall, render.GetCurrentStream());
             Assert.False(v.HeadsetBtState || am.BluetoothA2dpOn || am.BluetoothScoOn);
@@ -142,6 +143,10 @@ namespace Garvoto.Tests
             }
             finally { BaseLogger.Init(Console.Out); }
 
+            // A tap on the notification's body (request 0) brings the app back without closing it.
+            PendingIntent.GetActivity(app.Activity, 0, new Intent(app.Activity, typeof(MainActivity)), 0).Send();
+            AndroidHost.WaitIdle();
+            Assert.False(AndroidHost.ProcessKilled);
             AndroidHost.Notifications[64].Actions.Single().Intent.Send();
             Until(() => AndroidHost.ProcessKilled);
             Assert.Null(MainActivity.GetInstance());

@@ -28,6 +28,7 @@ namespace Android.App
         public class Builder : Java.Lang.Object
         {
             private readonly Notification _n = new Notification();
+            public Builder(Context context) { }
             public Builder(Context context, string channelId) { }
             public Builder SetContentTitle(string title) { _n.ContentTitle = title; return this; }
             public Builder SetContentText(string text) => this;

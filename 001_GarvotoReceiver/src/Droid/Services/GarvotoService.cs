@@ -116,16 +116,17 @@ namespace Garvoto.Receiver.Droid.Services
             endintent.SetFlags(ActivityFlags.SingleTop | ActivityFlags.ClearTask);
             endintent.PutExtra("ACTION", "Exit");
             endintent.PutExtra("ACTIONID", 1);
-            // This uses the same request code 0 as the content intent. UpdateCurrent makes the
-            // Exit and ACTIONID extras replace any from an earlier matching PendingIntent.
-            PendingIntent endPendingIntent = PendingIntent.GetActivity(this, 0, endintent, PendingIntentFlags.UpdateCurrent);
+            // Request code 1 keeps it apart from the content intent (0), whose extras stay empty.
+            // UpdateCurrent makes the Exit and ACTIONID extras replace any from an earlier
+            // matching PendingIntent.
+            PendingIntent endPendingIntent = PendingIntent.GetActivity(this, 1, endintent, PendingIntentFlags.UpdateCurrent | PendingIntentFlags.Immutable);
 
             Bitmap bitmap = BitmapFactory.DecodeResource(Resources, Resource.Drawable.ic_foreground);         
 
 
             try
             {
-                Android.App.Notification notification = new Notification.Builder(this, chanelId)
+                Android.App.Notification notification = (Android.OS.Build.VERSION.SdkInt >= Android.OS.BuildVersionCodes.O ? new Notification.Builder(this, chanelId) : new Notification.Builder(this))
                 .SetContentTitle(Resources.GetString(Resource.String.ncontitle))
                 .SetContentText(Resources.GetString(Resource.String.ncontext))
                 .SetContentIntent(pendingIntent)
@@ -138,8 +139,9 @@ namespace Garvoto.Receiver.Droid.Services
                 // duplicated.
                 this.StartForeground(64, notification);
             }
-            catch (System.Exception)
+            catch (System.Exception ex)
             {
+                BaseLogger.Log(ex, "StartServiceInForeground");
             }
 
             

@@ -104,7 +104,7 @@ namespace Garvoto.Receiver.Droid.Utils
 
         public bool GetOutputState()
         {
-            return _callState && _headphonesState;
+            return _callState;
         }
 
         /// <summary>
