@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 using System.Threading;
 using Android.Content;
@@ -7,6 +8,7 @@ using Android.Host;
 using Garvoto.Commons.Components.Channels.Out;
 using Garvoto.Receiver.Droid;
 using Garvoto.Receiver.Droid.Plugins;
+using Garvoto.Receiver.Droid.Server;
 using Xunit;
 
 namespace Garvoto.Tests
@@ -55,6 +57,15 @@ namespace Garvoto.Tests
             using var app = new AppRun(Hall, EventData.Database(ssid: "Hall", pass: "hall-pass"));
             Assert.EndsWith(Joined, app.Call(P, "WriteCode", Code("AB12")));
             Assert.Equal("Hall", (string)AndroidHost.Device("Wifi", "Ssid"));
+        }
+
+        [Fact]
+        public void WifiScanMarksSavedNetworksAsKnownByName()
+        {
+            using var app = new AppRun(Hall);
+            ((Newtonsoft.Json.Linq.JObject)AndroidHost.Settings["Device"]["Wifi"]["Configured"][0]).Remove("Bssid");
+            var nets = Connectivity.TurnOnWifiAndSearchNetworks(app.Activity);
+            Assert.Equal(new[] { ("Lab", true), ("Hall", false) }, nets.Select(n => (n.Name, n.Know)));
         }
 
         [Fact]

@@ -100,16 +100,15 @@ namespace Garvoto.Receiver.Droid.Server
 
                     if (wait)
                     {
-                        // Saved networks are matched by BSSID, so a known SSID broadcast from a
-                        // different access point counts as not known.
-                        var knowNets = wifiManager.ConfiguredNetworks.Select(p => p.Bssid);
+                        // Saved networks are matched by SSID, which Android keeps in double quotes.
+                        var knowNets = wifiManager.ConfiguredNetworks.Select(p => p.Ssid);
                         wNets = wifiManager.ScanResults.Select(p => new WirelessNetworkInfo()
                         {
                             Name = p.Ssid,
                             Signal = p.Level,
                             Frequency = p.GetFrequency(),
                             HaveSecurity = p.Capabilities.Contains("WPA"),
-                            Know = knowNets.Contains(p.Bssid)
+                            Know = knowNets.Contains("\"" + p.Ssid + "\"")
                         }).ToList();
                         // Names without "garvoto" get IndexOf -1 and sort last. Among matches, a
                         // later position sorts first. Ties are broken by higher frequency, so 5
