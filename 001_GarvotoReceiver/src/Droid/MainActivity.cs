@@ -528,8 +528,7 @@ namespace Garvoto.Receiver.Droid
             var stats = MeasurementsGarvoto?.GetValues(true);
             if (stats!=null)
             {
-                // OnResume also sets ForegroundState to false.
-                stats.ForegroundState = false;
+                stats.ForegroundState = true;
             }
 
             base.OnResume();

@@ -34,12 +34,11 @@ namespace Garvoto.Receiver.Droid.Others
                 Debug = false
             };
 
-            // The rule below routes only Debug through Info, from every logger name, to this
-            // target. Warn and above never reach it.
+            // The rule below routes Debug through Fatal, from every logger name, to this target.
             _config.AddTarget("Logzio", _logzioTarget);
 
             // Step 4. Define rules
-            _config.AddRule(LogLevel.Debug, LogLevel.Info, "Logzio", "*");
+            _config.AddRule(LogLevel.Debug, LogLevel.Fatal, "Logzio", "*");
 
             // Step 5. Activate the configuration
             NLog.LogManager.Configuration = _config;

@@ -116,7 +116,7 @@ namespace Garvoto.Receiver.Droid.Utils
             questions.OrderByDescending(p => p.Id).ToArray().CopyTo(_questions, 0);
 
             var builder = new StringBuilder();
-            var stringResult = "";
+            var stringResult = res.GetString(Resource.String.question_email);
             foreach (var r in _questions)
             {
                 builder.Append(string.Format(stringResult, r.Name, r.STime, r.Qlikes, string.IsNullOrEmpty(r.Translate) ? r.Question : r.Translate));
