@@ -7,6 +7,7 @@ using Android.Content;
 using Android.Graphics;
 using Android.Host;
 using Firebase.Auth;
+using Garvoto.Receiver.Ionic.Android.Others.RealTimeDatabase;
 using Garvoto.Receiver.Droid.Utils;
 using Newtonsoft.Json.Linq;
 using Org.Apache.Cordova;
@@ -127,6 +128,23 @@ namespace Garvoto.Tests
             var r = rates.Properties().Single().Value;
             Assert.Equal(("Great", 5, FirebaseAuth.Instance.CurrentUser.Uid), ((string)r["Comment"], (int)r["Rate"], (string)r["UidPlayer"]));
             Assert.InRange(DateTime.ParseExact((string)r["Date"], "dd/MM/yyyy HH:mm:ss", null), DateTime.Now.AddMinutes(-1), DateTime.Now);
+        }
+
+        [Fact]
+        public void UserEventListsAreEmptyWithoutEventsAndMissingWhenTheReadFails()
+        {
+            using var app = new AppRun();
+            app.Call(P, "Signup", Ann);
+            var db = AndroidHost.SettingPath("FirebaseDatabaseFile");
+            foreach (var get in new Func<FirebaseValue<System.Collections.Generic.List<Garvoto.Commons.FbEventInfo>>>[] { GarvotoFirebase.GetMyEvents, GarvotoFirebase.GetEventsAsParticipant })
+            {
+                File.WriteAllText(db, "{\"Users\":{}}");
+                var none = get();
+                Assert.Equal((true, 0), (none.ConnectionState, none.Value?.Count));
+                File.WriteAllText(db, "{");
+                var failed = get();
+                Assert.Equal((false, null), (failed.ConnectionState, failed.Value));
+            }
         }
 
         [Fact]

@@ -31,71 +31,9 @@ namespace Garvoto.Receiver.Ionic.Android.Others.RealTimeDatabase
 
                 var snapshot = valueListener?.WaitForValue();
                 List<FbEventInfo> listEvents = new List<FbEventInfo>();
+                bool complete = snapshot != null;
 
-                if (snapshot != null)
-                {
-                    var jsonSerialize = new Gson().ToJson(snapshot?.Value);
-                    var eventsName = JObject.Parse(jsonSerialize).Properties().Select(p => p.Name).ToList();
-                    var waiter = new Waiter<bool>();
-                    int counter = 0;
-                    FirebaseValueListener valueListenerEvInfo = new FirebaseValueListener((p) =>
-                    {
-                        var jsonSerializePart = new Gson().ToJson(p?.Value);
-                        var evInfo = jsonSerializePart.JsonDeserialize<FbEventInfo>();
-
-                        listEvents.Add(evInfo);
-
-                        counter++;
-
-                        if (counter == eventsName.Count)
-                            waiter.Set(true);
-
-                    });
-
-                    eventsName.ForEach(p =>
-                    {
-                        fb.Child($"Events/{p}/Info").AddListenerForSingleValueEvent(valueListenerEvInfo);
-                    });
-
-                    waiter.Wait(10000);
-                    valueListenerEvInfo.Dispose();
-
-                }
-
-                //close all
-                reference.RemoveEventListener(valueListener);
-                valueListener.Dispose();
-                reference.Dispose();
-
-                return new FirebaseValue<List<FbEventInfo>> { ConnectionState = true, Value = listEvents };
-
-            }
-            catch (Exception ex)
-            {
-                BaseLogger.Log(ex, $"FirebaseValueListener => GetMyEvents");
-                return new FirebaseValue<List<FbEventInfo>> { ConnectionState = false, Value = null };
-            }
-        }
-
-        public static FirebaseValue<List<FbEventInfo>> GetEventsAsParticipant()
-        {
-            try
-            {
-                FirebaseUser user = FirebaseAuth.Instance?.CurrentUser;
-
-                if (user == null)
-                    throw new Exception("No have firebase user");
-
-                DatabaseReference fb = FirebaseDatabase.Instance.Reference;
-                DatabaseReference reference = fb.Child($"Users/{user.Uid}/EventsAsParticipant");
-
-                FirebaseValueListener valueListener = new FirebaseValueListener(useWaiter: true);
-                reference.AddListenerForSingleValueEvent(valueListener);
-
-                var snapshot = valueListener?.WaitForValue();
-                List<FbEventInfo> listEvents = new List<FbEventInfo>();
-
-                if (snapshot != null)
+                if (snapshot?.Value != null)
                 {
                     var jsonSerialize = new Gson().ToJson(snapshot?.Value);
                     var eventsName = JObject.Parse(jsonSerialize).Properties().Select(p => p.Name).ToList();
@@ -122,6 +60,7 @@ namespace Garvoto.Receiver.Ionic.Android.Others.RealTimeDatabase
                     });
 
                     waiter.Wait(10000);
+                    complete = counter == eventsName.Count;
                     valueListenerEvInfo.Dispose();
 
                 }
@@ -131,7 +70,73 @@ namespace Garvoto.Receiver.Ionic.Android.Others.RealTimeDatabase
                 valueListener.Dispose();
                 reference.Dispose();
 
-                return new FirebaseValue<List<FbEventInfo>> { ConnectionState = true, Value = listEvents };
+                return new FirebaseValue<List<FbEventInfo>> { ConnectionState = complete, Value = complete ? listEvents : null };
+
+            }
+            catch (Exception ex)
+            {
+                BaseLogger.Log(ex, $"FirebaseValueListener => GetMyEvents");
+                return new FirebaseValue<List<FbEventInfo>> { ConnectionState = false, Value = null };
+            }
+        }
+
+        public static FirebaseValue<List<FbEventInfo>> GetEventsAsParticipant()
+        {
+            try
+            {
+                FirebaseUser user = FirebaseAuth.Instance?.CurrentUser;
+
+                if (user == null)
+                    throw new Exception("No have firebase user");
+
+                DatabaseReference fb = FirebaseDatabase.Instance.Reference;
+                DatabaseReference reference = fb.Child($"Users/{user.Uid}/EventsAsParticipant");
+
+                FirebaseValueListener valueListener = new FirebaseValueListener(useWaiter: true);
+                reference.AddListenerForSingleValueEvent(valueListener);
+
+                var snapshot = valueListener?.WaitForValue();
+                List<FbEventInfo> listEvents = new List<FbEventInfo>();
+                bool complete = snapshot != null;
+
+                if (snapshot?.Value != null)
+                {
+                    var jsonSerialize = new Gson().ToJson(snapshot?.Value);
+                    var eventsName = JObject.Parse(jsonSerialize).Properties().Select(p => p.Name).ToList();
+                    var waiter = new Waiter<bool>();
+                    int counter = 0;
+                    FirebaseValueListener valueListenerEvInfo = new FirebaseValueListener((p) =>
+                    {
+                        var jsonSerializePart = new Gson().ToJson(p?.Value);
+                        var evInfo = jsonSerializePart.JsonDeserialize<FbEventInfo>();
+
+                        if (evInfo != null)
+                            listEvents.Add(evInfo);
+
+                        counter++;
+
+                        if (counter == eventsName.Count)
+                            waiter.Set(true);
+
+                    });
+
+                    eventsName.ForEach(p =>
+                    {
+                        fb.Child($"Events/{p}/Info").AddListenerForSingleValueEvent(valueListenerEvInfo);
+                    });
+
+                    waiter.Wait(10000);
+                    complete = counter == eventsName.Count;
+                    valueListenerEvInfo.Dispose();
+
+                }
+
+                //close all
+                reference.RemoveEventListener(valueListener);
+                valueListener.Dispose();
+                reference.Dispose();
+
+                return new FirebaseValue<List<FbEventInfo>> { ConnectionState = complete, Value = complete ? listEvents : null };
 
             }
             catch (Exception ex)
