@@ -494,6 +494,7 @@ namespace Garvoto.Receiver.Droid.Plugins
                 var firstTime = true;
                 // Watches the console's FloorSourceId. When another source takes the floor, this
                 // device stops recording and tells the page, so only one speaker holds the floor.
+                _dbRefSourceFloor?.Dispose();
                 _dbRefSourceFloor = FirebaseBaseMethods.SetOnChangeListener(
                     "Consoles/" + GarvotoDeviceResources.GetInstance.ServerInfo.ConsoleInternet.Info.GeneralData.Code +
                     "/FloorSourceId",

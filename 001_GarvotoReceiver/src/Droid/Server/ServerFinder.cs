@@ -142,13 +142,14 @@ namespace Garvoto.Receiver.Droid.Server
 
         public bool SelectPlayerAsFloorChannel(int sourceId, int? port)
         {
+            NetManager client = null;
             try
             {
                 EventBasedNetListener listener = new EventBasedNetListener();
                 NetDataWriter writer = new NetDataWriter();
                 _waiter = new Waiter<string>();
                 listener.NetworkReceiveUnconnectedEvent += NewStreamersMessage;
-                NetManager client = new NetManager(listener, "FIND_SERVER_GARVOTO")
+                client = new NetManager(listener, "FIND_SERVER_GARVOTO")
                 {
                     DisconnectTimeout = 5000,
                     DiscoveryEnabled = false,
@@ -175,7 +176,8 @@ namespace Garvoto.Receiver.Droid.Server
                         ?.Ipv6);
                 }
 
-                // port must be non-null. A null port throws here and the catch returns false.
+                // port must be non-null. A null port throws here and the catch stops the client and
+                // returns false.
                 List<NetEndPoint> serverEndPoints = ipservers.Select(ip => new NetEndPoint(ip, port.Value)).ToList();
                 // The hosts are recorded before sending so the reply handler can drop packets from
                 // any other host.
@@ -196,7 +198,7 @@ namespace Garvoto.Receiver.Droid.Server
                 {
                     while (state)
                     {
-                        client.PollEvents();
+                        client?.PollEvents();
                         Thread.Sleep(50);
                     }
                 });
@@ -214,6 +216,7 @@ namespace Garvoto.Receiver.Droid.Server
             }
             catch (Exception ex)
             {
+                client?.Stop();
                 BaseLogger.Log(ex, "SelectPlayerAsFloorChannel");
                 return false;
             }
