@@ -136,12 +136,12 @@ namespace Garvoto.Tests
             using var app = new AppRun();
             app.Call(P, "Signup", Ann);
             var db = AndroidHost.SettingPath("FirebaseDatabaseFile");
-            foreach (var get in new Func<FirebaseValue<System.Collections.Generic.List<Garvoto.Commons.FbEventInfo>>>[] { GarvotoFirebase.GetMyEvents, GarvotoFirebase.GetEventsAsParticipant })
+            foreach (var get in new[] { GarvotoFirebase.GetMyEvents, GarvotoFirebase.GetEventsAsParticipant })
             {
                 File.WriteAllText(db, "{\"Users\":{}}");
                 var none = get();
                 Assert.Equal((true, 0), (none.ConnectionState, none.Value?.Count));
-                File.WriteAllText(db, "{");
+                File.WriteAllText(db, "{"); // unreadable: the read is cancelled
                 var failed = get();
                 Assert.Equal((false, null), (failed.ConnectionState, failed.Value));
             }
