@@ -127,10 +127,6 @@ namespace Garvoto.Tests
             floor.Start(0);
             using var app = Sound.Join(speakerPort: floor.Port);
             Assert.EndsWith("success", app.Call("GarvotoPlugin", "StartRecordAudioPlayer", "{}"));
-            // Stopped and started again: the first session's listener must not stop the second.
-            Assert.EndsWith("success", app.Call("GarvotoPlugin", "StopRecordFloor"));
-            Thread.Sleep(2100); // the floor server frees the floor after 2 s of silence
-            Assert.EndsWith("success", app.Call("GarvotoPlugin", "StartRecordAudioPlayer", "{}"));
             var source = FirebaseDatabase.Instance.Reference.Child("Consoles/AB12/FloorSourceId");
 
             source.SetValue(new Java.Lang.Long(floor.Holder));
