@@ -183,8 +183,10 @@ namespace Garvoto.Receiver.Droid.Audio
             _client.Connect(ip, port);
             _statePlayback = true;
             // NewPeerConnectedEvent sets this waiter to true. The wait is bounded at 3500 ms per
-            // address.
-            _statePlayback = _waiterConnect.Wait(3500);
+            // address. A connection polled before the wait started (the waiter drops it) shows in
+            // _lastState.
+            _statePlayback = _lastState == Lidgren.Network.NetConnectionStatus.Connected || _waiterConnect.Wait(3500)
+                || _lastState == Lidgren.Network.NetConnectionStatus.Connected;
         }
 
         private void NewNetworkLatencyUpdateEvent(NetPeer peer, int latency)
@@ -201,8 +203,8 @@ namespace Garvoto.Receiver.Droid.Audio
         private void NewPeerConnectedEvent(NetPeer peer)
         {
             BaseLogger.Log($"LNL[RtpConnectionLiteNetLib NewPeerConnectedEvent] PEER: {peer?.EndPoint?.ToString()}, ID: {peer?.ConnectId}", "No Info");
-            _waiterConnect?.Set(true);
             _lastState = Lidgren.Network.NetConnectionStatus.Connected;
+            _waiterConnect?.Set(true);
         }
 
         private void NewNetworkErrorEvent(NetEndPoint endPoint, int socketErrorCode)

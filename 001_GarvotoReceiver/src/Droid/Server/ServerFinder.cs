@@ -20,6 +20,8 @@ namespace Garvoto.Receiver.Droid.Server
         public bool FindState;
         public FbEvent ConsoleInternet;
         private Waiter<string> _waiter;
+        // A reply that came before the wait started (the waiter drops it).
+        private string _reply;
         private List<string> _serverHosts;
 
         public ServerFinder()
@@ -148,6 +150,7 @@ namespace Garvoto.Receiver.Droid.Server
                 EventBasedNetListener listener = new EventBasedNetListener();
                 NetDataWriter writer = new NetDataWriter();
                 _waiter = new Waiter<string>();
+                _reply = null;
                 listener.NetworkReceiveUnconnectedEvent += NewStreamersMessage;
                 client = new NetManager(listener, "FIND_SERVER_GARVOTO")
                 {
@@ -202,9 +205,10 @@ namespace Garvoto.Receiver.Droid.Server
                         Thread.Sleep(50);
                     }
                 });
-                // This waits up to 2500 ms, and the first accepted reply wins. On timeout the
-                // value is null, parsing throws, and the catch returns false.
-                string incomingData = _waiter?.Wait(2500);
+                // A reply polled before the wait started is taken at once; else this waits up to
+                // 2500 ms, and the first accepted reply wins. On timeout the value is null,
+                // parsing throws, and the catch returns false.
+                string incomingData = _reply ?? _waiter?.Wait(2500) ?? _reply;
                 state = false;
                 client.Stop();
                 listener.NetworkReceiveUnconnectedEvent -= NewStreamersMessage;
@@ -246,6 +250,7 @@ namespace Garvoto.Receiver.Droid.Server
                 // The payload is a length-prefixed byte block that is unzipped into the reply
                 // text.
                 var incomingData = reader.GetBytesWithLength().Unzip();
+                if (_reply == null) _reply = incomingData;
                 _waiter?.Set(incomingData);
             }
         }
