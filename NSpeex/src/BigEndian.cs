@@ -95,10 +95,10 @@ namespace NSpeex
         /// <summary>
         /// Same raw UTF-8 layout as the buffer overload.
         /// </summary>
-        public static void WriteString(Stream stram, string value)
+        public static void WriteString(Stream stream, string value)
         {
             byte[] result = Encoding.UTF8.GetBytes(value);
-            stram.Write(result, 0, result.Length);
+            stream.Write(result, 0, result.Length);
         }
 
         public static short ReadShort(byte[] buf, int offset)
@@ -147,8 +147,8 @@ namespace NSpeex
         {
             byte[] byte_value = new byte[8];
             Array.Copy(buf, offset, byte_value, 0, 8);
-            byte[] bbyte_value = BigEndian.Convert(byte_value);
-            return BitConverter.ToInt64(bbyte_value, 0);
+            byte[] byte_value1 = BigEndian.Convert(byte_value);
+            return BitConverter.ToInt64(byte_value1, 0);
         }
 
         public static long ReadLong(Stream stream)
