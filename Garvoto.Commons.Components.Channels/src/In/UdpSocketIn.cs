@@ -168,11 +168,11 @@ namespace Garvoto.Commons.Components.Channels.In
             {
                 lock (_locker)
                 {
-                    int num = _serverSocket.EndReceiveFrom(iar, ref _receiveEp);
+                    int length = _serverSocket.EndReceiveFrom(iar, ref _receiveEp);
                     if (_useSourceOrClientIp)
                     {
                         _receiveIpString = ((IPEndPoint) _receiveEp).Address.ToString();
-                        if (num >= 12)
+                        if (length >= 12)
                         {
                             if (_byteData[8] != _sourceId)
                             {
@@ -183,7 +183,7 @@ namespace Garvoto.Commons.Components.Channels.In
                     else
                     {
                         _receiveIpString = ((IPEndPoint) _receiveEp).Address.ToString();
-                        if (_clientIp == null && _receiveIpString != null && num > 0)
+                        if (_clientIp == null && _receiveIpString != null && length > 0)
                         {
                             // login
                             _clientIp = _receiveIpString;
@@ -195,8 +195,8 @@ namespace Garvoto.Commons.Components.Channels.In
                         }
                     }
 
-                    var message = new byte[num];
-                    Buffer.BlockCopy(_byteData, 0, message, 0, num);
+                    var message = new byte[length];
+                    Buffer.BlockCopy(_byteData, 0, message, 0, length);
                     NewPacket?.Invoke(this, new PacketArgs()
                     {
                         Ip        = _receiveIpString,
