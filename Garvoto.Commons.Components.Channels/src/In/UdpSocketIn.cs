@@ -50,8 +50,7 @@ namespace Garvoto.Commons.Components.Channels.In
         /// <returns></returns>
         public override int GetPort()
         {
-            var localPort = ((IPEndPoint) _serverSocket.LocalEndPoint).Port;
-            return localPort;
+            return ((IPEndPoint) _serverSocket.LocalEndPoint).Port;
         }
 
         /// <summary>
