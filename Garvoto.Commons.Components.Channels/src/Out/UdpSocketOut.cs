@@ -44,7 +44,7 @@ namespace Garvoto.Commons.Components.Channels.Out {
         public override int GetPort() {
             // Returns -1 until the socket has been bound, which happens implicitly on the first
             // SendTo.
-            return _serverSocket?.LocalEndPoint is IPEndPoint port ? port.Port : -1;
+            return _serverSocket?.LocalEndPoint is IPEndPoint endPoint ? endPoint.Port : -1;
         }
 
         public override bool Send(IPEndPoint ep, byte[] data) {
