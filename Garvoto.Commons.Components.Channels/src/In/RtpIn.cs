@@ -16,7 +16,7 @@ namespace Garvoto.Commons.Components.Channels.In {
         private RtpConfig _config;
         private string _eventCode;
 
-        private long _clientIp;
+        private long _clientId;
         private bool _logger;
 
         public override event MessageDelegate NewPacket;
@@ -75,9 +75,9 @@ namespace Garvoto.Commons.Components.Channels.In {
                     var data = message.ReadBytes(message.LengthBytes);
                     var ident = message.SenderConnection.RemoteUniqueIdentifier;
                     lock (_locker) {
-                        // _clientIp 0 means no filter. Otherwise only the chosen sender's packets
+                        // _clientId 0 means no filter. Otherwise only the chosen sender's packets
                         // are raised, all others are dropped silently.
-                        if (_clientIp != 0 && ident != _clientIp) return;
+                        if (_clientId != 0 && ident != _clientId) return;
                     }
 
                     NewPacket?.Invoke(this, new PacketArgs {Ip = message.SenderEndPoint?.Address?.ToString(), RtpPacket = data});
@@ -133,9 +133,9 @@ namespace Garvoto.Commons.Components.Channels.In {
                     if (ip?.Contains(".") ?? false) {
                         var clients = _serverRtp?.Connections?.Select(p => new {Ip = p.RemoteEndPoint.Address.ToString(), Identifier = p.RemoteUniqueIdentifier}).ToArray();
                         var client = clients?.FirstOrDefault(p => p.Ip == ip);
-                        if (client != null) _clientIp = client.Identifier;
+                        if (client != null) _clientId = client.Identifier;
                     } else {
-                        _clientIp = long.Parse(ip);
+                        _clientId = long.Parse(ip);
                     }
                 }
             }

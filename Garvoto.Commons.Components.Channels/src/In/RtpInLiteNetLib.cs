@@ -134,7 +134,7 @@ namespace Garvoto.Commons.Components.Channels.In
                 lock (_locker)
                 {
                     connectId = peer.ConnectId;
-                    if (_clientIp!=0 && connectId != _clientIp)
+                    if (_clientId!=0 && connectId != _clientId)
                     {
                         return;
                     }
@@ -206,7 +206,7 @@ namespace Garvoto.Commons.Components.Channels.In
                         var ipSearch = ips?.FirstOrDefault(p => p.Ip == ip);
                         if (ipSearch != null)
                         {
-                            _clientIp = ipSearch.ConnectId;
+                            _clientId = ipSearch.ConnectId;
                         }
 
                         return;
@@ -214,11 +214,11 @@ namespace Garvoto.Commons.Components.Channels.In
 
                     try
                     {
-                        _clientIp = Convert.ToInt64(ip);
+                        _clientId = Convert.ToInt64(ip);
                     }
                     catch (Exception)
                     {//ignore
-                        _clientIp = 0;
+                        _clientId = 0;
                     }
                 }
             }
@@ -332,7 +332,7 @@ namespace Garvoto.Commons.Components.Channels.In
         /// <summary>
         /// Client id
         /// </summary>
-        private long _clientIp;
+        private long _clientId;
 
         /// <summary>
         /// Logging (unused)
