@@ -160,8 +160,8 @@ namespace Garvoto.Commons.Components.Channels
                 }
                 else if (inc != null && inc.MessageType == NetIncomingMessageType.ConnectionLatencyUpdated)
                 {
-                    var lidgrenInt = inc.ReadFloat();
-                    if (_logger) BaseLogger.Log($"LDG[ConnectionLatencyUpdated] {Math.Round(lidgrenInt, 0)}");
+                    var latency = inc.ReadFloat();
+                    if (_logger) BaseLogger.Log($"LDG[ConnectionLatencyUpdated] {Math.Round(latency, 0)}");
                 }
                 else if (inc != null && inc.MessageType == NetIncomingMessageType.DebugMessage)
                 {
