@@ -8,7 +8,7 @@ namespace Garvoto.Commons.Components.Channels.Out {
     /// endpoint it is given.
     /// </summary>
     public class UdpSocketMulticastOut:AudioChannelOut {
-#region Atrributes
+#region Attributes
 
         private Socket _serverSocket;
         private string _ipMulticastGroup = "239.0.0.222";
