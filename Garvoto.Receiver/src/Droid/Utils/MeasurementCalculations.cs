@@ -47,7 +47,7 @@ namespace Garvoto.Receiver.Droid.Utils
             }
             else
             {
-                myBattery.Blevel = (int)((float)levelBat / (float)scale * 100.0f);
+                myBattery.Blevel = (int)((float)levelBat / scale * 100.0f);
             }
 
             // State is true only while charging on AC power. USB charging gives false.
@@ -140,7 +140,7 @@ namespace Garvoto.Receiver.Droid.Utils
 
                         if (addr != null && !addr.IsLoopbackAddress)
                         {
-                            var ipAddrStr = (((object) addr).ToString()).Replace("/", "");
+                            var ipAddrStr = addr.ToString().Replace("/", "");
                             if (ipAddrStr != "127.0.0.1")
                                 ip = ipAddrStr;
                             string sAddr = addr.HostAddress?.ToUpper();

@@ -60,7 +60,7 @@ namespace Garvoto.Receiver.Droid.Utils
             _maxCounterValue = new[] { ValueCounterBatteryMeasure, ValueCounterWifiMeasure, ValueCounterCpuAndMemMeasure}.Max();
             _activity = MainActivity.GetInstance();
             // Interval in milliseconds, equal to TimerInterval: one tick every 10 seconds.
-            _timer = new Timer(10000) {};
+            _timer = new Timer(TimerInterval);
             _timer.Elapsed += _timer_Elapsed;
             _timer.Start();
 
