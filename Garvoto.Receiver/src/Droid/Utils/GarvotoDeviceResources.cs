@@ -87,10 +87,10 @@ namespace Garvoto.Receiver.Droid.Utils
 
             MainActivity.GetInstance()?.GarvotoPluginJs?.ChangeStateHandsetPresence(outputState);
 
-            var temp = MainActivity.GetInstance()?.MeasurementsGarvoto?.GetValues(false);
-            if (temp != null)
+            var statistics = MainActivity.GetInstance()?.MeasurementsGarvoto?.GetValues(false);
+            if (statistics != null)
             {
-                temp.OutputState = outputState;
+                statistics.OutputState = outputState;
             }
         }
 
@@ -363,7 +363,7 @@ namespace Garvoto.Receiver.Droid.Utils
 
                 // Parsing verifies the packet shape; a malformed message is only logged.
                 var packetSize = packet["PacketSize"].ToObject<int>();
-                var milisecondsPacket = packet["MilisecondsPacket"].ToObject<int>();
+                var millisecondsPacket = packet["MilisecondsPacket"].ToObject<int>();
                 var streamersConfigs = packet["StreamersConfig"].ToObject<StreamersConfig>();
             }
             catch (Exception ex)
@@ -438,8 +438,7 @@ namespace Garvoto.Receiver.Droid.Utils
 
                 PersistentResources.SetResource("listEventsAsParticipant", listEvents);
 
-                var data =  listEvents;
-                return data;
+                return listEvents;
             }
             catch (Exception ex)
             {
