@@ -41,7 +41,7 @@ namespace Garvoto.Receiver.Droid.Utils
         /// Encodes the bitmap as PNG. PNG is lossless, so the quality argument 75 is ignored by
         /// Android.
         /// </summary>
-        public static string EncodeTobase64(Bitmap image)
+        public static string EncodeToBase64(Bitmap image)
         {
             var imagen = image;
             var stream = new MemoryStream();
@@ -75,8 +75,7 @@ namespace Garvoto.Receiver.Droid.Utils
 
             if (photo != null && code == 200)
             {
-                var sSpeakerImage = photo;
-                dSpeakerImage = "data:image/png;base64," + System.Convert.ToBase64String(sSpeakerImage);
+                dSpeakerImage = "data:image/png;base64," + System.Convert.ToBase64String(photo);
             }
             else
             {
