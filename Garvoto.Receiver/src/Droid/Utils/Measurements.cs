@@ -103,7 +103,7 @@ namespace Garvoto.Receiver.Droid.Utils
             var iFilter = new IntentFilter(Intent.ActionBatteryChanged);
 
             // ReSharper disable once InvalidXmlDocComment
-            var aBatt = _activity.RegisterReceiver(/*reciver*/ null, /*filter*/ iFilter);
+            var aBatt = _activity.RegisterReceiver(/*receiver*/ null, /*filter*/ iFilter);
 
             var result = MeasurementCalculations.MeasureBattery(aBatt);
             _values.BatteryInfo = result;
@@ -183,13 +183,13 @@ namespace Garvoto.Receiver.Droid.Utils
             // Size in pixels of the default display, width first, e.g. "1080x1920".
             _values.DeviceInfo.ScreenSize =$"{width}x{height}";
             _values.DeviceInfo.Type = Build.Device ?? "No Available";
-            _values.DeviceInfo.Imei = manager.DeviceId ?? "No Available"; ;
+            _values.DeviceInfo.Imei = manager.DeviceId ?? "No Available";
 
             //==================================================================================================
             //INFORMACIÓN DEL USUARIO.
             //==================================================================================================
-            _values.UserInfo.CellularCompany = manager.NetworkOperatorName ?? "No Available"; ;
-            _values.UserInfo.PhoneNumber = manager.Line1Number ?? "No Available"; ;
+            _values.UserInfo.CellularCompany = manager.NetworkOperatorName ?? "No Available";
+            _values.UserInfo.PhoneNumber = manager.Line1Number ?? "No Available";
         }
 
         /// <summary>
@@ -203,7 +203,7 @@ namespace Garvoto.Receiver.Droid.Utils
                 var iFilter = new IntentFilter(Intent.ActionBatteryChanged);
 
                 // ReSharper disable once InvalidXmlDocComment
-                var aBatt = _activity.RegisterReceiver(/*reciver*/ null, /*filter*/ iFilter);
+                var aBatt = _activity.RegisterReceiver(/*receiver*/ null, /*filter*/ iFilter);
 
                 var result = MeasurementCalculations.MeasureBattery(aBatt);
                 // Only the assignment into the shared structure is locked; the reading itself is
