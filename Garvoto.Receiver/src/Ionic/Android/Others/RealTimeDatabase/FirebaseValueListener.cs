@@ -14,19 +14,19 @@ namespace Garvoto.Receiver.Ionic.Android.Others.RealTimeDatabase
         #region DELEGADOS
 
         public delegate void _OnCancelledDelegate(DatabaseError error);
-        public delegate void _OnChildAddedDelegate(DataSnapshot snapshot);
+        public delegate void _OnDataChangeDelegate(DataSnapshot snapshot);
 
         #endregion
 
         #region EVENTOS
 
         public event _OnCancelledDelegate FbOnCancelled;
-        public event _OnChildAddedDelegate FbOnDataChange;
+        public event _OnDataChangeDelegate FbOnDataChange;
 
         #endregion
 
         #region CONSTRUCTOR
-        public FirebaseValueListener(IntPtr a, global::Android.Runtime.JniHandleOwnership b) : base(a, b)
+        public FirebaseValueListener(IntPtr handle, global::Android.Runtime.JniHandleOwnership transfer) : base(handle, transfer)
         {
             try
             {
