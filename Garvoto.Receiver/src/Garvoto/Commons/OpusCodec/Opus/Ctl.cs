@@ -29,7 +29,7 @@ namespace Garvoto.Commons.OpusCodec.Opus
         SetInbandFECRequest = 4012,
 
         /// <summary>
-        /// Gets encoder's configured forsetErrors correction state. See SET_INBAND_FEC_REQUEST 
+        /// Gets encoder's configured forward error correction state. See SET_INBAND_FEC_REQUEST 
         /// for more information.
         /// </summary>
         GetInbandFECRequest = 4013,
