@@ -80,12 +80,12 @@ public class CommonsTests
             return b.GetPlaybackRate();
         }
         var pcm = Enumerable.Range(0, 160).SelectMany(i => BitConverter.GetBytes((short)(i * 100))).ToArray();
-        Assert.Equal(pcm.Take(316), b.ChangehangeSampleRate(pcm).Take(316));
+        Assert.Equal(pcm.Take(316), b.ChangeSampleRate(pcm).Take(316));
         Assert.Equal(48120, Await(r => r != 48000));
         for (var i = 0; i < 5; i++) b.GetPacket(160);
         Assert.Equal(47700, Await(r => r < 48000));
         Assert.Equal(47700, b.GetStats().Hz);
-        Assert.Equal(161 * 2, b.ChangehangeSampleRate(pcm).Length);
+        Assert.Equal(161 * 2, b.ChangeSampleRate(pcm).Length);
     }
 
     [Fact]

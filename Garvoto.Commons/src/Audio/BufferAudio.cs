@@ -460,7 +460,7 @@ namespace Garvoto.Commons.Audio
             var time = 10 * FP_FACTOR;
             return SrcLinear(in_buf, out_buf, factor, &time, buffer_size);
         }
-        public byte[] ChangehangeSampleRate(byte[] pcm)
+        public byte[] ChangeSampleRate(byte[] pcm)
         {
             var variacao = 2 * _baseHz - _hz;
             // Output length scales the sample count by (2 * _baseHz - _hz) / _baseHz: the same
