@@ -107,7 +107,7 @@ namespace Garvoto.Commons
     /// Host details of the console machine. Every value is a string as reported.
     /// </summary>
     [Serializable]
-    public class WinndowsConsoleInformation
+    public class WindowsConsoleInformation
     {
         public bool FirewallState { get; set; }
         public bool InternetConnection { get; set; }
