@@ -75,7 +75,7 @@ namespace Garvoto.Commons
             get { return ((_bufpkt[2] << 8) + _bufpkt[3]); }
             set
             {
-                var ival = (Int32)value.ToUnsigned();
+                var ival = value.ToUnsigned();
                 // A value that does not fit in 16 bits becomes 0. For example, 65536 is stored as
                 // 0, so the sequence restarts at 0 after 0xFFFF.
                 if (ival > 0xFFFF) ival = 0;
