@@ -226,12 +226,12 @@ namespace Garvoto.Commons.Audio
                 }
                 // Ticks are 100 ns, so dividing by 10000 gives milliseconds since the previous
                 // packet.
-                var i = (DateTime.Now.Ticks - _lastTicksPacketReception) / 10000;
+                var gap = (DateTime.Now.Ticks - _lastTicksPacketReception) / 10000;
                 // A gap counts as late only if it exceeds the expected interval by over 20 ms; the
                 // excess is what gets stored.
-                if (i > miliseconds + 20)
+                if (gap > miliseconds + 20)
                 {
-                    _listPacketReceivedMilisecondsOut.Enqueue(i - miliseconds);
+                    _listPacketReceivedMilisecondsOut.Enqueue(gap - miliseconds);
                 }
             }
             _lastTicksPacketReception = DateTime.Now.Ticks;
