@@ -303,7 +303,7 @@ namespace Garvoto.Receiver.Droid
                     GarvotoPluginJs?.ImageSelected(new JsonResponse {Result = true,Response = data.Data});
                     break;
                 case 15000:
-                    GarvotoPluginJs?.ImageSelected(Extensions.CreateJsonResponse(false));
+                    GarvotoPluginJs?.ImageSelected(Commons.Extensions.CreateJsonResponse(false));
                     break;
                 case 15001 when resultCode == Result.Ok:
                 {
@@ -314,7 +314,7 @@ namespace Garvoto.Receiver.Droid
                     break;
                 }
                 case 15001:
-                    GarvotoPluginJs?.ImageSelected(Extensions.CreateJsonResponse(false));
+                    GarvotoPluginJs?.ImageSelected(Commons.Extensions.CreateJsonResponse(false));
                     break;
                 default:
                     // callbackManager is null if Facebook setup failed. An unmatched request code

@@ -2,7 +2,7 @@ using System;
 
 namespace Garvoto.Receiver.Droid.Others
 {
-    public static class Extenssions
+    public static class Extensions
     {
         /// <summary>
         /// Above 3000 MHz counts as the 5 GHz band (5000). Anything else, or a read that throws,
