@@ -52,7 +52,7 @@ namespace Garvoto.Receiver.Droid.Plugins
         private bool _showStatistics;
         private GarvotoFbReference _dbRefSourceFloor;
 
-        public ConsoleResources SpekaerResources { get; }
+        public ConsoleResources SpeakerResources { get; }
 
         public GarvotoPlugin()
         {
@@ -61,7 +61,7 @@ namespace Garvoto.Receiver.Droid.Plugins
             _waitLoginFacebook = new Waiter<JsonResponse>();
             _waitLoginGoogle = new Waiter<JsonResponse>();
             _waitSelectImage = new Waiter<JsonResponse>();
-            SpekaerResources = new ConsoleResources();
+            SpeakerResources = new ConsoleResources();
         }
 
         protected override void PluginInitialize()
