@@ -76,7 +76,7 @@ namespace Garvoto.Receiver.Droid.Plugins
         /// blocking waits (Firebase, sign-in, camera) never stall the WebView. The return value is
         /// always true, so every failure is reported only through the callback.
         /// </summary>
-        public override bool Execute(string action, CordovaArgs args, CallbackContext p2)
+        public override bool Execute(string action, CordovaArgs args, CallbackContext callbackContext)
         {
             Cordova.ThreadPool.Execute(new Java.Lang.Runnable(() =>
             {
@@ -93,7 +93,7 @@ namespace Garvoto.Receiver.Droid.Plugins
                     // silently. An unknown action makes GetMethod return null and Invoke throw,
                     // which lands in the catch below.
                     MethodInfo methodInfo = GetType().GetMethod(action);
-                    methodInfo.Invoke(this, new object[] { p2, identifier, data });
+                    methodInfo.Invoke(this, new object[] { callbackContext, identifier, data });
                 }
                 catch (Exception ex)
                 {
@@ -107,7 +107,7 @@ namespace Garvoto.Receiver.Droid.Plugins
                     // Exceptions thrown inside an invoked action arrive wrapped in
                     // TargetInvocationException, so this message is the wrapper's, not the inner
                     // one.
-                    p2.Error("ERROR_EXEPTION|" + ex.Message);
+                    callbackContext.Error("ERROR_EXEPTION|" + ex.Message);
                     BaseLogger.Log(ex, "GarvotoPlugin => Execute");
                 }
             }));
