@@ -143,18 +143,18 @@ namespace Garvoto.Receiver.Droid
                         if (Intent.DataString.Contains("https://www.renrorio.com/get-app") ||
                             Intent.DataString.Contains("https://www.renrorio.com/enter-event"))
                         {
-                            string data2 = Intent.Data?.LastPathSegment;
-                            if (!string.IsNullOrEmpty(data2) && !data2.Contains("get-app"))
+                            string eventCode = Intent.Data?.LastPathSegment;
+                            if (!string.IsNullOrEmpty(eventCode) && !eventCode.Contains("get-app"))
                             {
                                 // The last path segment is the event code. For example,
                                 // ".../enter-event/AB12" gives "AB12". Encoded or plain slashes
                                 // are removed from it.
-                                data2 = data2.Replace("%2F", "").Replace("/", "");
-                                Console.WriteLine("Code = "+data2);
+                                eventCode = eventCode.Replace("%2F", "").Replace("/", "");
+                                Console.WriteLine("Code = "+eventCode);
                                 // On a cold start the page is not ready yet, so the code is held
                                 // until loading finishes. OnNewIntent calls EnterEvent directly
                                 // instead.
-                                GarvotoPluginJs?.SetEnterEventWhenLoadingFinish(data2);
+                                GarvotoPluginJs?.SetEnterEventWhenLoadingFinish(eventCode);
                             }
                         }
                     }
@@ -360,12 +360,12 @@ namespace Garvoto.Receiver.Droid
                     if (intent.DataString.Contains("https://www.renrorio.com/get-app") ||
                         intent.DataString.Contains("https://www.renrorio.com/enter-event"))
                     {
-                        string data2 = intent.Data?.LastPathSegment;
-                        if (!string.IsNullOrEmpty(data2) && !data2.Contains("get-app"))
+                        string eventCode = intent.Data?.LastPathSegment;
+                        if (!string.IsNullOrEmpty(eventCode) && !eventCode.Contains("get-app"))
                         {
-                            data2 = data2.Replace("%2F", "").Replace("/", "");
-                            Console.WriteLine("Code = " + data2);
-                            GarvotoPluginJs?.EnterEvent(data2);
+                            eventCode = eventCode.Replace("%2F", "").Replace("/", "");
+                            Console.WriteLine("Code = " + eventCode);
+                            GarvotoPluginJs?.EnterEvent(eventCode);
                             // A handled event link returns early and never reaches the base
                             // handler.
                             return;
