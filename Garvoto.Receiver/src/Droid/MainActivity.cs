@@ -339,7 +339,7 @@ namespace Garvoto.Receiver.Droid
         private static ContextWrapper AdjustFontScale(Context context)
         {
             var configuration = context.Resources.Configuration;
-            configuration.FontScale = (float) 1;
+            configuration.FontScale = 1f;
             context = context.CreateConfigurationContext(configuration);
             return new ContextWrapper(context);
         }
@@ -350,7 +350,7 @@ namespace Garvoto.Receiver.Droid
             int actionId = intent.GetIntExtra("ACTIONID", -1);
             string actionStr = intent.GetStringExtra("ACTION");
             BaseLogger.Log(
-                $"APP1->ReceptorGarvoto Notification Received: ID:{(int) actionId} Action:{actionStr}");
+                $"APP1->ReceptorGarvoto Notification Received: ID:{actionId} Action:{actionStr}");
             if (actionStr == "Exit")
                 this.Destroy();
             else
