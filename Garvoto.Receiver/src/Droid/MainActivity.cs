@@ -291,7 +291,7 @@ namespace Garvoto.Receiver.Droid
             GarvotoPluginJs?.OnActivityResult(requestCode, (int) resultCode, data);
             switch (requestCode)
             {
-                case 9001: {
+                case GoogleServicesSignup.RC_SIGN_IN: {
                     GoogleSignInResult signInResult =
                         Auth.GoogleSignInApi.GetSignInResultFromIntent(data);
                     // Result is true even if the sign-in itself failed. The JS side has to check
@@ -299,13 +299,13 @@ namespace Garvoto.Receiver.Droid
                     GarvotoPluginJs?.GoogleLogged(new JsonResponse {Result = true, Response = signInResult});
                     break;
                 }
-                case 15000 when resultCode == Result.Ok:
+                case PhotoSelect.PS_ID when resultCode == Result.Ok:
                     GarvotoPluginJs?.ImageSelected(new JsonResponse {Result = true,Response = data.Data});
                     break;
-                case 15000:
+                case PhotoSelect.PS_ID:
                     GarvotoPluginJs?.ImageSelected(Commons.Extensions.CreateJsonResponse(false));
                     break;
-                case 15001 when resultCode == Result.Ok:
+                case PhotoSelect.PS_ID2 when resultCode == Result.Ok:
                 {
                     // The "data" extra holds the small bitmap that the camera returns.
                     Bitmap bitmapReceiver= (Bitmap) data.GetParcelableExtra("data");
@@ -313,7 +313,7 @@ namespace Garvoto.Receiver.Droid
                     GarvotoPluginJs?.ImageSelected(new JsonResponse {Result = true,Response = image});
                     break;
                 }
-                case 15001:
+                case PhotoSelect.PS_ID2:
                     GarvotoPluginJs?.ImageSelected(Commons.Extensions.CreateJsonResponse(false));
                     break;
                 default:

@@ -990,7 +990,7 @@ namespace Garvoto.Receiver.Droid.Plugins
                     var signInIntent = Auth.GoogleSignInApi.GetSignInIntent(googleSignInClient);
                     // 9001 must match the request code the activity checks before calling
                     // GoogleLogged; otherwise this waits the full 2 minutes.
-                    _ctx.StartActivityForResult(signInIntent, 9001); //RcSignIn
+                    _ctx.StartActivityForResult(signInIntent, GoogleServicesSignup.RC_SIGN_IN);
 
                     var responseLogin = _waitLoginGoogle.Wait(120000);
                     if (responseLogin == null || !responseLogin.Result)
@@ -1162,7 +1162,7 @@ namespace Garvoto.Receiver.Droid.Plugins
                 var intent = new Intent();
                 intent.SetAction("android.media.action.IMAGE_CAPTURE");
                 // 15001 must match the activity's result handler that calls ImageSelected.
-                _ctx.StartActivityForResult(intent, 15001);
+                _ctx.StartActivityForResult(intent, PhotoSelect.PS_ID2);
 
                 var response = _waitSelectImage.Wait(120000);
                 if (response?.Result != true)
