@@ -645,8 +645,8 @@ namespace Garvoto.Receiver.Droid.Plugins
             // -1 is the render's "no volume available" value; nothing is pushed in that case.
             if (cValue == null || cValue == -1) return;
 
-            const int odf = 15;
-            var value = (int) (cValue * odf);
+            const int volumeScale = 15;
+            var value = (int) (cValue * volumeScale);
 
             // Only volume changes on the music stream are kept in the device info; other streams
             // are shown but not stored.
