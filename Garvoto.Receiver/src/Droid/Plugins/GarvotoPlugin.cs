@@ -386,8 +386,8 @@ namespace Garvoto.Receiver.Droid.Plugins
         public void GetObjetiveBufferSize(CallbackContext callback, long identifier, string data)
         {
             // 50 is reported when the render or its buffer stats are not available yet.
-            int obj = MainActivity.GetInstance()?.AudioClientGarvoto?.GetAudioRender?.GetBufferStats?.QObjetive ?? 50;
-            callback.Success(new {objetive = obj}.JsonSerialize());
+            int size = MainActivity.GetInstance()?.AudioClientGarvoto?.GetAudioRender?.GetBufferStats?.QObjetive ?? 50;
+            callback.Success(new {objetive = size}.JsonSerialize());
         }
 
         public void SetObjetiveBufferSize(CallbackContext callback, long identifier, string data)
