@@ -28,7 +28,7 @@ namespace Garvoto.Receiver.Droid.Plugins
             {
                 string imageUri = args.GetString(0);
 
-               inputUri = Android.Net.Uri.Parse(imageUri);;
+               inputUri = Android.Net.Uri.Parse(imageUri);
                 // The tick count makes each output name unique per call, in the form
                 // "<ticks>-cropped.jpg".
                 outputUri = global::Android.Net.Uri.FromFile(new Java.IO.File(getTempDirectoryPath(), DateTime.Now.Ticks.ToString() + "-cropped.jpg"));
