@@ -52,7 +52,7 @@ namespace Garvoto.Receiver.Droid.Audio {
         /// Counts timer ticks where the codec buffer was empty. SendStatistics resets it, and
         /// ControlAudio compares it against 1.
         /// </summary>
-        private int _bufferZeroCountPser6Seconds = 0;
+        private int _bufferZeroCountPer6Seconds = 0;
         private int _counterPacketsPer6Seconds = 0;
 
         private int _sampleRate = 48000;
@@ -94,7 +94,7 @@ namespace Garvoto.Receiver.Droid.Audio {
                 if (!_playbackState || !_output || _codec == null) return;
 
                 if (_codec.BufferCount == 0) {
-                    System.Threading.Interlocked.Increment(ref _bufferZeroCountPser6Seconds);
+                    System.Threading.Interlocked.Increment(ref _bufferZeroCountPer6Seconds);
                 }
 
                 ControlAudio();
@@ -156,7 +156,7 @@ namespace Garvoto.Receiver.Droid.Audio {
         public void ControlAudio() {
             Task.Run(() => {
                 try {
-                    if (!_alertControlAudioSent && !_flagControlAudio && _bufferZeroCountPser6Seconds > 1) {
+                    if (!_alertControlAudioSent && !_flagControlAudio && _bufferZeroCountPer6Seconds > 1) {
                         BaseLogger.Log("ControlAudio: LOSTAUDIO SEND ALERT");
 
                         var ctx = MainActivity.GetInstance();
@@ -223,7 +223,7 @@ namespace Garvoto.Receiver.Droid.Audio {
                 var appStats = new
                 {
                     Idconsole = idConsole ?? "NoCode",
-                    LostPackets = _bufferZeroCountPser6Seconds,
+                    LostPackets = _bufferZeroCountPer6Seconds,
                     PlayState = _playbackState,
                     PacketsPs = ((float)_counterPacketsPer6Seconds / 6).ToString("0.00").Replace(",", "."),
                     NWifi = stats?.WifiInfo?.NWifi ?? 0,
@@ -264,7 +264,7 @@ namespace Garvoto.Receiver.Droid.Audio {
                 }
 
                 System.Threading.Interlocked.Exchange(ref _counterPacketsPer6Seconds, 0);
-                System.Threading.Interlocked.Exchange(ref _bufferZeroCountPser6Seconds, 0);
+                System.Threading.Interlocked.Exchange(ref _bufferZeroCountPer6Seconds, 0);
 
                 return SendState;
             }
