@@ -366,9 +366,9 @@ namespace Garvoto.Receiver.Droid.Audio {
         /// track is rebuilt, though InitializeInternal reads the device again from
         /// GarvotoDeviceResources.
         /// </summary>
-        public void ChangeOutputDevice(bool ouputDevice) {
-            BaseLogger.Log(@"Device: " + (ouputDevice ? "Earpeace" : "Headphones"), "AudioRender->ChangeOutputDevice");
-            _outputDevice = ouputDevice;
+        public void ChangeOutputDevice(bool outputDevice) {
+            BaseLogger.Log(@"Device: " + (outputDevice ? "Earpeace" : "Headphones"), "AudioRender->ChangeOutputDevice");
+            _outputDevice = outputDevice;
 
             var tempOutput = _output;
             lock (_locker) {
@@ -388,7 +388,7 @@ namespace Garvoto.Receiver.Droid.Audio {
             var volumeValue = GarvotoDeviceResources.GetInstance.DeviceInfo.VolumeValue;
             var gainValue = GarvotoDeviceResources.GetInstance.DeviceInfo.GainValue;
 
-            if (!ouputDevice) {
+            if (!outputDevice) {
                 _iGain = gainValue;
                 if (_codec != null) _codec.Gain = _iGain;
                 SetVolumeKey(volumeValue, volumeValue, _trackStream);
