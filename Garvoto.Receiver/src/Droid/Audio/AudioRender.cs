@@ -37,7 +37,7 @@ namespace Garvoto.Receiver.Droid.Audio {
         private int _iGain;
         private bool _sendBeep;
         /// <summary>
-        /// Beep logic: while decoded Opus data keeps flowing, three timer ticks in a row arm
+        /// Beep logic: while the codec keeps returning silence, three timer ticks in a row arm
         /// _sendBeep, and the play loop then swaps one packet for CommonAudios.BufferBeep.
         /// </summary>
         private bool _counterBeepEnabled = false;
@@ -549,9 +549,9 @@ namespace Garvoto.Receiver.Droid.Audio {
                         break;
                     }
 
-                    var packet = _codec.GetPacket(out bool opusData);
+                    var packet = _codec.GetPacket(out bool isSilence);
 
-                    if (!opusData) {
+                    if (!isSilence) {
                         _counterBeepEnabled = false;
                         ResetBeepCounter(false);
                     }
