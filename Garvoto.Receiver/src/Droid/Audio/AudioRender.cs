@@ -525,10 +525,10 @@ namespace Garvoto.Receiver.Droid.Audio {
             var maxVolume = _audioManager.GetStreamMaxVolume(_trackStream);
             // Volume maps to 0..0.75, and on Music each gain step adds 0.05; for example, max
             // volume at gain 5 gives 1.0.
-            var volume = (double)0.75 * currentVolume / maxVolume;
+            var volume = 0.75 * currentVolume / maxVolume;
 
             if (_trackStream == Stream.Music) {
-                volume += (double)0.05 * _iGain;
+                volume += 0.05 * _iGain;
             }
 
             return volume;
