@@ -21,9 +21,9 @@ namespace Garvoto.Receiver.Droid.Audio
         private SpeexDecoder _decoderCs;
         private int _lastPlaybackRate = 48000; //default Rate = 48000Hz
         private short[] _shorts;
-        private short[] _shorts160;
+        private short[] _shortsFrame;
         private byte[] _bytes;
-        private byte[] _bytes320;
+        private byte[] _bytesPayload;
         private byte[] _bytesBlank;
         private int _countBlocks20Ms;
         private bool _state;
@@ -84,8 +84,8 @@ namespace Garvoto.Receiver.Droid.Audio
 
             // Fixed scratch space: 1600 decoded shorts and 3200 bytes of payload. An Opus payload
             // larger than 3200 bytes is dropped and returned as silence.
-            _shorts160 = new short[1600];
-            _bytes320 = new byte[3200];
+            _shortsFrame = new short[1600];
+            _bytesPayload = new byte[3200];
 
 
             _shorts = new short[packetSize/2];
@@ -153,13 +153,13 @@ namespace Garvoto.Receiver.Droid.Audio
 
                 if (_idCodec == (int)RtpPayloadType.Opus)
                 {
-                    if (dataInput.Length - 12 > _bytes320.Length)
+                    if (dataInput.Length - 12 > _bytesPayload.Length)
                     {
                         return _bytesBlank;
                     }
-                    Array.Copy(dataInput, 12, _bytes320, 0, dataInput.Length - 12);
+                    Array.Copy(dataInput, 12, _bytesPayload, 0, dataInput.Length - 12);
 
-                    _decoderOpus.Decode(_bytes320, dataInput.Length - 12, ref _bytes, out _);
+                    _decoderOpus.Decode(_bytesPayload, dataInput.Length - 12, ref _bytes, out _);
 
                     // Reinterprets the decoded bytes as shorts so that the shared gain loop below
                     // applies to Opus too.
@@ -179,9 +179,9 @@ namespace Garvoto.Receiver.Droid.Audio
                     // _shorts array holds decoded audio.
                     while (count < _shorts.Length)
                     {
-                        Array.Copy(dataInput, countByte + 12, _bytes320, 0, speexSize);
-                        int readFrames = _decoderCs.Decode(_bytes320, 0, speexSize, _shorts160, 0, false);
-                        Array.Copy(_shorts160, 0, _shorts, count, readFrames);
+                        Array.Copy(dataInput, countByte + 12, _bytesPayload, 0, speexSize);
+                        int readFrames = _decoderCs.Decode(_bytesPayload, 0, speexSize, _shortsFrame, 0, false);
+                        Array.Copy(_shortsFrame, 0, _shorts, count, readFrames);
                         count += 160;
                         countByte += speexSize;
 
@@ -315,9 +315,9 @@ namespace Garvoto.Receiver.Droid.Audio
                 _bufferAudio = null;
             }
             _shorts = null;
-            _shorts160 = null;
+            _shortsFrame = null;
             _bytes = null;
-            _bytes320 = null;
+            _bytesPayload = null;
             _bytesBlank = null;
 
 
