@@ -188,7 +188,7 @@ namespace Garvoto.Receiver.Droid.Audio {
                     // One RtpPacket is created on the first block and then reused; only its
                     // payload is replaced for each later block.
                     if (packet == null) {
-                        packet = new RtpPacket(_bytesEncoded, count, (byte)111) {
+                        packet = new RtpPacket(_bytesEncoded, count, (byte)RtpPayloadType.Opus) {
                             Time = (long)System.DateTime.Now.TimeOfDay.TotalMilliseconds
                         };
                     }
