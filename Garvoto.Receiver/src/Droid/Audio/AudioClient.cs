@@ -77,7 +77,7 @@ namespace Garvoto.Receiver.Droid.Audio
                 // Must be set before StartPlayback, because Connect builds the default channel
                 // name from IdLanguageSelected.
                 info.DeviceInfo.IdLanguageSelected = idLanguage;
-                JsClientsPerLanguage js2 = info.ServerInfo.AvailableLanguages.FirstOrDefault(p => p.IdLanguage == idLanguage);
+                JsClientsPerLanguage language = info.ServerInfo.AvailableLanguages.FirstOrDefault(p => p.IdLanguage == idLanguage);
 
                 bool state = false;
 
