@@ -122,7 +122,7 @@ namespace Garvoto.Receiver.Droid.Server
                 // the language.
                 if (fbConsole == null) return null;
                 // Ordering by a fresh Guid shuffles the list, so its order differs on every call.
-                var sss = fbConsole.Connections.Streamers
+                return fbConsole.Connections.Streamers
                     .Where(p => p.IdLanguage == idLanguage)
                     .Select(p => new JsHostStreamer
                     {
@@ -132,7 +132,6 @@ namespace Garvoto.Receiver.Droid.Server
                             Port = p.ExternalPort
                         }
                     }).OrderBy(x => Guid.NewGuid()).ToList();
-                return sss;
             }
             catch (Exception ex)
             {
