@@ -103,10 +103,10 @@ namespace Garvoto.Receiver.Droid.Server
                 // stays null.
                 return source?.ConnectionState == true ? 200 : 500;
             }
-            catch (Exception e2)
+            catch (Exception ex)
             {
-                Console.WriteLine($"APP1->ServerFinder: Excepcion FindConsoleInfoByCode: {e2.Message}");
-                e2.PrintStackTrace2();
+                Console.WriteLine($"APP1->ServerFinder: Excepcion FindConsoleInfoByCode: {ex.Message}");
+                ex.PrintStackTrace2();
                 this.ConsoleInternet = null;
                 return 1000;
             }
