@@ -107,7 +107,7 @@ namespace Garvoto.Receiver.Droid.Services
             }
             // Notification channels exist only from API 26. Below that an empty channel id is
             // passed.
-            string chanelId = Android.OS.Build.VERSION.SdkInt >= Android.OS.BuildVersionCodes.O ? createNotificationChannel("garvoto_service", "Garvoto Service") : "";
+            string channelId = Android.OS.Build.VERSION.SdkInt >= Android.OS.BuildVersionCodes.O ? createNotificationChannel("garvoto_service", "Garvoto Service") : "";
             Intent notificationIntent = new Intent(this, typeof(MainActivity));
             notificationIntent.SetFlags(ActivityFlags.SingleTop | ActivityFlags.ClearTask);
             PendingIntent pendingIntent = PendingIntent.GetActivity(this, 0, notificationIntent, PendingIntentFlags.Immutable);
@@ -126,7 +126,7 @@ namespace Garvoto.Receiver.Droid.Services
 
             try
             {
-                Android.App.Notification notification = (Android.OS.Build.VERSION.SdkInt >= Android.OS.BuildVersionCodes.O ? new Notification.Builder(this, chanelId) : new Notification.Builder(this))
+                Android.App.Notification notification = (Android.OS.Build.VERSION.SdkInt >= Android.OS.BuildVersionCodes.O ? new Notification.Builder(this, channelId) : new Notification.Builder(this))
                 .SetContentTitle(Resources.GetString(Resource.String.ncontitle))
                 .SetContentText(Resources.GetString(Resource.String.ncontext))
                 .SetContentIntent(pendingIntent)
