@@ -30,7 +30,7 @@ namespace Garvoto.Receiver.Droid.Services
     [Service, IntentFilter(new String[] { "com.garvoto.receiver.service" })]
     public class GarvotoService : Android.App.Service
     {
-        object o;
+        object _started;
         public Messenger GarvotoMessenger;
         public Messenger OutGarvotoMessenger;
         public static string Data = "GarvotoData";
@@ -45,12 +45,12 @@ namespace Garvoto.Receiver.Droid.Services
         public override StartCommandResult OnStartCommand(Intent intent, StartCommandFlags flags, int startId)
         {
             System.Console.WriteLine("APP1->GarvotoService OnStartCommand");
-            // The field o acts as a started flag, so repeated start commands raise the foreground
+            // The field _started acts as a flag, so repeated start commands raise the foreground
             // notification only once until unbind or destroy clears it.
-            if (o != null)
+            if (_started != null)
                 return base.OnStartCommand(intent, flags, startId);
 
-            o = new object();
+            _started = new object();
             StartServiceInForeground();
             return base.OnStartCommand(intent, flags, startId);
         }
@@ -73,7 +73,7 @@ namespace Garvoto.Receiver.Droid.Services
         public override bool OnUnbind(Intent intent)
         {
             // Clearing the flag lets the next start command call StartForeground again.
-            o = null;
+            _started = null;
             StopForeground(true);
             StopSelf();
             System.Console.WriteLine("APP1->GarvotoService: OnUnbind");
@@ -82,7 +82,7 @@ namespace Garvoto.Receiver.Droid.Services
 
         public override void OnDestroy()
         {
-            o = null;
+            _started = null;
             StopForeground(true);
             StopSelf();
             base.OnDestroy();
