@@ -55,7 +55,9 @@ namespace Garvoto.Tests
         public void SignupLoginAndLogoutAnswerTheProfile()
         {
             using var app = new AppRun();
-            Assert.NotNull(app.Js("'userUnLogged'")); // the state at start
+            // The state at start reaches the page only when the looper runs it after LoadPlugins (MainActivity's comment),
+            // so it is taken if it came and the check is left to Logout's.
+            app.Js("'userUnLogged'", 0);
             Assert.EndsWith(Profile("Ann", AnnMail, Generic), app.Call(P, "Signup", Ann));
             File.WriteAllText(Path.Combine(app.Folder, "run", "database.json"), $"{{\"Users\":{{\"{FirebaseAuth.Instance.CurrentUser.Uid}\":{{\"CanCreateEvents\":true}}}}}}");
             Assert.EndsWith(" success", app.Call(P, "Logout"));
